@@ -79,7 +79,7 @@ public sealed class BlockDamage
 
     // Takes a blow at a block and dirties anything that can see it. Returns the record
     // so whoever swung the tool can keep going until the last cell is broken.
-    public Hurt Work(World w, int bx, int by, int bz, ushort block, Vector3 hitLocal, int face, float dp, bool notch)
+    public Hurt Work(World w, int bx, int by, int bz, ushort block, Vector3 hitLocal, int face, float dp, bool notch = false)
     {
         var k = (bx, by, bz);
         if (!All.TryGetValue(k, out var h) || h.Block != block)

@@ -264,7 +264,7 @@ public sealed partial class Game
             Commit();
             _set.Save(); _skinEdit = null; _skinUndo.Clear();
             _net?.SendSkin(_set.Skin);
-            _screen = _world != null ? Screen.Game : Screen.Menu;
+            _screen = _world != null ? Screen.Playing : Screen.Menu;
             if (_world != null) _overlay = Overlay.Pause; // tilbage til Esc-menuen (som indstillinger)
         }
     }

@@ -282,11 +282,11 @@ public sealed partial class Game
     {
         Vector4 w = new(1, 1, 1, 1), b = new(1, 1, 1, 0.65f);
         _ui.Text(T("Kig på en blok, åbn F1, og sæt den som hjørne. Gør det samme i det modsatte hjørne.", "Look at a block, open F1 and set it as a corner. Do the same at the opposite corner.", "Schau einen Block an, öffne F1 und setze ihn als Ecke."), x0, y0, 16 * s, b, true);
-        _ui.Text(T("Blokken du kigger på: ", "The block you look at: ", "Angeschauter Block: ") + nj(_admLook), x0, y0 + 26 * s, 16 * s, w, true);
+        _ui.Text(T("Blokken du kigger på: ", "The block you look at: ", "Angeschauter Block: ") + FormatCoords(_admLook), x0, y0 + 26 * s, 16 * s, w, true);
         float gw = 220 * s, gh = 32 * s, gy = y0 + 56 * s;
         // Clicking with no block in view leaves the corner as it was.
-        if (_ui.Button(T("Hjørne 1: ", "Corner 1: ", "Ecke 1: ") + nj(_corner1), x0, gy, gw + 60 * s, gh, true) && _admLook != null) _corner1 = _admLook;
-        if (_ui.Button(T("Hjørne 2: ", "Corner 2: ", "Ecke 2: ") + nj(_corner2), x0 + gw + 70 * s, gy, gw + 60 * s, gh, true) && _admLook != null) _corner2 = _admLook;
+        if (_ui.Button(T("Hjørne 1: ", "Corner 1: ", "Ecke 1: ") + FormatCoords(_corner1), x0, gy, gw + 60 * s, gh, true) && _admLook != null) _corner1 = _admLook;
+        if (_ui.Button(T("Hjørne 2: ", "Corner 2: ", "Ecke 2: ") + FormatCoords(_corner2), x0 + gw + 70 * s, gy, gw + 60 * s, gh, true) && _admLook != null) _corner2 = _admLook;
         gy += 44 * s;
         string[] names = { T("Ingen zombier/monstre", "No zombies/monsters", "Keine Zombies"), T("Ingen dyr", "No animals", "Keine Tiere"), T("Byggebeskyttet", "Build protected", "Bauschutz") };
         for (int i = 0; i < 3; i++)

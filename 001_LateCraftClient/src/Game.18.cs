@@ -201,6 +201,14 @@ public sealed partial class Game
                 float gy = ity + 56 * s;
                 _ui.Text("Inventory", ax, gy, 16 * s, new Vector4(1, 1, 1, 0.9f));
                 ItemStack? tip = null;
+                // One read-only slot: its cell and icon; the hovered stack becomes the tooltip.
+                void DrawArr(ItemStack st, float x, float y, ref ItemStack? tip)
+                {
+                    bool hov = _ui.Mouse.X >= x && _ui.Mouse.X < x + slot - 4 * s && _ui.Mouse.Y >= y && _ui.Mouse.Y < y + slot - 4 * s;
+                    _ui.Rect(x, y, slot - 4 * s, slot - 4 * s, hov ? new Vector4(0.35f, 0.4f, 0.55f, 0.9f) : new Vector4(0.12f, 0.13f, 0.17f, 0.9f));
+                    ItemIcon(st, x + 4 * s, y + 4 * s, slot - 12 * s);
+                    if (hov && !st.Empty) tip = st;
+                }
                 for (int n = 0; n < save.Inv.Length && n < 36; n++)
                 {
                     int line = n < 9 ? 4 : (n - 9) / 9, col = n % 9;

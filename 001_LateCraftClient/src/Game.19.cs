@@ -223,10 +223,11 @@ public sealed partial class Game
         var (a, b, k) = RpFrames(_rpAt);
         float idle = (float)(_rpAt % 10000) + 0.01f;
         var me = RpMe();
+        var frame = new ee { camPos = camPos, idle = idle };
         if (a.Ride is { } ra)
             Vehicles.DrawOne(_modelV, ra.Item1, (b.Ride is { } rb ? Vector3.Lerp(ra.Item2, rb.Item2, k) : ra.Item2) - camPos,
                 ra.Item3, (float)_rpAt * 3f, 0, false);
-        Draw(me, _rpCam == 0);
+        DrawPlayerModel(me, _rpCam == 0, ref frame);
         foreach (var o in a.Others)
         {
             // A player missing from the later frame holds the earlier pose.
@@ -234,7 +235,7 @@ public sealed partial class Game
             var p = new PSnap { Pos = Vector3.Lerp(o.Pos, next.Pos, k), Yaw = LerpAngle(o.Yaw, next.Yaw, k),
                 Pitch = o.Pitch, Walk = o.Walk + (next.Walk - o.Walk) * k, Amt = o.Amt, Swing = o.Swing,
                 Held = o.Held, Sneak = o.Sneak, Limbs = o.Limbs, Gesture = o.Gesture, Skin = o.Skin };
-            Draw(p, true);
+            DrawPlayerModel(p, true, ref frame);
         }
         // Mobs go through the live renderer: the live list is swapped for the
         // clip's and put back afterwards.
@@ -332,7 +333,7 @@ public sealed partial class Game
         }
         // This relies on enum order: in play, F4 opens the menu only when the current overlay
         // sorts at or before Social.
-        if (key == Key.F4 && (_screen == Screen.Playing && _overlay <= Overlay.Social || _screen is Screen.Title or Screen.Joining or Screen.Error))
+        if (key == Key.F4 && (_screen == Screen.Playing && _overlay <= Overlay.Social || _screen is Screen.Menu or Screen.Connecting))
         {
             OpenSocial();
             return true;

@@ -383,7 +383,7 @@ public sealed partial class Game
         _inv.Broke += id => { var r = Recipes.All.FirstOrDefault(x => x.Output == id);
             _audio.Play("break.stone", Vector3.Zero, 0.7f, 1.4f);
             if (r == null) { Say(T("Gik i stykker!", "It broke!", "Kaputt!")); return; }
-            var ret = r.Inputs.Select(i => (i.item, count: i.count / 2)).Where(b => b.count > 0).ToList();
+            var ret = r.Inputs.Select(i => (i.Item, count: i.Count / 2)).Where(b => b.count > 0).ToList();
             foreach (var (rid, rc) in ret) _inv.Add(rid, rc);
             Say(Items.Get(id)?.NameIn(LateCraft.Core.L.I) + T(" gik i stykker", " broke", " ist kaputt") + (ret.Count > 0 ? " → " + string.Join(", ", ret.Select(b => (string?)($"{b.count} {Items.Get(b.item)?.NameIn(LateCraft.Core.L.I)}"))) : ""));
         };
@@ -414,19 +414,19 @@ public sealed partial class Game
             var away = Vector3.Normalize(new Vector3(_me.Pos.X - m.Pos.X, 0, _me.Pos.Z - m.Pos.Z) + new Vector3(1e-3f, 0, 0)) * 3; _me.Vel += away + new Vector3(0, 2, 0); };
         _mobs.Mess += (p, kind) => _fx.Stain(p, kind == 1 ? new Vector3(0.55f, 0.48f, 0.08f) : new Vector3(0.22f, 0.13f, 0.05f), kind == 1 ? 0.35f : 0.18f);
         _mobs.Born += m => { Say(T("Der er kommet en unge!", "A young one is born!", "Ein Junges ist geboren!")); GainXp(2); };
-        _mobs.KingRisen += k => { Say(T("Zombiekongen er stået op af jorden! Fæld ham, og en portal åbner sig...", "The zombie king has risen! Bring him down and a portal will open...", "Der Zombiekönig ist auferstanden!")); _audio.Play("thunder", Vector3.Zero, volume: 1, pitch: 0.6f); _audio.Play("groan", Rel(k.Pos + new Vector3(0, 2.5f, 0)), volume: 1, pitch: 0.55f); };
-        _mobs.KingCalls += k => _audio.Play("groan", Rel(k.Pos + new Vector3(0, 2.5f, 0)), volume: 1, pitch: 0.5f);
+        _mobs.KingRisen += k => { Say(T("Zombiekongen er stået op af jorden! Fæld ham, og en portal åbner sig...", "The zombie king has risen! Bring him down and a portal will open...", "Der Zombiekönig ist auferstanden!")); _audio.Play("thunder", Vector3.Zero, gain: 1, pitch: 0.6f); _audio.Play("groan", Rel(k.Pos + new Vector3(0, 2.5f, 0)), gain: 1, pitch: 0.55f); };
+        _mobs.KingCalls += k => _audio.Play("groan", Rel(k.Pos + new Vector3(0, 2.5f, 0)), gain: 1, pitch: 0.5f);
         _mobs.KingDied += k => OpenPortal(k.Pos);
         _mobs.BossRisen += b => { Say(b.Kind == MobKind.Golem ? T("Klippen rejser sig - Stenkolossen er vågnet!", "The rock rises - the Stone Colossus is awake!", "Der Fels erhebt sich - der Steinkoloss ist erwacht!") :
-            T("Grottedronningen har set dig! Hendes unger kommer...", "The Cave Queen has seen you! Her young are coming...", "Die Höhlenkönigin hat dich gesehen!")); _audio.Play(b.Kind == MobKind.Golem ? "thunder" : "skitter", Rel(b.Pos), volume: 1, pitch: b.Kind == MobKind.Golem ? 0.45f : 0.6f); };
-        _mobs.QueenCalls += b => _audio.Play("skitter", Rel(b.Pos), volume: 1, pitch: 0.5f);
+            T("Grottedronningen har set dig! Hendes unger kommer...", "The Cave Queen has seen you! Her young are coming...", "Die Höhlenkönigin hat dich gesehen!")); _audio.Play(b.Kind == MobKind.Golem ? "thunder" : "skitter", Rel(b.Pos), gain: 1, pitch: b.Kind == MobKind.Golem ? 0.45f : 0.6f); };
+        _mobs.QueenCalls += b => _audio.Play("skitter", Rel(b.Pos), gain: 1, pitch: 0.5f);
         // The slam lands 1.6 ahead along the boss's yaw, with forward = (sin yaw, 0, -cos yaw),
         // the convention used throughout this file. The block half a block below picks the
         // particles, and air falls back to block 9.
         _mobs.BossSlam += b => { var q = b.Pos + new Vector3(MathF.Sin(b.Yaw), 0, -MathF.Cos(b.Yaw)) * 1.6f;
             var qb = _world.GetBlock((int)MathF.Floor(q.X), (int)MathF.Floor(q.Y - 0.5f), (int)MathF.Floor(q.Z));
             _fx.Burst(qb == 0 ? (ushort)9 : qb, q + new Vector3(0, 0.2f, 0), 26, 1.6f, 2.2f);
-            _audio.Play("thunder", Rel(q), volume: 0.9f, pitch: 1.6f); _audio.Hit(1, Rel(q));
+            _audio.Play("thunder", Rel(q), gain: 0.9f, pitch: 1.6f); _audio.Hit(1, Rel(q));
             // Shake is 1 - d/9 within 9 blocks, e.g. 0.67 at 3 blocks. Max keeps the stronger of
             // overlapping slams.
             float d = Vector3.Distance(_me.Pos, q); if (d < 9) _slamShake = MathF.Max(_slamShake, 1 - d / 9);
@@ -440,7 +440,7 @@ public sealed partial class Game
         // ZType sets the damage: 4 deals 8, 3 deals 6, 2 deals 2, any other 3. A null reply means
         // nothing is said.
         _mobs.ZombieAttack += z => { var said = _me.ZombieHit(_rng, z.ZType == 4 ? 8 : z.ZType == 3 ? 6 : z.ZType == 2 ? 2 : 3); if (said != null) Say(said);
-            _audio.Play("groan", Rel(z.Pos + new Vector3(0, 1.6f, 0)), volume: 1, pitch: 1.1f);
+            _audio.Play("groan", Rel(z.Pos + new Vector3(0, 1.6f, 0)), gain: 1, pitch: 1.1f);
             var away = Vector3.Normalize(new Vector3(_me.Pos.X - z.Pos.X, 0, _me.Pos.Z - z.Pos.Z) + new Vector3(1e-3f, 0, 0)) * 4; _me.Vel += away + new Vector3(0, 3, 0); };
         // Bound for draws that take no vertex data, such as SkyVert.
         _emptyVao = _gl.GenVertexArray();
@@ -1281,7 +1281,7 @@ public sealed partial class Game
                 }
                 case "--throw":
                     _shots.Fire(new ItemStack((ushort)270), CameraEye() + _me.Forward * 2.5f + new Vector3(0, 0.3f, 0),
-                        _me.Forward * 26 + new Vector3(0, 5, 0), 8, charged: true);     // a charged throw: the impact trail shows
+                        _me.Forward * 26 + new Vector3(0, 5, 0), 8, spear: true);     // a charged throw: the impact trail shows
                     _inv.Items[0] = new ItemStack((ushort)339); _inv.Selected = 0;
                     _inv.Add(343, 12);
                     // 1 shows the aim line; 2 holds a stone in wind-up.

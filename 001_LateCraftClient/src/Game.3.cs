@@ -9,7 +9,7 @@ namespace LateCraft.Client;
 
 public sealed partial class Game
 {
-    private void StartSingle(long seed, string name, bool limited)
+    private void StartSingle(long seed, string name, bool limited = false)
     {
         _worldFolder = Path.Combine(Settings.WorldsFolder, name);
         var h = DeltaStore.ReadHeader(_worldFolder);
@@ -233,8 +233,8 @@ public sealed partial class Game
         {
             _world.BlockChanged += (_, _, _, _) => { _lightVol.Dirty=true; };
             _lightVol.Dirty = true;
-            _flow = new WaterFlow(5, waitFrames: 300);
-            _lava=new WaterFlow(33,waitFrames:3);
+            _flow = new WaterFlow(5, reach: 300);
+            _lava=new WaterFlow(33,reach:3);
             _world.BlockChanged += (x, y, z, id) =>
             {
                 // In single player, clearing a cell or placing a cross-shaped block wakes water

@@ -203,7 +203,7 @@ public sealed partial class Game
         }
     }
 
-    private void Capture(bool on)
+    private void Capture(bool on = false)
     {
         if (_guest) return; // the recording bot never touches the machine's mouse
         // Raw mode is used only when capture is asked for and _shotPath is null. Anything else
@@ -230,7 +230,7 @@ public sealed partial class Game
             // solid, stopping at y 1.
             int x = (int)MathF.Floor(ahead.X), z = (int)MathF.Floor(ahead.Z), y = (int)MathF.Floor(_me.Pos.Y) + 3;
             while (y > 1 && !Blocks.IsSolid(_world!.GetBlock(x, y - 1, z))) y--;
-            _mobs.SpawnBoss(p[1] == "golem" || p[1] == "kolos" ? MobKind.KolosGuardian : MobKind.TheQueen, new Vector3(x + 0.5f, y + 0.02f, z + 0.5f));
+            _mobs.SpawnBoss(p[1] == "golem" || p[1] == "kolos" ? MobKind.Golem : MobKind.Spider, new Vector3(x + 0.5f, y + 0.02f, z + 0.5f));
         }
         else if (p[0] == "king")
         {

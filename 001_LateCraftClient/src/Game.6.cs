@@ -5,7 +5,6 @@ using Silk.NET.Input;
 using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using LateCraft.Core;
-using LateCraft.Gfx;
 using Vector3 = System.Numerics.Vector3;
 using Matrix4x4 = System.Numerics.Matrix4x4;
 using MouseButton = Silk.NET.Input.MouseButton;

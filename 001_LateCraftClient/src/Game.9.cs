@@ -23,13 +23,13 @@ public sealed partial class Game
             // first 3. It turns at x0+8 and runs along +Z, stepping up one block for z0+6..9 and
             // back down for z0+10..13.
             int y = (int)MathF.Floor(_me.Pos.Y) + 6, x0 = px + 2, z0 = pz - 2;
-            for (int i = 0; i < 8; i++) lq(x0 + i, y, z0, i < 3 ? Blocks.PowerRail : Blocks.Rail);
+            for (int i = 0; i < 8; i++) PlaceChainBlock(x0 + i, y, z0, i < 3 ? Blocks.PowerRail : Blocks.Rail);
             SetNet(x0, y - 1, z0, Blocks.CopperBlock);
-            lq(x0 + 8, y, z0, Blocks.Rail);
-            for (int k = 1; k <= 4; k++) lq(x0 + 8, y, z0 + k, Blocks.Rail);
-            lq(x0 + 8, y, z0 + 5, Blocks.Rail);
-            for (int k = 6; k <= 9; k++) lq(x0 + 8, y + 1, z0 + k, Blocks.Rail);
-            for (int k = 10; k <= 13; k++) lq(x0 + 8, y, z0 + k, Blocks.Rail);
+            PlaceChainBlock(x0 + 8, y, z0, Blocks.Rail);
+            for (int k = 1; k <= 4; k++) PlaceChainBlock(x0 + 8, y, z0 + k, Blocks.Rail);
+            PlaceChainBlock(x0 + 8, y, z0 + 5, Blocks.Rail);
+            for (int k = 6; k <= 9; k++) PlaceChainBlock(x0 + 8, y + 1, z0 + k, Blocks.Rail);
+            for (int k = 10; k <= 13; k++) PlaceChainBlock(x0 + 8, y, z0 + k, Blocks.Rail);
             _me.Pos = new(x0 - 1.5f, y + .1f, z0 + .5f);
             _me.Vel = Vector3.Zero;
             _me.God = true;

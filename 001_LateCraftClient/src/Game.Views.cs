@@ -217,7 +217,7 @@ public sealed partial class Game
         // clamped).
         float bodyYawP = Math.Clamp(_lookYaw - headYawP, -0.75f, 0.75f);
         Models.Player(_modelV, Vector3.Zero, MathF.PI + headYawP, Math.Clamp(_lookPitch, -0.6f, 0.6f), 0f, 0f, 0f,
-            _set.Skin, _inv.Held.Id, false, false, _me.LimbBits, false, _inv.Offhand.Id, _set.LeftHanded, false, _inv.Armor.Select(a => a.Id).ToArray(), bodyYaw: bodyYawP);
+            _set.Skin, _inv.Held.Id, false, false, _me.LimbBits, false, _inv.Offhand.Id, _set.LeftHanded, false, _inv.Armor.Select(a => a.Id).ToArray(), headYaw: bodyYawP);
         var view = Matrix4x4.CreateLookAt(new Vector3(0, 1.1f, 3.6f), new Vector3(0, 0.95f, 0), Vector3.UnitY);
         var proj = Matrix4x4.CreatePerspectiveFieldOfView(0.6f, rw / rh, 0.1f, 20f);
         _model.Use();

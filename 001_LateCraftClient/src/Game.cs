@@ -33,7 +33,7 @@ public sealed partial class Game
     /// </summary>
     private readonly List<float> _modelV = new(65536), _lineV = new(65536);
 
-    private Screen _screen = Screen.MainMenu;
+    private Screen _screen = Screen.Menu;
     private Overlay _overlay = Overlay.None;
     private World _world = null!;
     private readonly Sky _skyState = new();
@@ -267,7 +267,7 @@ public sealed partial class Game
     private bool _updWindows = OperatingSystem.IsWindows();
     private readonly HashSet<(int, int, int)> _genAsked = new();
     private readonly Dictionary<int, int> _paintLeft = new();
-    private (int, int, int) _furnaceAt;
+    private (int x, int y, int z) _furnaceAt;
     private bool _cineOn;
     private float _cineT;
     private Vector3 _cineBase, _cineCam, _portalAt;
@@ -321,7 +321,7 @@ public sealed partial class Game
     private int _craftCat, _craftScroll;
     private string _search = "";
     private bool _searchFocus;
-    private (float, float, float, float) _previewRect;
+    private (float X, float Y, float W, float H) _previewRect;
     private float _lookYaw, _lookPitch;
     private ButtonName? _padHeld;
     private float _padRepeatAt;

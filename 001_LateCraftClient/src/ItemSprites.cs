@@ -1,6 +1,7 @@
 using System.Numerics;
 using LateCraft.Core;
 using Silk.NET.OpenGL;
+using Buffer = System.Buffer;
 
 namespace LateCraft.Client;
 

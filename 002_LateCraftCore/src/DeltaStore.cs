@@ -64,7 +64,7 @@ public static class DeltaStore
     }
 
     /// <summary>Verdens frø, type og størrelse, hvis der findes en gemt verden.</summary>
-    public static (long seed, WorldType type, int size)? ReadHeader(string folder)
+    public static (long seed, WorldType type, int limit)? ReadHeader(string folder)
     {
         var path = Path.Combine(folder, "world.json");
         if (!File.Exists(path)) return null;

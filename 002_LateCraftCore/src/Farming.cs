@@ -116,10 +116,10 @@ public static class Farming
         return false;
     }
 
-    public static List<(ushort, int)> Harvest(ushort block, Random r)
+    public static List<(ushort item, int count)> Harvest(ushort block, Random r)
     {
         // (item, antal) som serveren lægger i rygsækken pr. stilk
-        var o = new List<(ushort, int)>();
+        var o = new List<(ushort item, int count)>();
         if (Blocks.IsVeg(block))
         {
             int k = Blocks.VegK(block), stage = Blocks.VegStage(block);

@@ -137,8 +137,9 @@ public sealed class PlayerBody
         -MathF.Sin(Pitch),
         -MathF.Cos(Yaw) * MathF.Cos(Pitch));
 
-    public void Step(World w, float dt, Vector2 wish, bool jump, bool descend)
+    public void Step(World w, float dt, Vector2 wish, bool swim, bool descend)
     {
+        bool jump = swim;   // one key: swims up in water, jumps on land
         InWater = Blocks.IsLiquid(w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(Pos.Y + .4f), (int)MathF.Floor(Pos.Z)));
         _clock += dt;
         // Stamina is physical: exertion and hunger drain it, being fed refills it.

@@ -63,7 +63,7 @@ public sealed class PlayerSave
         Armor = inv.Armor.Select(s => new[] { (int)s.Id, s.Count, s.Wear, (int)s.Ench }).ToArray(),
     };
 
-    public void ApplyTo(PlayerBody me, Inventory inv, bool position)
+    public void ApplyTo(PlayerBody me, Inventory inv, bool position = true, bool keepHealth = true)
     {
         if (position && !float.IsNaN(X)) me.Pos = new Vector3(X, Y, Z);
         me.RunDistance = RunDistance;
@@ -79,7 +79,7 @@ public sealed class PlayerSave
             ? new ItemStack { Id = (ushort)Offhand[0], Count = Offhand[1], Wear = Offhand[2], Ench = (byte)Offhand[3] }
             : new ItemStack();
         // A saved health of zero or less restores full MaxHealth instead.
-        me.Health = Health <= 0 ? me.MaxHealth : Health;
+        if (keepHealth) me.Health = Health <= 0 ? me.MaxHealth : Health;
         me.Stamina = Stamina;
         // At most four limbs are restored, and only as many as were saved; a missing infection
         // value becomes 0.

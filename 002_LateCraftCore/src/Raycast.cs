@@ -8,7 +8,7 @@ namespace LateCraft.Core;
 /// </summary>
 public static class Raycast
 {
-    public static RayHit? Cast(World w, System.Numerics.Vector3 origin, System.Numerics.Vector3 dir,float maxDist, System.Func<int,int,int,ushort>? pending = null)
+    public static RayHit? Cast(World w, System.Numerics.Vector3 origin, System.Numerics.Vector3 dir,float maxDist = 8f, System.Func<int,int,int,ushort>? pending = null)
     {
         // Start in the cell that holds the origin; tEntry is the ray distance at which the current cell was entered.
         int ix = (int)System.MathF.Floor(origin.X), iy = (int)System.MathF.Floor(origin.Y), iz = (int)System.MathF.Floor(origin.Z);

@@ -9,7 +9,7 @@ public sealed class Recipe
     /// <summary>
     /// Starts as an empty array rather than null.
     /// </summary>
-    public (ushort id, int count)[] Inputs = Array.Empty<(ushort, int)>();
+    public (ushort Item, int Count)[] Inputs = Array.Empty<(ushort, int)>();
     public Knowledge? Needs;
     public bool NeedsTable;
     public bool NeedsFurnace;

@@ -128,7 +128,7 @@ public static class Recipes
     /// same id.
     /// </summary>
     public static bool CanCraft(Recipe r, Inventory inv, Knowledge known, bool nearTable, bool nearFurnace) =>
-        (known & r.Needs) == r.Needs && (!r.NeedsTable || nearTable) && (!r.NeedsFurnace || nearFurnace) && r.Inputs.All(i => inv.CountOf(i.Id) >= i.N);
+        (known & r.Needs) == r.Needs && (!r.NeedsTable || nearTable) && (!r.NeedsFurnace || nearFurnace) && r.Inputs.All(i => inv.CountOf(i.Item) >= i.Count);
     public static bool Craft(Recipe r, Inventory inv, Knowledge known, bool nearTable, bool nearFurnace, out int left)
     {
         // left is an out parameter, so it must be assigned on every path. When the check fails

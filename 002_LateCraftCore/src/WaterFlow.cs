@@ -29,9 +29,9 @@ public sealed class WaterFlow
     /// </summary>
     int Dist(int x, int y, int z) => _dist.TryGetValue((x, y, z), out var d) ? d : 0;
     // get sees our own world AND the fluid we have already decided this tick.
-    public List<(int, int, int, ushort)> Step(Func<int, int, int, ushort?> get, int max = 48)
+    public List<(int x, int y, int z, ushort b)> Step(Func<int, int, int, ushort?> get, int max = 48)
     {
-        var writes = new List<(int, int, int, ushort)>();
+        var writes = new List<(int x, int y, int z, ushort b)>();
         var wet = new HashSet<(int, int, int)>();
         var raw = get;
         // Cells filled earlier in this step read as fluid to later cells in the same step.

@@ -49,7 +49,7 @@ public sealed class WorldGen
     {
         var c = Climate(x, z);
         var hill = _hill.Fbm(x / 180.0, z / 180.0, 5);
-        var ridge = _ridge.Ridged(x / 420.0, z / 420.0);
+        var ridge = _ridge.Ridged(x / 420.0, z / 420.0, 4);
         // Each factor ramps from 0 to 1: cont from 0.18 to about 0.49, ridge from 0.35 to about
         // 0.80. Both must be high for a mountain to rise.
         var mtn = Math.Clamp((c.cont - 0.18) * 3.2, 0, 1) * Math.Clamp((ridge - 0.35) * 2.2, 0, 1);
