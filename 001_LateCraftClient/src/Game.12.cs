@@ -286,7 +286,7 @@ public sealed partial class Game
         _gl.Disable(EnableCap.CullFace);
         _modelV.Clear();
         // Samme krop som for andre spillere (model-space, pitch 0)
-        Models.Player(_modelV, Vector3.Zero, _skinYaw, 0, 0, 0, 0, _set.Skin);
+        Models.Player(_modelV, Vector3.Zero, _skinYaw, 0, 0, 0, 0, _set.Skin, 0, false);
         float sc = _set.Skin.Scale;
         // Camera distance and height scale with Skin.Scale, so every size fills the pane alike.
         var view = Matrix4x4.CreateLookAt(new Vector3(0, 1.0f * sc, 3.9f * sc), new Vector3(0, 0.92f * sc, 0), Vector3.UnitY);

@@ -383,7 +383,7 @@ public sealed partial class Game
         _inv.Broke += id => { var r = Recipes.All.FirstOrDefault(x => x.Output == id);
             _audio.Play("break.stone", Vector3.Zero, 0.7f, 1.4f);
             if (r == null) { Say(T("Gik i stykker!", "It broke!", "Kaputt!")); return; }
-            var ret = r.Inputs.Select(i => (i.Item, count: i.Count / 2)).Where(b => b.count > 0).ToList();
+            var ret = r.Inputs.Select(i => (item: i.Item, count: i.Count / 2)).Where(b => b.count > 0).ToList();
             foreach (var (rid, rc) in ret) _inv.Add(rid, rc);
             Say(Items.Get(id)?.NameIn(LateCraft.Core.L.I) + T(" gik i stykker", " broke", " ist kaputt") + (ret.Count > 0 ? " → " + string.Join(", ", ret.Select(b => (string?)($"{b.count} {Items.Get(b.item)?.NameIn(LateCraft.Core.L.I)}"))) : ""));
         };
@@ -494,7 +494,7 @@ public sealed partial class Game
                 case "--login":
                     _screen = Screen.Login;
                     _lp.Login((tok, name) => { _set.LcToken = tok; _set.Name = name; _set.Save();
-                        Console.WriteLine($"LOGGED IN as {name}, token {tok.Length} chars"); }, force: true); break;
+                        Console.WriteLine($"LOGGED IN as {name}, token {tok.Length} chars"); }); break;
                 case "--servers": _screen = Screen.Servers; _lp.RefreshServers(); break;
                 case "--skin":   // a small hand-painted test skin, shown on the skin screen
                 {

@@ -205,7 +205,7 @@ public sealed partial class Game
                                 }
                                 finally
                                 {
-                                    _building.TryRemove(p, out _);
+                                    _building.TryRemove(p, out byte _);
                                     Interlocked.Decrement(ref _jobs);
                                 }
                             });

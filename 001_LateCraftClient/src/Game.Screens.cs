@@ -65,7 +65,7 @@ public sealed partial class Game
                             if (DeltaStore.ReadHeader(dir) is { } h)
                             {
                                 var (seed, type, _) = h;
-                                _savedList.Add((Path.GetFileName(dir), seed, type, Directory.GetLastWriteTime(dir)));
+                                _savedList.Add((Path.GetFileName(dir), seed, type, File.GetLastWriteTime(Path.Combine(dir, "world.json"))));
                             }
                         }
                         catch { }

@@ -189,7 +189,7 @@ public sealed partial class Game
     private bool _sneakTest;
     private float _trailerAt = -1f;
     private string _landOp = "", _landArg = "";
-    private readonly List<(int, string)> _says = new();
+    private readonly List<(int frame, string text)> _says = new();
     private string _rollArg = "";
     private float _dynScale = 1f;
     private float _dynAvg = 16f;
@@ -211,7 +211,7 @@ public sealed partial class Game
     private int _mpKingAt;
     private int _sendSkinAt, _mpBuildAt, _adminAt, _oreCountAt, _speedAt, _fastBreakAt, _rollAt, _itemCheatAt, _chestTakeAt;
     private int _checkAt = 0;
-    private (int, int, int) _checkPos;
+    private (int X, int Y, int Z) _checkPos;
     private float _dynAt;
     private Matrix4x4 _view, _proj, _vp, _lightVP;
     private Vector3 _camWorld, _sunDir, _sunColor, _ambient, _fogColor, _skyTop;
@@ -349,7 +349,7 @@ public sealed partial class Game
     private readonly ConcurrentQueue<string> _liveChat = new();
     private readonly ConcurrentQueue<string> _liveReacts = new();
     private readonly ConcurrentQueue<byte[]> _liveVoice = new();
-    private readonly List<(string, double, float)> _floats = new();
+    private readonly List<(string Kind, double At, float X)> _floats = new();
     private readonly Queue<short[]> _liveMic = new();
     private readonly Queue<byte[]> _hl = new();
     private double _hlNext;

@@ -26,11 +26,12 @@ public sealed partial class MobManager
         new(Quad, new(0.24f, 0.24f, 0.5f), 0.22f, new(0.08f, 0, 0.08f), new(0.24f, 0.22f, 0.22f), new(0, 0.14f, -0.33f), new(0.85f, 0.5f, 0.2f), new(0.95f, 0.92f, 0.88f), 1),
         new(Upright, new(1.1f, 1.2f, 0.7f), 0.9f, new(0.5f, 0, 0.5f), new(0.7f, 0.6f, 0.6f), new(0, 0.95f, 0), new(0.45f, 0.44f, 0.42f), new(1f, 0.55f, 0.15f), 2),
     };
-    static readonly Vector3[][] PartAt = Shapes.Select(s => Enumerable.Range(0, 5).Select(i => Part(s, i).At).ToArray()).ToArray();
     static readonly float[] SnakeZ = { 0, -0.55f, -0.3f, 0.3f, 0.55f };
     static readonly float[] VarTint = { 1f, 0.82f, 1.12f, 0.66f };
     static readonly Vector3[] CatCol = { new(0.85f, 0.5f, 0.2f), new(0.12f, 0.11f, 0.1f), new(0.55f, 0.55f, 0.55f), new(0.9f, 0.88f, 0.82f) };
     static readonly Vector3 Wound = new(0.45f, 0.04f, 0.03f);
+    // After SnakeZ, which Part reads.
+    static readonly Vector3[][] PartAt = Shapes.Select(s => Enumerable.Range(0, 5).Select(i => Part(s, i).At).ToArray()).ToArray();
 
     /// <summary>Model-space middles of the cuttable parts: 0 the head, 1-2 the front pair, 3-4 the hind pair.</summary>
     public static Vector3[] Parts(MobKind k) => PartAt[(int)k];
@@ -146,6 +147,7 @@ public sealed partial class MobManager
         {
             if (!InView(m.Pos, camPos, look)) continue;
             Pose(m, a);
+            if (m.Sleep > 0 && !IsBoss(m)) a.Clear();   // an asleep zombie lies still
             Model(verts, m, m.Sleep > 0 && !IsBoss(m) ? Root(m, 1, m.Pos - camPos) : LivingRoot(m, m.Pos - camPos), a, 0, 1);
         }
         foreach (var c in Corpses)

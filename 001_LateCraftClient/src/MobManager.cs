@@ -30,7 +30,7 @@ public sealed partial class MobManager
     readonly Random _rng = new();
     readonly List<Mob> _sorted = new();
     float _spawnAt = 2f;
-    int _netN;
+    int _netN, _dbg;
     bool _kingNight;   // the king rises at most once a night
 
     static string T(string da, string en, string de) => L.T(da, en, de);
@@ -101,6 +101,7 @@ public sealed partial class MobManager
         }
         Separate(w);
         Bodies(w, dt);
+        if (Environment.GetEnvironmentVariable("MOBDBG") != null && ++_dbg % 60 == 0) foreach (var m in Mobs) Console.WriteLine($"DBG {m.Kind} {m.Pos} me {me.Pos} goal {m.Goal} mv {m.Moving} flee {m.FleeFor:0.0} stuck {m.Stuck:0.0} voice {Sense.Voice}");
     }
 
     // Walk phase from the distance covered; bats flap all the time.
@@ -277,8 +278,13 @@ public sealed partial class MobManager
         {
             m.Think = m.Chasing ? 0.5f : 1.5f + (float)_rng.NextDouble() * 3;
             if (!m.Chasing && t != null && td < Notice(t.Value.Id)) { m.Chasing = true; m.Moving = false; m.Prey = null; ZombieSpotted?.Invoke(m); }
-            else if (!m.Chasing && m.Prey == null && m.Hunger <= 0) m.Prey = Meal(m);
-            else if (!m.Chasing && m.Prey == null && !m.Moving) Wander(m, 6);
+            else if (!m.Chasing && m.Prey == null && m.Hunger <= 0 && (m.Prey = Meal(m)) != null) m.Moving = false;
+            else if (!m.Chasing && m.Prey == null && !m.Moving)
+            {
+                Wander(m, 6);
+                // The dead drift toward the living they can smell within 40 blocks.
+                if (m.Moving && t != null && td < 40) m.Goal = Vector3.Lerp(m.Goal, m.Pos + (t.Value.Pos - m.Pos) / td * 6, 0.6f);
+            }
         }
         if (m.Chasing && t != null)
         {
@@ -454,7 +460,7 @@ public sealed partial class MobManager
             if (heard > 40) Scare(m, me.Pos, 6);
             else if (heard >= 8 && m.FleeFor <= 0 && d > m.W / 2 + 1.2f)
             {
-                m.Goal = me.Pos + Vector3.Normalize(new Vector3(m.Pos.X - me.Pos.X, 0, m.Pos.Z - me.Pos.Z)) * (m.W / 2 + 1f);
+                m.Goal = me.Pos + Vector3.Normalize(new Vector3(m.Pos.X - me.Pos.X, 0, m.Pos.Z - me.Pos.Z)) * (m.W / 2 + 0.7f);
                 m.Moving = true;
             }
         }
@@ -463,7 +469,7 @@ public sealed partial class MobManager
         if (love != null) return love.Value;
         if (Livestock(m.Kind) && _rng.NextDouble() < dt / 400) Mess?.Invoke(m.Pos, 2);
         if ((m.Think -= dt) <= 0) { m.Think = 3 + (float)_rng.NextDouble() * 6; Wander(m, 6); }
-        return m.Moving ? GoTo(m, m.Goal, 1.1f) : Vector3.Zero;
+        return m.Moving ? GoTo(m, m.Goal, 1.1f, 0.3f) : Vector3.Zero;
     }
 
     // Two adults of a kind in love find each other, and a young one is born.

@@ -240,10 +240,9 @@ public static class Blocks
         D(78, "fence", Panel, 2, A, 9);
         for (int i = 79; i <= 82; i++) { var wt = D(i, "wall_torch", Cross, 0, N, 40); wt.Light = 14; wt.Drop = 35; }
 
-        // ---- registry: switch-case ids first, then the singles, then the groups
-        var iw = R("iron_window", "Iron window", "Jernvindue", "Eisenfenster", Panel, 3, P, T(Art.Spinifex, 0x8C9098, 0x303438));
-        var slab = R("energy_slab", "Energy slab", "Energiplade", "Energieplatte", Slab, 3, P, T(Art.PricklyPear, 0x50606A, 0x30C0E0));
-        if (slab != EnergySlab || iw != IronWindowClosed) throw new InvalidOperationException("registry start moved");
+        // ---- registry: the const ids 83 and 84 first, then the singles, then the groups
+        R("iron_window", "Iron window", "Jernvindue", "Eisenfenster", Panel, 3, P, T(Art.Spinifex, 0x8C9098, 0x303438));
+        R("energy_slab", "Energy slab", "Energiplade", "Energieplatte", Slab, 3, P, T(Art.PricklyPear, 0x50606A, 0x30C0E0));
         uint grey = 0x7D7D80;   // ore ground, the stone tile's grey
         MudDirt = R("mud", "Mud", "Mudder", "Schlamm", Cube, .6f, S, T(Art.Ore, 0x5A4632));
         Volcanic = R("volcanic_rock", "Volcanic rock", "Vulkansk sten", "Vulkangestein", Cube, 2, P, T(Art.Selerite, 0x3A3030, 0x8A3A20));
@@ -504,6 +503,15 @@ public static class Blocks
         }
         if (IsWallTorch(b)) { var (ox, oz) = WallTorchOut(b); var c = new Vector3(.5f - ox * .35f, 0, .5f - oz * .35f); return (c + new Vector3(-.1f, .15f, -.1f), c + new Vector3(.1f, .85f, .1f)); }
         if (b == 35) return (new Vector3(.4f, 0, .4f), new Vector3(.6f, .65f, .6f));
+        // A ladder leans on the first solid wall beside it.
+        if (b == Ladder)
+            for (int d = 0; d < 4; d++)
+            {
+                var (dx, dz) = RailDirs[d];
+                if (!IsSolid(get(x + dx, y, z + dz))) continue;
+                var lo = new Vector3(dx > 0 ? 1 - t : 0, 0, dz > 0 ? 1 - t : 0);
+                return (lo, lo + new Vector3(dx != 0 ? t : 1, 1, dz != 0 ? t : 1));
+            }
         if (IsRail(b) || b == Wire) return (Vector3.Zero, new Vector3(1, .125f, 1));
         if (b is Lever or LeverOn) return (new Vector3(.3f, 0, .2f), new Vector3(.7f, .6f, .8f));
         return Defs[b].Shape switch

@@ -174,7 +174,9 @@ public sealed class World
                     // only the ring at distance r
                     if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != r) continue;
                     int cx = x + dx, cz = z + dz;
-                    if (!InBounds(cx, cz) || Gen.Column(cx, cz).biome is Biome.Ocean or Biome.DeepOcean) continue;
+                    if (!InBounds(cx, cz)) continue;
+                    var col = Gen.Column(cx, cz);
+                    if (col.biome is Biome.Ocean or Biome.DeepOcean || col.height < WorldGen.SeaLevel) continue;
                     GetOrBuild(ChunkPos.Of(cx, cz));
                     int g = SurfaceY(cx, cz);
                     var b = GetBlock(cx, g, cz);

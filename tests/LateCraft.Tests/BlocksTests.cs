@@ -11,6 +11,7 @@ public class BlocksTests
     public void ItemsAndRecipesBuildTheirTablesFromBlocks()
     {
         Assert.True(Blocks.Count <= 2048 && Blocks.Defs.Length == Blocks.Count);
+        Assert.Equal(("iron_window", "energy_slab"), (Blocks.Defs[Blocks.IronWindowClosed].Name, Blocks.Defs[Blocks.EnergySlab].Name));
         Assert.All(Recipes.All, r => Assert.NotNull(Items.Get(r.Output)));
         // every block a recipe asks for is a block that has an item
         Assert.All(Recipes.All.SelectMany(r => r.Inputs), i => Assert.NotNull(Items.Get(i.Item)));
