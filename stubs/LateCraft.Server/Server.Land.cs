@@ -115,13 +115,13 @@ public sealed partial class GameServer
         {
             case "list":
                 Reply(p, "list", _players.Values.OrderBy(x => x.Id).Select(x => new
-                    { id = x.Id, name = x.Name, role = Roles.Tag(x.Role), verified = false, ping = x.Peer.Ping, health = x.State.Health }));
+                    { id = x.Id, name = x.Name, role = Roles.Tag(x.Role), verified = x.Verified, ping = x.Peer.Ping, health = x.State.Health }));
                 break;
             case "info" when q != null:
                 Reply(p, "info", new
                 {
                     id = q.Id, name = q.Name, health = q.State.Health, x = q.State.Pos.X, y = q.State.Pos.Y, z = q.State.Pos.Z, ping = q.Peer.Ping,
-                    minutes = (int)(DateTime.UtcNow - q.Joined).TotalMinutes, verified = false, save = Saves.GetValueOrDefault(q.Name, ""),
+                    minutes = (int)(DateTime.UtcNow - q.Joined).TotalMinutes, verified = q.Verified, save = Saves.GetValueOrDefault(q.Name, ""),
                 });
                 break;
             case "cheats":

@@ -19,7 +19,7 @@ public sealed partial class GameServer : INetEventListener
         public string Name = "";
         public Skin Skin;
         public PlayerState State;
-        public bool HasState, Live, Vanish;
+        public bool HasState, Live, Vanish, Verified;
         public Role Role;
         public DateTime Joined = DateTime.UtcNow;
     }
@@ -40,12 +40,12 @@ public sealed partial class GameServer : INetEventListener
     readonly Dictionary<(int, int, int), float> _gens = new();
     readonly HashSet<string> _banned;
     readonly Sky _sky = new();
-    readonly Vector3 _spawn;
     readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
     double _tickAt, _lastTick, _skyAt, _saveAt;
     int _nextDrop = 1;
 
     public int Port => _net.LocalPort;
+    public readonly Vector3 Spawn;
 
     /// <param name="folder">where the world, chests and saves are kept between runs; null keeps them in memory only</param>
     /// <param name="owner">a name that gets the Owner role</param>
@@ -65,7 +65,7 @@ public sealed partial class GameServer : INetEventListener
         }
         // The clients build the terrain from the seed themselves, so the spawn is found the same way.
         var (x, y, z) = World.FindSpawn();
-        _spawn = new Vector3(x + 0.5f, y + 0.05f, z + 0.5f);
+        Spawn = new Vector3(x + 0.5f, y + 0.05f, z + 0.5f);
         _net = new NetManager(this) { AutoRecycle = true, DisconnectTimeout = 15000, IPv6Enabled = true };
     }
 
@@ -213,19 +213,18 @@ public sealed partial class GameServer : INetEventListener
             : _banned.Contains(name) ? "You are banned from this server"
             : _players.Count >= _cfg.MaxPlayers ? "The server is full"
             : _players.Values.Any(q => q.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ? name + " is already playing here"
-            // The account check needs the web service, which this stand-in does not reach.
-            : _cfg.RequireLogin ? "This server requires a JalteTro login, which the stand-in cannot check" : null;
+            : _cfg.RequireLogin && !TicketOk(ticket, name) ? "This server needs a JalteTro login" : null;
         if (why != null) { var w = new NetDataWriter(); w.Put(why); _net.DisconnectPeer(peer, w); return; }
 
         int id = 1;
         while (ById(id) != null) id++;
-        var p = new Player { Id = id, Peer = peer, Name = name, Skin = skin, Role = RoleOf(name) };
+        var p = new Player { Id = id, Peer = peer, Name = name, Skin = skin, Role = RoleOf(name), Verified = _cfg.RequireLogin };
         var old = _players.Values.ToList();
         _players[peer] = p;
         Console.WriteLine($"{name} joined as {id} ({Roles.Tag(p.Role)})");
 
         W(Msg.Welcome).Put(id); _w.Put(World.Gen.Seed); _w.Put((byte)World.Type); _w.Put(World.LimitedSize);
-        _w.Put(_spawn.X); _w.Put(_spawn.Y); _w.Put(_spawn.Z); _w.Put(_cfg.Name); _w.Put(_cfg.Motd); To(p);
+        _w.Put(Spawn.X); _w.Put(Spawn.Y); _w.Put(Spawn.Z); _w.Put(_cfg.Name); _w.Put(_cfg.Motd); To(p);
         W(Msg.AdminRole).Put((byte)p.Role); To(p);
         Sky(); To(p);
         W(Msg.Regions).Put(RegionsJson()); To(p);
@@ -247,6 +246,20 @@ public sealed partial class GameServer : INetEventListener
         W(Msg.WorldReady); To(p);
         SpawnOf(p); ToAll(except: p);
         Say(null, name + " joined the game");
+    }
+
+    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
+
+    /// <summary>Asks the web service (ServerConfig.Api) whether the ticket from Hello is this name's; a ticket works once.</summary>
+    bool TicketOk(string ticket, string name)
+    {
+        if (ticket == "") return false;
+        try
+        {
+            using var j = System.Text.Json.JsonDocument.Parse(Http.GetStringAsync($"{_cfg.Api}?op=ticket_check&ticket={Uri.EscapeDataString(ticket)}").GetAwaiter().GetResult());
+            return j.RootElement.GetProperty("ok").GetBoolean() && NoCase.Equals(j.RootElement.GetProperty("name").GetString(), name);
+        }
+        catch { return false; }
     }
 
     Role RoleOf(string name) =>

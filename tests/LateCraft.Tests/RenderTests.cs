@@ -81,7 +81,7 @@ public class RenderTests
     }
 
     // RGBA8 PNG decoder: IDAT through zlib, then the five row filters undone.
-    static byte[] DecodePng(byte[] f)
+    internal static byte[] DecodePng(byte[] f)
     {
         Assert.Equal(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, f[..8]);
         int Be(int o) => f[o] << 24 | f[o + 1] << 16 | f[o + 2] << 8 | f[o + 3];
