@@ -150,7 +150,7 @@ public sealed partial class Game
         switch (_station)
         {
             case "enchant": EnchantPanel(px, py, s); break;
-            case "shop0": case "shop1": ShopPanel(_station[4] - '0', MathF.Min(px, _ui.W - 540 * s), py, s); break;
+            case "shop0": case "shop1": ShopPanel(_station[4] - '0', MathF.Min(px, _ui.W - 540 * s), _ui.H * 0.03f, s); break;   // the grocer's list is long: from the top
             case "chest":
             case "cartchest":
             {

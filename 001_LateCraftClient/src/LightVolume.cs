@@ -21,6 +21,7 @@ public sealed class LightVolume
     private volatile Snap? _ready;      // a finished fill waiting for upload
     private volatile bool _working;
     private Vector3 _center = new(float.NaN);
+    private int _chunks = -1;           // chunks loaded round the camera at the last fill: new ones bring their light
 
     /// <summary>The world position of the texture's first cell.</summary>
     public Vector3 Origin => _shown?.Origin ?? new Vector3(1e6f);
@@ -49,7 +50,7 @@ public sealed class LightVolume
     }
 
     /// <summary>Once a frame on the GL thread: uploads a finished fill, and starts a new one when
-    /// blocks changed or the camera left the middle of the box.</summary>
+    /// blocks changed, chunks came or went, or the camera left the middle of the box.</summary>
     public unsafe void Update(World w, Vector3 cam)
     {
         if (_ready is { } r)
@@ -61,8 +62,11 @@ public sealed class LightVolume
             _shown = r;
         }
         bool moved = !(MathF.Abs(cam.X - _center.X) < 16 && MathF.Abs(cam.Z - _center.Z) < 16 && MathF.Abs(cam.Y - _center.Y) < 8);
-        if (_working || !(Dirty || moved)) return;
-        Dirty = false; _working = true; _center = cam;
+        int loaded = 0;
+        var cc = ChunkPos.Of((int)MathF.Floor(cam.X), (int)MathF.Floor(cam.Z));
+        for (int dz = -4; dz <= 4; dz++) for (int dx = -4; dx <= 4; dx++) if (w.TryGetChunk(new ChunkPos(cc.X + dx, cc.Z + dz), out _)) loaded++;
+        if (_working || !(Dirty || moved || loaded != _chunks)) return;
+        Dirty = false; _working = true; _center = cam; _chunks = loaded;
         var origin = new Vector3(MathF.Floor(cam.X) - SX / 2, Math.Clamp(MathF.Floor(cam.Y) - SY / 2, 0, 256 - SY), MathF.Floor(cam.Z) - SZ / 2);
         Task.Run(() => { try { _ready = new Snap(Fill(w, origin), origin); } finally { _working = false; } });
     }

@@ -324,8 +324,12 @@ public sealed partial class GameServer : INetEventListener
             }
 
             case Msg.Save:
-                Saves[p.Name] = r.GetString(65536);
+            {
+                // Longer than the client can read back comes out empty: the last good save stays.
+                string json = r.GetString(65536);
+                if (json != "") Saves[p.Name] = json;
                 break;
+            }
 
             case Msg.Voice:
             {

@@ -66,15 +66,24 @@ public class NetTests : IDisposable
     }
 
     [Fact]
-    public void ChestIsSharedAndASaveComesBackOnRejoin()
+    public void ChestIsSharedGoesToWhoBreaksItAndASaveComesBackOnRejoin()
     {
         var a = Join("A");
         var b = Join("B");
         var slots = new ItemStack[27];
         slots[4] = new ItemStack(276, 7);
+        a.SendBlock(1, 2, 3, 36);
         a.SendChestPut(1, 2, 3, slots);
         Pump(() => b.Chests.All.ContainsKey((1, 2, 3)));
         Assert.Equal(7, b.Chests.All[(1, 2, 3)][4].Count);
+
+        // The breaker gets the contents as ChestDrop, told apart from ChestUpdate by its type byte.
+        ItemStack[]? dropped = null;
+        b.OnChestDrop = st => dropped = st;
+        b.SendBlock(1, 2, 3, 0);
+        Pump(() => dropped != null);
+        Assert.Equal(7, dropped![4].Count);
+        Assert.False(b.Chests.All.ContainsKey((1, 2, 3)));
 
         a.Goodbye("{\"X\":1.5,\"Xp\":12}");
         _clients.Remove(a);
