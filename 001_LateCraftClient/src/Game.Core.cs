@@ -462,6 +462,7 @@ public sealed partial class Game
                 p.Shown.Flags = p.Target.Flags;
                 p.Shown.Held = p.Target.Held;
                 p.Shown.Limbs = p.Target.Limbs;
+                p.Shown.Gesture = p.Target.Gesture; p.Shown.Health = p.Target.Health;
                 p.Walk += new Vector2(p.Shown.Pos.X - was.X, p.Shown.Pos.Z - was.Z).Length() * 2.2f;
             }
         if (_net == null && _time >= _saveAt)

@@ -596,20 +596,17 @@ public sealed partial class MobManager
                     if (Blocks.IsSolid(w.GetBlock(x, y, z))) return false;
         return true;
     }
+    // Against blocks the big ones count as 1.2 wide, so they get through where the player can.
+    static float Half(Mob m) => MathF.Min(m.W / 2, 0.6f);
     // A spot a mob may step to: room for its box, and not into a staff region that bars it.
-    bool Free(World w, Mob m, Vector3 p) => Fits(w, p, m.W / 2, m.H) && (Barred == null || !Barred(m.Kind, p) || Barred(m.Kind, m.Pos));
+    bool Free(World w, Mob m, Vector3 p) => Fits(w, p, Half(m), m.H) && (Barred == null || !Barred(m.Kind, p) || Barred(m.Kind, m.Pos));
 
     void Physics(World w, Mob m, Vector3 wish, float dt)
     {
         int fx = (int)MathF.Floor(m.Pos.X), fz = (int)MathF.Floor(m.Pos.Z);
         if (!w.TryGetChunk(ChunkPos.Of(fx, fz), out _)) return;   // frozen until its ground is loaded
-        float hw = m.W / 2;
-        if (!Fits(w, m.Pos, hw, m.H))
-        {
-            var up = m.Pos + new Vector3(0, 1, 0);
-            if (Fits(w, up, hw, m.H)) m.Pos = new Vector3(up.X, MathF.Floor(up.Y) + 0.01f, up.Z);
-            return;
-        }
+        float hw = Half(m);
+        if (!Fits(w, m.Pos, hw, m.H)) { m.Pos.Y = MathF.Floor(m.Pos.Y) + 1.01f; return; }   // climbs out of a block it is caught in
         bool fly = m.Kind == MobKind.Bat;
         ushort feet = w.GetBlock(fx, (int)MathF.Floor(m.Pos.Y + 0.3f), fz);
         if (feet == 33) { m.Burn = MathF.Max(m.Burn, 3); m.Health -= 4 * dt; }

@@ -9,7 +9,7 @@ namespace LateCraft.Client;
 public sealed class Settings
 {
     /// <summary>The LateCraft folder: settings, worlds and (one level above the worlds) the speech model.</summary>
-    static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LateCraft");
+    static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LateCraft");
     public static string WorldsFolder => Path.Combine(Folder, "worlds");
 
     // konto og net

@@ -184,7 +184,8 @@ public sealed class Ui
             _gl.Disable(EnableCap.DepthTest);
             _gl.Disable(EnableCap.CullFace);
             _gl.Enable(EnableCap.Blend);
-            _gl.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            // The framebuffer keeps its own alpha, so screenshots of the UI stay opaque.
+            _gl.BlendFuncSeparate(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha, BlendingFactor.Zero, BlendingFactor.One);
             _sh.Use();
             _sh.Set("uScreen", new Vector2(W, H));
             _sh.Set("uTex", 0);

@@ -7,34 +7,29 @@ namespace LateCraft.Tests;
 public class SettingsTests
 {
     static string FileOf(string key) =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LateCraft", "settings" + key + ".json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LateCraft", "settings" + key + ".json");
 
-    // The player's ("") and the guest's ("2") real files are put back afterwards.
+    // The guest's ("2") real file is put back afterwards; the player's ("") is only read, since a started game may write it.
     static void Keeping(Action body)
     {
-        var saved = new[] { "", "2" }.ToDictionary(k => k, k => File.Exists(FileOf(k)) ? File.ReadAllBytes(FileOf(k)) : null);
+        var bytes = File.Exists(FileOf("2")) ? File.ReadAllBytes(FileOf("2")) : null;
         try { body(); }
-        finally
-        {
-            foreach (var (k, bytes) in saved)
-                if (bytes != null) File.WriteAllBytes(FileOf(k), bytes); else File.Delete(FileOf(k));
-        }
+        finally { if (bytes != null) File.WriteAllBytes(FileOf("2"), bytes); else if (File.Exists(FileOf("2"))) File.Delete(FileOf("2")); }
     }
 
     [Fact]
     public void ChangedValueSurvivesSaveAndLoad_AndTheGuestIsKeptApart() => Keeping(() =>
     {
-        var me = Settings.Load("");
-        me.RenderDistance = 13; me.Name = "Anna"; me.SkinExtras = 5; me.Shadows = false;
-        // Save is also called from network threads at the same time.
-        Parallel.For(0, 8, _ => me.Save());
+        string tag = "guest-" + Guid.NewGuid().ToString("N");
         var guest = Settings.Load("2");
-        guest.Name = "Bo"; guest.Save();
+        guest.RenderDistance = 13; guest.Name = tag; guest.SkinExtras = 5; guest.Shadows = false;
+        // Save is also called from network threads at the same time.
+        Parallel.For(0, 8, _ => guest.Save());
 
-        var back = Settings.Load("");
-        Assert.Equal((13, "Anna", 5, false), (back.RenderDistance, back.Name, back.SkinExtras, back.Shadows));
+        var back = Settings.Load("2");
+        Assert.Equal((13, tag, 5, false), (back.RenderDistance, back.Name, back.SkinExtras, back.Shadows));
         Assert.Equal((byte)5, back.Skin.Extras);
-        Assert.Equal("Bo", Settings.Load("2").Name);
+        Assert.NotEqual(tag, Settings.Load("").Name);
     });
 
     [Fact]
