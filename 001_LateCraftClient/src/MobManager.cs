@@ -30,7 +30,7 @@ public sealed partial class MobManager
     readonly Random _rng = new();
     readonly List<Mob> _sorted = new();
     float _spawnAt = 2f;
-    int _netN;
+    int _netN, _dbg;
     bool _kingNight;   // the king rises at most once a night
 
     static string T(string da, string en, string de) => L.T(da, en, de);
@@ -101,6 +101,7 @@ public sealed partial class MobManager
         }
         Separate(w);
         Bodies(w, dt);
+        if (Environment.GetEnvironmentVariable("MOBDBG") != null && ++_dbg % 60 == 0) foreach (var m in Mobs) if (IsBoss(m)) Console.WriteLine($"DBG {m.Kind} {m.Pos} me {me.Pos} goal {m.Goal} mv {m.Moving} flee {m.FleeFor:0.0} stuck {m.Stuck:0.0} gr {m.Grounded} vel {m.Vel} fits {Fits(w, m.Pos, Half(m), m.H)}");
     }
 
     // Walk phase from the distance covered; bats flap all the time.
