@@ -30,7 +30,7 @@ public sealed partial class MobManager
     readonly Random _rng = new();
     readonly List<Mob> _sorted = new();
     float _spawnAt = 2f;
-    int _netN, _dbg;
+    int _netN;
     bool _kingNight;   // the king rises at most once a night
 
     static string T(string da, string en, string de) => L.T(da, en, de);
@@ -101,7 +101,6 @@ public sealed partial class MobManager
         }
         Separate(w);
         Bodies(w, dt);
-        if (Environment.GetEnvironmentVariable("MOBDBG") != null && ++_dbg % 60 == 0) foreach (var m in Mobs) if (IsBoss(m)) Console.WriteLine($"DBG {m.Kind} {m.Pos} me {me.Pos} goal {m.Goal} mv {m.Moving} flee {m.FleeFor:0.0} stuck {m.Stuck:0.0} gr {m.Grounded} vel {m.Vel} fits {Fits(w, m.Pos, Half(m), m.H)}");
     }
 
     // Walk phase from the distance covered; bats flap all the time.
@@ -612,13 +611,14 @@ public sealed partial class MobManager
         ushort feet = w.GetBlock(fx, (int)MathF.Floor(m.Pos.Y + 0.3f), fz);
         if (feet == 33) { m.Burn = MathF.Max(m.Burn, 3); m.Health -= 4 * dt; }
         if (feet == 5) m.Burn = 0;
+        float vy = m.Vel.Y;
         if (fly) m.Vel *= MathF.Max(0, 1 - 3 * dt);
         else if (feet == 5) m.Vel.Y = MathF.Min(m.Vel.Y + 30 * dt, 1.6f);   // float up and paddle
         else m.Vel.Y = MathF.Max(m.Vel.Y - 22 * dt, -40);
         float fr = MathF.Max(0, 1 - (m.Grounded ? 8 : 1) * dt);
         m.Vel.X *= fr; m.Vel.Z *= fr;
         var step = (wish + m.Vel) * dt;
-        if (!fly) step.Y = m.Vel.Y * dt;
+        if (!fly) step.Y = (vy + m.Vel.Y) / 2 * dt;   // the mean speed, so a hop clears a block at any frame rate
         int n = Math.Clamp((int)MathF.Ceiling(step.Length() / 0.4f), 1, 8);
         step /= n;
         bool blocked = false;
@@ -638,7 +638,7 @@ public sealed partial class MobManager
         {
             m.Stuck += dt;
             // Hop a one-block step, or climb out of water.
-            if (!fly && (m.Grounded || feet == 5) && Fits(w, m.Pos + new Vector3(0, 1.1f, 0), hw, m.H)) m.Vel.Y = feet == 5 ? 4f : 7.2f;
+            if (!fly && (m.Grounded || feet == 5) && Fits(w, m.Pos + new Vector3(0, 1.1f, 0), hw, m.H)) m.Vel.Y = feet == 5 ? 4f : 7.5f;
         }
         else m.Stuck = 0;
     }

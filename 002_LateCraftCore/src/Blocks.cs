@@ -79,8 +79,8 @@ public static class Blocks
     public static readonly (string Key, string En, string Da, string De, uint Color)[] Colors =
     {
         ("red", "Red", "Rød", "Rot", 0xB02E26), ("yellow", "Yellow", "Gul", "Gelb", 0xFED83D), ("purple", "Purple", "Lilla", "Lila", 0x8932B8),
-        ("blue", "Blue", "Blå", "Blau", 0x3C44AA), ("green", "Green", "Grøn", "Grün", 0x5E7C16), ("black", "Black", "Sort", "Schwarz", 0x1D1D21),
-        ("brown", "Brown", "Brun", "Braun", 0x835432), ("gray", "Gray", "Grå", "Grau", 0x474F52), ("orange", "Orange", "Orange", "Orange", 0xF9801D),
+        ("brown", "Brown", "Brun", "Braun", 0x835432), ("green", "Green", "Grøn", "Grün", 0x5E7C16), ("black", "Black", "Sort", "Schwarz", 0x1D1D21),
+        ("blue", "Blue", "Blå", "Blau", 0x3C44AA), ("gray", "Gray", "Grå", "Grau", 0x474F52), ("orange", "Orange", "Orange", "Orange", 0xF9801D),
         ("pink", "Pink", "Lyserød", "Rosa", 0xF38BAA), ("lime", "Lime", "Limegrøn", "Hellgrün", 0x80C71F), ("cyan", "Cyan", "Cyan", "Türkis", 0x169C9C),
     };
     /// <summary>Plain concrete (color -1), then one per Colors index.</summary>
