@@ -12,6 +12,8 @@ public class SmokeTests
         string shot = Path.Combine(Path.GetTempPath(), $"lc-smoke-{Environment.ProcessId}.png");
         File.Delete(shot);
         var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
+        // its own settings and worlds folder, not the user's
+        psi.Environment["XDG_CONFIG_HOME"] = Directory.CreateTempSubdirectory("lc-smoke").FullName;
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "LateCraft.dll"), "--play", "11", "--shot", shot, "--frames", "60" }) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         p.OutputDataReceived += (_, _) => { }; p.ErrorDataReceived += (_, _) => { };
