@@ -370,7 +370,7 @@ public sealed partial class Game
         _lp = new JalteTroApi(_set.Api);
         // Screenshot runs and guests skip the version check and account refresh. The callback
         // saves settings only when the returned name differs.
-        if (_shotPath == null && !_guest) { _lp.CheckVersion(); _lp.RefreshMe(_set.LcToken, n => { if (n != _set.Name) { _set.Name = n; _set.Save(); } }); }
+        if (!_args.Contains("--shot") && !_guest) { _lp.CheckVersion(); _lp.RefreshMe(_set.LcToken, n => { if (n != _set.Name) { _set.Name = n; _set.Save(); } }); }
         if (_set.VoiceCommandsOn && !_guest) _voiceCmd.Prepare();
         // A guest plays through the host's Audio object, so the process has one audio output.
         _audio = _guest ? _host._audio : new Audio();  // guests listen through the listen server's audio
