@@ -6,8 +6,6 @@ namespace LateCraft.Client;
 /// <summary>Blocks as model geometry (falling blocks, held and thrown blocks) and their colours for particles.</summary>
 public static class BlockArt
 {
-    private static readonly float[] Shade = { 0.90f, 0.90f, 1.00f, 0.60f, 0.95f, 0.85f };
-
     /// <summary>A cube of edge size centred on the origin, each face res×res quads coloured from the
     /// block's tile texels (16 = one quad a texel), as 9-float model vertices put through m.
     /// Texels map onto the faces as BlockDamage and the chunk meshes map them.</summary>
@@ -38,7 +36,7 @@ public static class BlockArt
             for (int j = 0; j < res; j++)
                 for (int i = 0; i < res; i++)
                 {
-                    var c = (Atlas.TilePixel(tile, i * step, j * step) ?? Atlas.TileAvg[tile]) * Shade[f];
+                    var c = (Atlas.TilePixel(tile, i * step, j * step) ?? Atlas.TileAvg[tile]) * ItemModel.Shade[f];
                     var p0 = o + u * (i * q) + w * (j * q);
                     Vector3 a = p0, b = p0 + u * q, cc = p0 + u * q + w * q, d = p0 + w * q;
                     if (!ccw) (b, d) = (d, b);

@@ -12,7 +12,7 @@ public static class ItemModel
     /// </summary>
     private static readonly Dictionary<ushort, float[]> _cache = new();
     // Light multipliers for the six faces, used so cubes read as cubes (top bright, bottom dark)
-    private static readonly float[] Shade = { 0.90f, 0.90f, 1.00f, 0.60f, 0.95f, 0.85f };
+    internal static readonly float[] Shade = { 0.90f, 0.90f, 1.00f, 0.60f, 0.95f, 0.85f };
 
     /// <summary>Whether a block's shape is a panel or a stair.</summary>
     public static bool Has(ushort b)

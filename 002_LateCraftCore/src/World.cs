@@ -112,6 +112,8 @@ public sealed class World
         if (lx == 15) Bump(ChunkPos.Of(x + 1, z));
         if (lz == 0) Bump(ChunkPos.Of(x, z - 1));
         if (lz == 15) Bump(ChunkPos.Of(x, z + 1));
+        // A corner cell also shades the faces of the chunk across the corner.
+        if (lx is 0 or 15 && lz is 0 or 15) Bump(ChunkPos.Of(x + (lx == 0 ? -1 : 1), z + (lz == 0 ? -1 : 1)));
     }
 
     void Bump(ChunkPos p) { if (Chunks.TryGetValue(p, out var c)) Interlocked.Increment(ref c.Version); }
@@ -123,14 +125,21 @@ public sealed class World
     {
         if (Chunks.TryGetValue(p, out var c)) return c;
         c = Gen.Generate(p);
-        if (Deltas.TryGetValue(p, out var d))
-        {
-            // Deltas from the network may name any index; those outside the chunk are left out.
-            foreach (var (i, id) in d) if ((uint)i < (uint)c.Blocks.Length) c.Blocks[i] = id;
-            c.RecomputeSun();
-        }
+        LayDeltas(p, c);
         // Another thread may have built it meanwhile: everyone gets the one that was stored.
-        return Chunks.GetOrAdd(p, c);
+        var stored = Chunks.GetOrAdd(p, c);
+        // A delta recorded while this chunk was built found no loaded chunk, so the deltas go on again.
+        if (stored == c && LayDeltas(p, c)) Interlocked.Increment(ref c.Version);
+        return stored;
+    }
+
+    bool LayDeltas(ChunkPos p, Chunk c)
+    {
+        if (!Deltas.TryGetValue(p, out var d)) return false;
+        // Deltas from the network or a save may name any index or id; those outside the chunk or the block table are left out.
+        foreach (var (i, id) in d) if ((uint)i < (uint)c.Blocks.Length && id < LateCraft.Core.Blocks.Count) c.Blocks[i] = id;
+        c.RecomputeSun();
+        return true;
     }
 
     /// <summary>The deltas stay, so the chunk comes back as it was.</summary>
