@@ -143,10 +143,11 @@ public sealed class Audio : IDisposable
         public Svf(float cutoff, float q = 0.7f)
         {
             // Cutoff is capped at Rate/6 so the coefficient never exceeds 1 (3675 Hz gives
-            // 2·sin(π/6) = 1), since this filter form becomes unstable as the coefficient grows.
-            // The hard-coded 22050 must match Rate.
-            _f = 2 * MathF.Sin(MathF.PI * Math.Min(cutoff, 3675) / 22050);
+            // 2·sin(π/6) = 1). The hard-coded 22050 must match Rate. That cap alone is not enough:
+            // this filter form is stable only while f² + 2·f·damping < 4, so with high damping
+            // (q 0.5 or below) f is also held to 90 % of that bound.
             _q = 1f / q;
+            _f = MathF.Min(2 * MathF.Sin(MathF.PI * Math.Min(cutoff, 3675) / 22050), 0.9f * (MathF.Sqrt(_q * _q + 4) - _q));
         }
         public (float lo, float band, float hi) Run(float x)
         {

@@ -97,9 +97,9 @@ public sealed partial class Game
         if (_ui.Button(T("Skab og spil", "Create and play", "Erstellen und spielen"), cx, y + bh * 2.6f, bw, bh))
         {
             // Text that parses as a whole number is used as the seed directly; any other text is
-            // hashed. For example, "42" with the limited toggle on gives seed 42 and the world
-            // name "world-42-limited".
-            long seed = long.TryParse(_newSeed, out var v) ? v : _newSeed.GetHashCode();
+            // hashed, the same in every run (string.GetHashCode is not). For example, "42" with the
+            // limited toggle on gives seed 42 and the world name "world-42-limited".
+            long seed = long.TryParse(_newSeed, out var v) ? v : _newSeed.Aggregate(0, (h, c) => unchecked(h * 31 + c));
             _set.LastSeed = seed;
             StartSingle(seed, "world-" + seed + (_newLimited ? "-limited" : ""), _newLimited);
         }

@@ -258,6 +258,8 @@ public sealed partial class Game
             if (vehicle != null)
             {
                 _veh.Riding = vehicle;
+                // Shift held from a Shift + right-click gets you off only when pressed anew.
+                _boardShift = Kd(Key.ShiftLeft);
                 return;
             }
 

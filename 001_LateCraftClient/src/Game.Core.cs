@@ -268,7 +268,8 @@ public sealed partial class Game
             // dismount.
             _me.Vel = Vector3.Zero;
             _me.Sneaking = false;
-            if (free && Kd(Key.ShiftLeft))
+            _boardShift &= Kd(Key.ShiftLeft);
+            if (free && Kd(Key.ShiftLeft) && !_boardShift)
             {
                 _veh.Riding = null;
                 _me.Pos = GetOffSpot(riding);

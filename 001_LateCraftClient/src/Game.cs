@@ -173,7 +173,7 @@ public sealed partial class Game
     private float _slowFly = 1f;
     private float _shotDrag;
     private float _aim, _charge;
-    private bool _wasLeft, _wasRight, _testAim;
+    private bool _wasLeft, _wasRight, _testAim, _boardShift;
     private uint _outFbo;
     private Vector2D<int> _viewSize;
     private Target? _viewT;

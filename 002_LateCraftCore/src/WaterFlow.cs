@@ -63,12 +63,12 @@ public sealed class WaterFlow
             }
             if (best < 0) continue;
             _dist[(x, y, z)] = best;
-            // this fluid becomes a curtain block unless it is fully surrounded by water
-            // on its four sides and above; a curtain does not spread further.
+            // lava becomes a curtain block where it meets water on any of its four sides or
+            // above; a curtain does not spread further.
             if (_fluid == 33
-                && (raw(x + 1, y, z) != 5 || raw(x - 1, y, z) != 5
-                 || raw(x, y, z + 1) != 5 || raw(x, y, z - 1) != 5
-                 || raw(x, y + 1, z) != 5))
+                && (raw(x + 1, y, z) == 5 || raw(x - 1, y, z) == 5
+                 || raw(x, y, z + 1) == 5 || raw(x, y, z - 1) == 5
+                 || raw(x, y + 1, z) == 5))
             { writes.Add((x, y, z, (ushort)9)); continue; }
             writes.Add((x, y, z, _fluid)); wet.Add((x, y, z));
             Add(x, y - 1, z); Add(x + 1, y, z); Add(x - 1, y, z); Add(x, y, z + 1); Add(x, y, z - 1);

@@ -80,6 +80,16 @@ public class RenderTests
         Assert.Equal(px.AsSpan(0, 20).ToArray(), flipped.AsSpan(2 * 20, 20).ToArray());
     }
 
+    [Fact]
+    public void HighPassNoiseWithHighDampingStaysFiniteAndAudible()
+    {
+        // the sand, leaves, hiss and rain sounds: q 0.5 at a cutoff near the filter's cap
+        var burst = typeof(Audio).GetMethod("Burst", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var s = (float[])burst.Invoke(null, [140, 0.18f, 5000f, 0.5f, 2, 22f, 0f, 0f, 0.2f])!;
+        Assert.All(s, v => Assert.True(float.IsFinite(v)));
+        Assert.True(s.Max(MathF.Abs) > 0.1f);
+    }
+
     // RGBA8 PNG decoder: IDAT through zlib, then the five row filters undone.
     internal static byte[] DecodePng(byte[] f)
     {
