@@ -280,6 +280,8 @@ public sealed partial class Game
         return l < .18f ? Vector2.Zero : v * ((l - .18f) / .82f / l);
     }
 
+    float _padScrollAcc;
+
     void PadUpdate(float fdt)
     {
         var g = Pad;
@@ -323,7 +325,10 @@ public sealed partial class Game
                 if (!a && pa) { _ui.MouseDown = false; _ui.Released = true; }
                 if (Edge(ButtonName.X)) _ui.RightClick = true;
                 // Full deflection scrolls about 12 rows per second; stick up scrolls up.
-                _craftScroll -= (int)MathF.Round(cam.Y * fdt * 12);
+                _padScrollAcc -= cam.Y * fdt * 12;
+                int rows = (int)_padScrollAcc;
+                _padScrollAcc -= rows;
+                _craftScroll += rows;
             }
             PadMenuNav(g, fdt);
             if (Replaying)
