@@ -33,7 +33,7 @@ public sealed partial class Game
         if (isAdmin && _ui.Button($"Creative: {(_creative ? T("til", "on", "an") : T("fra", "off", "aus"))}", x, by, bw, bh)) { SetCreative(!_creative); }
         if (isAdmin && _net != null && _ui.Button($"{T("Usynlig: ", "Invisible: ", "Unsichtbar: ")}{(_vanish ? T("til", "on", "an") : T("fra", "off", "aus"))}",
             x + bw + 8 * s, by, bw, bh)) { SetVanish(!_vanish); }
-        if (isAdmin && _ui.Button(_admTab == 1 ? T("◂ Spillere", "◂ Players", "◂ Spieler") : $"{T("Alle ting ▸", "All items ▸", "Alle Dinge ▸")}", x + (bw + 8 * s) * 2, by, bw, bh)) { _admTab = 1 - _admTab; }
+        if (isAdmin && _ui.Button(_admTab == 1 ? T("◂ Spillere", "◂ Players", "◂ Spieler") : $"{T("Alle ting ▸", "All items ▸", "Alle Dinge ▸")}", x + (bw + 8 * s) * 2, by, bw, bh)) { _admTab = _admTab == 1 ? 0 : 1; }
         if (_net != null && _ui.Button(_admTab == 2 ? T("◂ Spillere", "◂ Players", "◂ Spieler") : $"{T("Snydelog", "Cheat log", "Cheat-Log")}", x + (bw + 8 * s) * 3, by, bw, bh))
         {
             _admTab = _admTab == 2 ? 0 : 2;
