@@ -112,7 +112,9 @@ public sealed partial class Game
             if (_time >= _cloudAskAt)
             {
                 _cloudAskAt = _time + 60;       // ask again in a minute if no answer came
-                _lp.CloudGet(_cloudToken, (c, at) => _cloudIn = new(c, at));   // the answer lands in _cloudIn
+                var asked = _cloudToken;
+                // the answer lands in _cloudIn, unless the account changed in the meantime
+                _lp.CloudGet(asked, (c, at) => { if (asked == _cloudToken) _cloudIn = new(c, at); });
             }
             return;
         }
