@@ -199,8 +199,8 @@ public sealed class Vehicles
         v.Bend = Vector3.Zero;
         var (msk, _, _) = Blocks.RailShape(w, bx, by, bz);
         // A flat curve has exactly one bit set from each axis pair (bits 0-1 and 2-3), and the
-        // cart's direction must be one of its legs.
-        if (pow < 0 && v.DirI >= 0 && (msk & 3) != 3 && (msk & 12) != 12 && (msk & 3) != 0 && (msk & 12) != 0 && (msk & (1 << v.DirI)) != 0)
+        // cart's direction or its reverse must be one of its legs.
+        if (pow < 0 && v.DirI >= 0 && (msk & 3) != 3 && (msk & 12) != 12 && (msk & 3) != 0 && (msk & 12) != 0 && (msk & ((1 << v.DirI) | (1 << (v.DirI ^ 1)))) != 0)
         {
             var cc = new Vector3(bx + 0.5f, 0, bz + 0.5f);
             float local = Vector3.Dot(new Vector3(v.Pos.X, 0, v.Pos.Z) - cc, DirV(v.DirI));

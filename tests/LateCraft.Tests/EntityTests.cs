@@ -35,13 +35,18 @@ public class EntityTests
         var veh = new Vehicles { IsPowered = (x, y, z) => tech.Powered.Contains((x, y, z)) };
         veh.Place(VehicleKind.Minecart, new Vector3(0.5f, 10.05f, 0.5f), MathF.PI / 2);
         var cart = veh.All[0];
-        float top = 0;
+        float top = 0, offArc = 0;
         for (int i = 0; i < 300; i++)
         {
             tech.Update(w, new Vector3(0, 10, 0), i * Dt, Dt, Set(w), true, (_, _, _) => 0);
             veh.Update(w, Dt, 0, 0);
             top = MathF.Max(top, cart.Speed);
+            // On the curve the drawn cart keeps to the arc of radius 0.5 round the inner corner (6, 1).
+            var drawn = cart.Pos + cart.Bend;
+            if (MathF.Floor(cart.Pos.X) == 6 && MathF.Floor(cart.Pos.Z) == 0)
+                offArc = MathF.Max(offArc, MathF.Abs(Vector2.Distance(new(drawn.X, drawn.Z), new(6, 1)) - 0.5f));
         }
+        Assert.True(offArc < 0.01f, $"off the arc by {offArc}");
         Assert.Contains((2, 10, 0), tech.Powered);
         Assert.True(top > 3, $"top speed {top}");
         // It rounded the corner, rolled up the +Z leg and stopped at its end.
