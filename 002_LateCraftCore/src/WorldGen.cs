@@ -333,11 +333,11 @@ public sealed class WorldGen
     {
         // features
         var villages = Structures.VillagesNear(this, bx, bz);
-        // The scan reaches 3 blocks past each edge so that trees rooted in neighbouring chunks
+        // The scan reaches 4 blocks past each edge so that trees rooted in neighbouring chunks
         // still put trunks and leaves here; Put clips them to this chunk. Column is recomputed
         // because heights covers only this chunk.
-        for (int wz = bz - 3; wz < bz + 16 + 3; wz++)
-        for (int wx = bx - 3; wx < bx + 16 + 3; wx++)
+        for (int wz = bz - 4; wz < bz + 16 + 4; wz++)
+        for (int wx = bx - 4; wx < bx + 16 + 4; wx++)
         {
             var (h, biome) = Column(wx, wz);
             if (h < SeaLevel) continue;
