@@ -177,7 +177,7 @@ public static class Blocks
             Names[id] = (en, da, de);
             return id;
         }
-        static uint Dk(uint c) => (c >> 16 & 255) * 7 / 10 << 16 | (c >> 8 & 255) * 7 / 10 << 8 | (c & 255) * 7 / 10;
+        static uint Darken(uint c) => (c >> 16 & 255) * 7 / 10 << 16 | (c >> 8 & 255) * 7 / 10 << 8 | (c & 255) * 7 / 10;
 
         // ---- fixed ids 0–82 (names are the Items.BlockDa keys)
         D(0, "air", None, 0, N, 0).Drop = 0;
@@ -285,9 +285,9 @@ public static class Blocks
         Run(Woods.Length * 3); WoodFirst = (ushort)next;
         foreach (var w in Woods)
         {
-            R(w.Key + "_log", w.En + " log", w.Da + "stamme", w.De + "stamm", Cube, 2, A, T(Art.DriedShrub, w.Bark, Dk(w.Bark)), 7);
+            R(w.Key + "_log", w.En + " log", w.Da + "stamme", w.De + "stamm", Cube, 2, A, T(Art.DriedShrub, w.Bark, Darken(w.Bark)), 7);
             R(w.Key + "_leaves", w.En + " leaves", w.Da + "blade", w.De + "laub", Cutout, .2f, N, T(Art.Leaves, w.Leaves));
-            R(w.Key + "_planks", w.En + " planks", w.Da + "planker", w.De + "bretter", Cube, 2, A, T(Art.Saltbush, w.Planks, Dk(w.Planks)));
+            R(w.Key + "_planks", w.En + " planks", w.Da + "planker", w.De + "bretter", Cube, 2, A, T(Art.Saltbush, w.Planks, Darken(w.Planks)));
         }
         Run(OreList.Length); OreFirst = (ushort)next;
         foreach (var o in OreList) R(o.Key + "_ore", o.En + " ore", o.Da + "malm", o.De + "erz", Cube, 3, P, T(Art.Thatch, grey, o.Color));
@@ -300,15 +300,15 @@ public static class Blocks
             foreach (var s in list)
             {
                 R(s.Key, s.En, s.Da, s.De, Cube, 1.5f, P, T(Art.Ore, s.Color));
-                R("polished_" + s.Key, "Polished " + s.En.ToLowerInvariant(), "Poleret " + s.Da.ToLowerInvariant(), s.De + " (poliert)", Cube, 1.5f, P, T(Art.Spinifex, s.Color, Dk(s.Color)));
-                R(s.Key + "_bricks", s.En + " bricks", s.Da + "mursten", s.De + "ziegel", Cube, 1.5f, P, T(Art.Gum, s.Color, Dk(s.Color)));
+                R("polished_" + s.Key, "Polished " + s.En.ToLowerInvariant(), "Poleret " + s.Da.ToLowerInvariant(), s.De + " (poliert)", Cube, 1.5f, P, T(Art.Spinifex, s.Color, Darken(s.Color)));
+                R(s.Key + "_bricks", s.En + " bricks", s.Da + "mursten", s.De + "ziegel", Cube, 1.5f, P, T(Art.Gum, s.Color, Darken(s.Color)));
             }
         }
         Run(Stones.Length * 3); StoneFirst = (ushort)next; StoneRun(Stones);
         Run(Stones2.Length * 3); Stone2First = (ushort)next; StoneRun(Stones2);
         void Solid((string Key, string En, string Da, string De, uint Color)[] list, Art art, float hard)
         {
-            foreach (var m in list) R(m.Key + "_block", m.En + " block", m.Da + "blok", m.De + "block", Cube, hard, P, T(art, m.Color, Dk(m.Color)));
+            foreach (var m in list) R(m.Key + "_block", m.En + " block", m.Da + "blok", m.De + "block", Cube, hard, P, T(art, m.Color, Darken(m.Color)));
         }
         Run(Metals.Length); MetalBlockFirst = (ushort)next; Solid(Metals, Art.PricklyPear, 5);
         CopperBlock = (ushort)(MetalBlockFirst + Array.FindIndex(Metals, m => m.Key == "copper"));
@@ -323,7 +323,7 @@ public static class Blocks
             g.Opaque = false; g.Translucent = true;
         }
         Run(Colors.Length); TileFirst = (ushort)next;
-        foreach (var c in Colors) R(c.Key + "_tile", "Tile (" + c.En + ")", "Flise (" + c.Da + ")", "Fliese (" + c.De + ")", Cube, 1.2f, P, T(Art.Spinifex, c.Color, Dk(c.Color)));
+        foreach (var c in Colors) R(c.Key + "_tile", "Tile (" + c.En + ")", "Flise (" + c.Da + ")", "Fliese (" + c.De + ")", Cube, 1.2f, P, T(Art.Spinifex, c.Color, Darken(c.Color)));
         Run(Concretes.Length); ConcreteFirst = (ushort)next;
         foreach (var c in Concretes) R(c.Key, c.En, c.Da, c.De, Cube, 1.8f, P, T(Art.Ore, c.Rgb));
         Run(6); IronDoorFirst = (ushort)next;

@@ -34,9 +34,9 @@ public static class Enchants
         _ => Array.Empty<Enchant>(),
     };
 
-    /// <summary>Pris for NÆSTE niveau: lapis i stigende mængde + papir til første niveau, ellers en bog.</summary>
-    public static (int lapis, ushort paper) Cost(int nextLevel)
-        => (nextLevel * 3, nextLevel == 1 ? (ushort)275 : (ushort)276);
+    /// <summary>Pris for NÆSTE niveau: XP-niveauer i stigende mængde + en guldbarre til første niveau, ellers en diamant.</summary>
+    public static (int levels, ushort material) Cost(int nextLevel)
+        => (nextLevel * 3, nextLevel == 1 ? Items.GoldIngot : Items.Diamond);
 
     public static string Describe(byte bits)
     {

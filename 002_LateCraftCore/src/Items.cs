@@ -543,11 +543,11 @@ public static class Items
             var (en, da, de, color) = Metal(metal);
             for (int n = 0; n < 4; n++)
             {
-                int pp = n;
+                int slot = n;
                 Add(en + " " + armEn[n], da + armDa[n], de + armDe[n], ItemKind.Armor, armLooks[n], color, d =>
                 {
                     // A steel chestplate gives 0.13 × 1.6 = 0.208.
-                    d.ArmorSlot = pp; d.Protect = protect * partK[pp]; d.MaxStack = 1; d.Durability = dur;
+                    d.ArmorSlot = slot; d.Protect = protect * partK[slot]; d.MaxStack = 1; d.Durability = dur;
                 });
             }
         }
@@ -687,7 +687,7 @@ public static class Items
     public static ushort TitaniumTool(int t) => (ushort)(Tool2First + t);
 
     // Titandel (Blocks2-tier): rå bauxit/titan/kobolt, barrer, grafit, rav og titan-værktøj/-pansre.
-    static ushort id2(Adder A, int a) => A("Aluminium ingot", "Aluminiumsbarre", "Aluminiumbarren", ItemKind.Material, ItemLook.Ingot, 0xC8D0D8);
+    static ushort AddAluminiumIngot(Adder A) => A("Aluminium ingot", "Aluminiumsbarre", "Aluminiumbarren", ItemKind.Material, ItemLook.Ingot, 0xC8D0D8);
     static void More2(Adder A)
     {
         // Raw2Of depends on these three staying contiguous in this order: 0 bauxite, 1 titanium, 2
@@ -695,7 +695,7 @@ public static class Items
         Raw2First = A("Raw bauxite", "Rå bauxit", "Rohbauxit", ItemKind.Material, ItemLook.Raw, 0xC0703A);
         A("Raw titanium", "Rå titan", "Rohtitan", ItemKind.Material, ItemLook.Raw, 0xB8C4D8);
         A("Raw cobalt", "Rå kobolt", "Rohkobalt", ItemKind.Material, ItemLook.Raw, 0x2858D8);
-        Ingot2First = id2(A, 0);
+        Ingot2First = AddAluminiumIngot(A);
         A("Titanium ingot", "Titanbarre", "Titanbarren", ItemKind.Material, ItemLook.Ingot, 0x9AA6B8);
         A("Cobalt ingot", "Koboltbarre", "Kobaltbarren", ItemKind.Material, ItemLook.Ingot, 0x3A5AC8);
         Graphite = A("Graphite", "Grafit", "Graphit", ItemKind.Material, ItemLook.Flint, 0x303034);
@@ -703,15 +703,15 @@ public static class Items
         // Titanværktøj: skade = grundskade + 1.5, holdbarhed 1400.
         string[] toolEn = { "pickaxe", "axe", "shovel", "sword", "hoe" };
         string[] toolDa = { "hakke", "økse", "skovl", "sværd", "lugejern" };
-        string[] tailEn = { "spitzhacke", "axt", "schaufel", "schwert", "hacke" };
+        string[] toolDe = { "spitzhacke", "axt", "schaufel", "schwert", "hacke" };
         ToolKind[] kinds = { ToolKind.Pickaxe, ToolKind.Axe, ToolKind.Shovel, ToolKind.Sword, ToolKind.Hoe };
-        ItemLook[] tool = { ItemLook.Pickaxe, ItemLook.Axe, ItemLook.Shovel, ItemLook.Sword, ItemLook.Hoe };
+        ItemLook[] toolLooks = { ItemLook.Pickaxe, ItemLook.Axe, ItemLook.Shovel, ItemLook.Sword, ItemLook.Hoe };
         float[] baseDmg = { 4, 5, 2.5f, 7, 2 };
         for (int t = 0; t < 5; t++)
         {
             int k = t;
-            var id = A("Titanium " + toolEn[t], "Titan" + toolDa[t], "Titan" + tailEn[t],
-                        t == 3 ? ItemKind.Weapon : ItemKind.Tool, tool[t], 0x9AA6B8,
+            var id = A("Titanium " + toolEn[t], "Titan" + toolDa[t], "Titan" + toolDe[t],
+                        t == 3 ? ItemKind.Weapon : ItemKind.Tool, toolLooks[t], 0x9AA6B8,
                         d => { d.Tool = kinds[k]; d.Speed = (k == 3 ? 1.5f : 8.5f); d.Durability = 1400; d.MaxStack = 1; d.Damage = baseDmg[k] + 1.5f; if (k == 3) d.Reach = 3.5f; });
             // TitaniumTool(t) uses the same order as toolEn, 0 pickaxe through 4 hoe. A titanium
             // sword deals 7 + 1.5 = 8.5, and a pickaxe 4 + 1.5 = 5.5.
@@ -721,13 +721,13 @@ public static class Items
         string[] armDa = { "hjelm", "brystplade", "bukser", "støvler" };
         string[] armDe = { "helm", "brustplatte", "hose", "stiefel" };
         float[] partK = { 0.8f, 1.6f, 1.3f, 0.6f };
-        ItemLook[] slot = { ItemLook.Helmet, ItemLook.Chest, ItemLook.Legs, ItemLook.Boots };
+        ItemLook[] armLooks = { ItemLook.Helmet, ItemLook.Chest, ItemLook.Legs, ItemLook.Boots };
         for (int n = 0; n < 4; n++)
         {
-            int pp = n;
+            int slot = n;
             // This is a flat 0.15 scaled per slot, for example a chestplate gives 0.15 × 1.6 =
             // 0.24. Armor2First is the helmet, and the other three follow in slot order.
-            var id = A("Titanium " + armEn[n], "Titan" + armDa[n], "Titan" + armDe[n], ItemKind.Armor, slot[n], 0x9AA6B8, d => { d.ArmorSlot = pp; d.Protect = 0.15f * partK[pp]; d.MaxStack = 1; d.Durability = 700; });
+            var id = A("Titanium " + armEn[n], "Titan" + armDa[n], "Titan" + armDe[n], ItemKind.Armor, armLooks[n], 0x9AA6B8, d => { d.ArmorSlot = slot; d.Protect = 0.15f * partK[slot]; d.MaxStack = 1; d.Durability = 700; });
             if (n == 0) Armor2First = id;
         }
     }

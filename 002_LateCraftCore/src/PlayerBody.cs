@@ -168,7 +168,7 @@ public sealed class PlayerBody
         if (Health > 0 && Health < MaxHealth)
         {
             if (CureHeal > 0) { float c = MathF.Min(CureHeal, 2.5f * dt); Health = MathF.Min(MaxHealth, Health + c); CureHeal -= c; }
-            if (CanHealFromFood) { float h = MathF.Min(FoodHeal, Width * dt); FoodHeal -= h; Health = MathF.Min(MaxHealth, Health + h + 0.03f * dt); }
+            if (CanHealFromFood) { float h = MathF.Min(FoodHeal, 0.6f * dt); FoodHeal -= h; Health = MathF.Min(MaxHealth, Health + h + 0.03f * dt); }
         }
         FoodHeal = MathF.Min(FoodHeal, MaxHealth);   // can't hoard bites
         HeadUnderwater = w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(EyePos.Y), (int)MathF.Floor(Pos.Z)) == 5;   // water
@@ -360,12 +360,12 @@ public sealed class PlayerBody
             {
                 // Stair shape and construction mask are OR-ed, so a voxel missing from either
                 // counts as gone. Coordinates are cell-local, 0..1.
-                if (PiecesHit(Blocks.StairGone(b, Blocks.StairTop(w.GetBlock, bx, by, bz)) | (w.Pieces.TryGetValue((bx, by, bz), out var gg) ? gg : 0), x - half - bx, x + half - bx, y - by, y + Height - by, z - half - bz, z + half - bz)) return true;
+                if (PiecesHit(Blocks.StairGone(b, Blocks.StairTop(w.GetBlock, bx, by, bz)) | (w.Pieces.TryGetValue((bx, by, bz), out var pieces) ? pieces : 0), x - half - bx, x + half - bx, y - by, y + Height - by, z - half - bz, z + half - bz)) return true;
             }
-            else if (w.Pieces.TryGetValue((bx, by, bz), out ulong pg) && pg != 0)   // halfway under construction: pieces still stand in the way
+            else if (w.Pieces.TryGetValue((bx, by, bz), out ulong gone) && gone != 0)   // halfway under construction: pieces still stand in the way
             {
                 // A zero mask falls through to the whole-block case below.
-                if (PiecesHit(pg, x - half - bx, x + half - bx, y - by, y + Height - by, z - half - bz, z + half - bz)) return true;
+                if (PiecesHit(gone, x - half - bx, x + half - bx, y - by, y + Height - by, z - half - bz, z + half - bz)) return true;
             }
             else return true;
         }

@@ -153,7 +153,7 @@ public static class Recipes
     static void More(Rec R)
     {
         // Returns -1 when no color has that key, and that -1 goes straight into Items.DyeOf.
-        int Col(string key) => Array.FindIndex(Blocks.Colors, da => da.Item1 == key);
+        int Col(string key) => Array.FindIndex(Blocks.Colors, c => c.Item1 == key);
         for (int s = 0; s < Blocks.Stones.Length; s++)
         {
             // Each stone kind chains variant 0 to 1 to 2, four in for four out, at a table.
@@ -329,9 +329,9 @@ public static class Recipes
         for (int i = 0; i < Blocks.Metals2.Length; i++)
         {
             // Titanium takes 2 of the second input per ingot; every other Metals2 metal takes 1.
-            int ox = Blocks.Metals2[i].Item1 == "titanium" ? 2 : 1;
-            R(Items.Ingot2Of(i), 1, Knowledge.Metallurgy, false, true, (Items.Raw2Of(i), 1), (272, ox));
-            R(Items.Ingot2Of(i), 1, Knowledge.Metallurgy, false, true, (Items.Raw2Of(i), 1), (Items.Charcoal, ox));
+            int fuel = Blocks.Metals2[i].Item1 == "titanium" ? 2 : 1;
+            R(Items.Ingot2Of(i), 1, Knowledge.Metallurgy, false, true, (Items.Raw2Of(i), 1), (272, fuel));
+            R(Items.Ingot2Of(i), 1, Knowledge.Metallurgy, false, true, (Items.Raw2Of(i), 1), (Items.Charcoal, fuel));
             R((ushort)(Blocks.Metal2First + i), 1, Knowledge.Metallurgy, true, false, (Items.Ingot2Of(i), 9));
             R(Items.Ingot2Of(i), 9, Knowledge.Metallurgy, false, false, ((ushort)(Blocks.Metal2First + i), 1));
         }

@@ -188,9 +188,9 @@ public sealed class WorldGen
                     // crater rock at the vent, lava streaks along ridges, else gravel or stone
                     double ang = Math.Atan2(wz - v.cz, wx - v.cx);
                     double ridge = Math.Abs(Math.Sin((ang + _detail.At(d / 18, 3.3) * 0.5) * 3 + v.cx));
-                    top = d < 11 ? (ushort)Blocks.Volcanic :
-                          ridge < 0.05 && d < v.r * 0.6 ? (ushort)Blocks.Lava :
-                          _detail.At(wx / 9.0, wz / 9.0) > 0.35 ? (ushort)Blocks.Gravel : (ushort)Blocks.Stone;
+                    top = d < 11 ? Blocks.Volcanic :
+                          ridge < 0.05 && d < v.r * 0.6 ? Blocks.Lava :
+                          _detail.At(wx / 9.0, wz / 9.0) > 0.35 ? Blocks.Gravel : Blocks.Stone;
                     fill = Blocks.Stone;
                     fillDepth = 8;
                     for (int y = 0; y <= height; y++)
@@ -240,9 +240,9 @@ public sealed class WorldGen
             // Sea floor under 42 is carved right up through the surface and flooded. Other
             // underwater columns keep a 6-block roof below the sea bed, and land keeps its top two
             // blocks.
-            bool cliff = surf < 42; // deep sea floor: carved space floods with water
+            bool floods = surf < 42; // deep sea floor: carved space floods with water
             // spaghetti tunnels: thin 3D iso‑sheets
-            for (int y = 4; y < (cliff ? surf + 1 : surf - (underwater ? 6 : 1)); y++)
+            for (int y = 4; y < (floods ? surf + 1 : surf - (underwater ? 6 : 1)); y++)
             {
                 double n1 = _cave1.At(wx / 48.0, y / 32.0, wz / 48.0);
                 double n2 = _cave2.At(wx / 48.0, y / 32.0, wz / 48.0);
@@ -253,7 +253,7 @@ public sealed class WorldGen
                 bool cheese = y < 50 && _cheese.At(wx / 70.0, y / 40.0, wz / 70.0) > 0.42 + y * 0.002;
                 if (tunnel || cheese)
                 {
-                    if (cliff) ch.Set(lx, y, lz, Blocks.Water);
+                    if (floods) ch.Set(lx, y, lz, Blocks.Water);
                     else if (y < 11) ch.Set(lx, y, lz, Blocks.Lava);
                     else ch.Set(lx, y, lz, Blocks.Air);
                 }
@@ -285,12 +285,12 @@ public sealed class WorldGen
                     // Table weights stack after the fixed ores' 0.0295. An entry whose height
                     // limit fails still uses up its slice and leaves stone, without falling
                     // through to the second list.
-                    double cum = 0.0295, rr = r;
+                    double cum = 0.0295;
                     bool placed = false;
                     for (int o = 0; o < Blocks.OreList.Length; o++)
                     {
                         cum += Blocks.OreList[o].Item7;
-                        if (rr < cum)
+                        if (r < cum)
                         {
                             if (y < Blocks.OreList[o].Item6) ch.Set(lx, y, lz, Blocks.OreOf(o));
                             placed = true;
@@ -301,7 +301,7 @@ public sealed class WorldGen
                         for (int o = 0; o < Blocks.OreList2.Length; o++)
                         {
                             cum += Blocks.OreList2[o].Item7;
-                            if (rr >= cum) continue;
+                            if (r >= cum) continue;
                             if (y < Blocks.OreList2[o].Item6) ch.Set(lx, y, lz, Blocks.Ore2Of(o));
                             break;
                         }
@@ -367,7 +367,7 @@ public sealed class WorldGen
                 // bands become grass.
                 if (r2 < 0.02) // flower
                 {
-                    var f = new[] { (ushort)Blocks.Rose, (ushort)40, Blocks.Tulip, Blocks.Daisy, Blocks.Lavender, Blocks.Bluebell };
+                    var f = new[] { Blocks.Rose, (ushort)40, Blocks.Tulip, Blocks.Daisy, Blocks.Lavender, Blocks.Bluebell };
                     ch.Set(lx, h + 1, lz, f[(int)(Noise.Hash(Seed, wx, 3, wz, 13) * f.Length)]);
                 }
                 else if (r2 < 0.026 && (biome is Biome.Forest or Biome.Jungle or Biome.Taiga))
