@@ -26,9 +26,9 @@ public static class Farming
         int k = VegIndex(item);
         if (k >= 0) return Blocks.VegOf(k, 0);
         // Seeds map to the first block of their chain in NextStage.
-        if (item == 303) return 45;
-        if (item == 305) return 49;
-        if (item == 335) return 59;
+        if (item == Items.Seeds) return 45;
+        if (item == Items.Carrot) return 49;
+        if (item == Items.Potato) return 59;
         return 0;
     }
 
@@ -129,21 +129,21 @@ public static class Farming
         }
         switch (block)
         {
-            // Ripe 48 gives one 304 plus 1..3 of 303; unripe stages return a single 303.
-            case 48: o.Add((304, 1)); o.Add((303, 1 + r.Next(3))); break;
-            case 45: case 46: case 47: o.Add((303, 1)); break;
-            case 51: o.Add((305, 2 + r.Next(3))); break;
-            case 49: case 50: o.Add((305, 1)); break;
-            case 61: o.Add((335, 2 + r.Next(3))); break;
-            case 59: case 60: o.Add((335, 1)); break;
-            case 26: case 39:
-                // Each roll is independent, so 26 and 39 may drop nothing or several items.
-                if (r.NextDouble() < 0.4) o.Add((333, 1 + r.Next(2)));
-                if (r.NextDouble() < 0.12) o.Add((303, 1));
-                if (r.NextDouble() < 0.04) o.Add((335, 1));
+            // Ripe 48 gives one wheat plus 1..3 seeds; unripe stages return a single seed.
+            case 48: o.Add((Items.Wheat, 1)); o.Add((Items.Seeds, 1 + r.Next(3))); break;
+            case 45: case 46: case 47: o.Add((Items.Seeds, 1)); break;
+            case 51: o.Add((Items.Carrot, 2 + r.Next(3))); break;
+            case 49: case 50: o.Add((Items.Carrot, 1)); break;
+            case 61: o.Add((Items.Potato, 2 + r.Next(3))); break;
+            case 59: case 60: o.Add((Items.Potato, 1)); break;
+            case Blocks.Grass2: case Blocks.FernShrub:
+                // Each roll is independent, so tall grass and ferns may drop nothing or several items.
+                if (r.NextDouble() < 0.4) o.Add((Items.GrassSeeds, 1 + r.Next(2)));
+                if (r.NextDouble() < 0.12) o.Add((Items.Seeds, 1));
+                if (r.NextDouble() < 0.04) o.Add((Items.Potato, 1));
                 if (r.NextDouble() < 0.07) { ushort[] g = { Items.Tomato, Items.Onion, Items.Cabbage, Items.Corn, Items.Pumpkin, Items.Banana, Items.Strawberry }; o.Add((g[r.Next(g.Length)], 1)); }
                 break;
-            case 27: case 40: o.Add((334, 1 + r.Next(2))); break;
+            case Blocks.Rose: case 40: o.Add((Items.FlowerSeeds, 1 + r.Next(2))); break;
         }
         return o;
     }

@@ -184,8 +184,8 @@ public static class Items
             var b = Blocks.Defs[bid];
             // Blocks whose Shape is the default value or Liquid get no item.
             if (b.Shape == default || b.Shape == BlockShape.Liquid) continue;
-            // Block 14, crops and variant blocks get no item.
-            if (c == 14 || Blocks.IsCrop(bid) || Blocks.IsVariant(bid)) continue;
+            // Bedrock, crops and variant blocks get no item.
+            if (c == Blocks.Bedrock || Blocks.IsCrop(bid) || Blocks.IsVariant(bid)) continue;
             // Names from Blocks.Names win. Otherwise Danish comes from BlockDa keyed by the
             // English block name, falling back to the English name itself, and NameDe stays unset
             // here.
@@ -399,10 +399,10 @@ public static class Items
         return block switch
         {
             10 => (Coal, 1),
-            13 => (Diamond, 1),
+            Blocks.DiamondOre => (Diamond, 1),
             42 => (Sulfur, 2),
             _ when Blocks.IsLeaves(block) => (Apple, 0),
-            26 or 31 or 39 or (>= 45 and <= 51) or (>= 59 and <= 61) or 66 or 67 => ((ushort)0, 0),
+            Blocks.Grass2 or 31 or Blocks.FernShrub or (>= 45 and <= 51) or (>= 59 and <= 61) or 66 or 67 => ((ushort)0, 0),
             _ when Blocks.DoorPart(block) is 66 or 67 => ((ushort)0, 0),
             _ => (Blocks.DropOf(block), Blocks.DropOf(block) != 0 ? 1 : 0),
         };

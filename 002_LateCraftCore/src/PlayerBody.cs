@@ -171,9 +171,9 @@ public sealed class PlayerBody
             if (CanHealFromFood) { float h = MathF.Min(FoodHeal, 0.6f * dt); FoodHeal -= h; Health = MathF.Min(MaxHealth, Health + h + 0.03f * dt); }
         }
         FoodHeal = MathF.Min(FoodHeal, MaxHealth);   // can't hoard bites
-        HeadUnderwater = w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(EyePos.Y), (int)MathF.Floor(Pos.Z)) == 5;   // water
-        InLava = w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(Pos.Y + .2f), (int)MathF.Floor(Pos.Z)) == 33
-              || w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(Pos.Y + 1.1f), (int)MathF.Floor(Pos.Z)) == 33;   // lava at your feet, or your head poking out of it
+        HeadUnderwater = w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(EyePos.Y), (int)MathF.Floor(Pos.Z)) == Blocks.Water;
+        InLava = w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(Pos.Y + .2f), (int)MathF.Floor(Pos.Z)) == Blocks.Lava
+              || w.GetBlock((int)MathF.Floor(Pos.X), (int)MathF.Floor(Pos.Y + 1.1f), (int)MathF.Floor(Pos.Z)) == Blocks.Lava;   // lava at your feet, or your head poking out of it
         // Each tick in lava resets Burning to 7 s at 5/s damage. Afterwards up to about 9.8 more
         // damage follows at 1.4/s unless water puts it out.
         if (InLava) { Burning = 7f; Damage(5 * dt); }
@@ -294,7 +294,7 @@ public sealed class PlayerBody
                 for (float y2 = p.Y; y2 >= ny; y2 -= 0.02f) { if (Collides(w, p.X, y2, p.Z, half)) break; top = y2; }
                 p.Y = top;
                 // if still intersecting terrain, push up out of it
-                while (Collides(w, p.X, p.Y, p.Z, half) && p.Y < 256.0) {
+                while (Collides(w, p.X, p.Y, p.Z, half) && p.Y < Chunk.Height) {
                     p.Y += .05f;
                 }
             }
@@ -340,7 +340,7 @@ public sealed class PlayerBody
             ushort b = w.GetBlock(bx, by, bz);
             if (!Blocks.IsSolid(b))
             {
-                if (b == 5 && w.IsIce(bx, by, bz)) return true;   // frozen water is solid
+                if (b == Blocks.Water && w.IsIce(bx, by, bz)) return true;   // frozen water is solid
                 continue;
             }
             if (Blocks.IsDoor(b))
@@ -404,7 +404,7 @@ public sealed class PlayerBody
     {
         if (Blocks.IsLog(b)) Known |= Knowledge.Woodwork;
         // Each Stones and Stones2 entry spans three consecutive ids.
-        if (b == 1 || b == 9 || (b >= Blocks.StoneFirst && b < Blocks.StoneFirst + Blocks.Stones.Length * 3) || (b >= Blocks.Stone2First && b < Blocks.Stone2First + Blocks.Stones2.Length * 3)) Known |= Knowledge.Stonework;
+        if (b == Blocks.Stone || b == 9 || (b >= Blocks.StoneFirst && b < Blocks.StoneFirst + Blocks.Stones.Length * 3) || (b >= Blocks.Stone2First && b < Blocks.Stone2First + Blocks.Stones2.Length * 3)) Known |= Knowledge.Stonework;
         if (b == 11 || b == 41 || (b >= Blocks.OreFirst && b < Blocks.OreFirst + Blocks.OreList.Length) || Blocks.IsOre2(b)) Known |= Knowledge.Metallurgy;
         // Chemistry requires Stonework already known.
         if (b == 42 && (Known & Knowledge.Stonework) != 0) Known |= Knowledge.Chemistry;

@@ -10,7 +10,7 @@ public sealed class WaterFlow
     readonly Queue<(int, int, int)> _todo = [];
     readonly HashSet<(int, int, int)> _queued = [];
     readonly Dictionary<(int, int, int), int> _dist = [];
-    public WaterFlow(ushort fluid = 5, int reach = 300) { _fluid = fluid; _reach = reach; }
+    public WaterFlow(ushort fluid = Blocks.Water, int reach = 300) { _fluid = fluid; _reach = reach; }
     public int Reach => _reach;
     public int Pending => _todo.Count;
     public void Poke(int x, int y, int z)
@@ -18,10 +18,10 @@ public sealed class WaterFlow
         Add(x, y, z); Add(x + 1, y, z); Add(x - 1, y, z); Add(x, y, z + 1); Add(x, y, z - 1); Add(x, y - 1, z);
     }
     /// <summary>
-    /// (uint)y &lt; 256 also rejects negative y; _queued stops a pending cell from being enqueued
+    /// (uint)y &lt; Chunk.Height also rejects negative y; _queued stops a pending cell from being enqueued
     /// twice.
     /// </summary>
-    void Add(int x, int y, int z) { if ((uint)y < 256 && _queued.Add((x, y, z))) _todo.Enqueue((x, y, z)); }
+    void Add(int x, int y, int z) { if ((uint)y < Chunk.Height && _queued.Add((x, y, z))) _todo.Enqueue((x, y, z)); }
     static bool Open(ushort b) => b == 0 || (Blocks.Defs[b].Shape == BlockShape.Cross && b != 35);
     bool Holds(ushort b) => Blocks.IsSolid(b) || b == _fluid;
     /// <summary>
@@ -65,10 +65,10 @@ public sealed class WaterFlow
             _dist[(x, y, z)] = best;
             // lava becomes a curtain block where it meets water on any of its four sides or
             // above; a curtain does not spread further.
-            if (_fluid == 33
-                && (raw(x + 1, y, z) == 5 || raw(x - 1, y, z) == 5
-                 || raw(x, y, z + 1) == 5 || raw(x, y, z - 1) == 5
-                 || raw(x, y + 1, z) == 5))
+            if (_fluid == Blocks.Lava
+                && (raw(x + 1, y, z) == Blocks.Water || raw(x - 1, y, z) == Blocks.Water
+                 || raw(x, y, z + 1) == Blocks.Water || raw(x, y, z - 1) == Blocks.Water
+                 || raw(x, y + 1, z) == Blocks.Water))
             { writes.Add((x, y, z, (ushort)9)); continue; }
             writes.Add((x, y, z, _fluid)); wet.Add((x, y, z));
             Add(x, y - 1, z); Add(x + 1, y, z); Add(x - 1, y, z); Add(x, y, z + 1); Add(x, y, z - 1);

@@ -389,7 +389,7 @@ public sealed class WorldGen
     {
         int lx = wx - bx, lz = wz - bz;
         // The uint casts also reject negative coordinates.
-        if ((uint)lx >= 16 || (uint)lz >= 16 || (uint)y >= 256) return;
+        if ((uint)lx >= 16 || (uint)lz >= 16 || (uint)y >= Chunk.Height) return;
         var cur = ch.Get(lx, y, lz);
         // fills air and cross plants; cube blocks also replace cutout blocks
         if (cur == 0 || Blocks.Defs[cur].Shape == BlockShape.Cross || replaceSolid ||

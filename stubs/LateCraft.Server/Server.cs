@@ -440,7 +440,7 @@ public sealed partial class GameServer : INetEventListener
             {
                 // The zombie king's reward, as in single player: 3 diamonds and 6 gold at the spot.
                 var at = new Vector3(r.GetFloat(), r.GetFloat() + 1, r.GetFloat());
-                foreach (var (item, count) in new[] { ((ushort)276, 3), ((ushort)275, 6) })
+                foreach (var (item, count) in new[] { (Items.Diamond, 3), (Items.GoldIngot, 6) })
                 {
                     int id = _nextDrop++;
                     _drops[id] = (at, new Vector3(Random.Shared.NextSingle() - 0.5f, 2.5f, Random.Shared.NextSingle() - 0.5f), new ItemStack(item, count));
