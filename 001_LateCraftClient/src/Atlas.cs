@@ -114,14 +114,14 @@ public static class Atlas
         // flame whose green drops 20 per row, from 210 to 150.
         Px(40, (x, y, r) => !(x is 7 or 8) || y >= 14 ? (0, 0, 0, 0) : y >= 4 ? Ns(r, 120, 86, 50, 6) : (255, 210 - y * 20, 60, 255)); // wood stake w/ flame head
         // Growth stages, the last one ripe.
-        Px(52, (x, y, r) => Fin(x, y, r, 4, false));
-        Px(53, (x, y, r) => Fin(x, y, r, 8, false));
-        Px(54, (x, y, r) => Fin(x, y, r, 12, false));
-        Px(55, (x, y, r) => Fin(x, y, r, 15, true));
+        Px(52, (x, y, r) => WheatTile(x, y, r, 4, false));
+        Px(53, (x, y, r) => WheatTile(x, y, r, 8, false));
+        Px(54, (x, y, r) => WheatTile(x, y, r, 12, false));
+        Px(55, (x, y, r) => WheatTile(x, y, r, 15, true));
         // Growth stages, the last one ripe.
-        Px(67, (x, y, r) => PinF(x, y, r, 4, false));
-        Px(68, (x, y, r) => PinF(x, y, r, 8, false));
-        Px(69, (x, y, r) => PinF(x, y, r, 11, true));
+        Px(67, (x, y, r) => PotatoTile(x, y, r, 4, false));
+        Px(68, (x, y, r) => PotatoTile(x, y, r, 8, false));
+        Px(69, (x, y, r) => PotatoTile(x, y, r, 11, true));
         Px(70, (x, y, r) => { // window frame with mullions
             if (x <= 1 || y <= 1 || x >= 14 || y >= 14) return Ns(r, 120, 86, 50, 8);
             bool arm = (x is 7 or 8) || (y is 7 or 8);
@@ -136,9 +136,9 @@ public static class Atlas
         // Solenoid: end (74) and side (75).
         Px(74, (x, y, r) => (x <= 1 || x >= 14 || y <= 1 || y >= 14) ? Ns(r, 70, 60, 40, 6) : Ns(r, 150, 140, 110, 10));
         Px(75, (x, y, r) => (x <= 1 || x >= 14 || y <= 1 || y >= 14) ? Ns(r, 90, 80, 50, 6) : Ns(r, 255, 235, 170, 10));
-        Px(56, (x, y, r) => Fla(x, y, r, 4, false));   // young
-        Px(57, (x, y, r) => Fla(x, y, r, 8, false));   // grown
-        Px(58, (x, y, r) => Fla(x, y, r, 11, true));   // ripe
+        Px(56, (x, y, r) => CarrotTile(x, y, r, 4, false));   // young
+        Px(57, (x, y, r) => CarrotTile(x, y, r, 8, false));   // grown
+        Px(58, (x, y, r) => CarrotTile(x, y, r, 11, true));   // ripe
         Px(59, (x, y, r) => (x == 0 || y == 0 || x == 15 || y == 15) ? Ns(r, 40, 20, 50, 6) : ((x - 8) * (x - 8) + (y - 8) * (y - 8) < 14 ? Ns(r, 160, 80, 220, 25) : Ns(r, 150, 30, 40, 10)));
         Px(60, (x, y, r) => y < 4 ? Ns(r, 150, 30, 40, 10)
             : y < 6 ? Ns(r, 220, 190, 90, 15)
@@ -177,7 +177,7 @@ public static class Atlas
                 case Art.Leaves: Px(id, (x, y, r) => Nl(x, y, r, R, G, B)); break;
                 case Art.Saltbush: Px(id, (x, y, r) => (y % 4 != 3 && !(y / 4 % 2 == 0 ? x == 11 : x == 4) ? Ns(r, R, G, B, 9) : Ns(r, R2, G2, B2, 5))); break;
                 case Art.Feathertop: Px(id, (x, y, r) => (x + y) % 4 == 0 ? Shade(r, .9f, 5) : Ns(r, R, G, B, 6)); break;
-                case Art.StickBundle: Px(id, (x, y, r) => (x == 0 || y == 0 || x == 15 || y == 15) ? Shade(r, .55f, 4) : ((x - y == 4 && x < 10) ? ((int)Math.Min(255, R + 90), (int)Math.Min(255, G + 90), (int)Math.Min(255, B + 90), 170) : ((int)Math.Min(255, R + 30), (int)Math.Min(255, G + 30), (int)Math.Min(255, B + 30), 110))); break;
+                case Art.StickBundle: Px(id, (x, y, r) => (x == 0 || y == 0 || x == 15 || y == 15) ? Shade(r, .55f, 4) : ((x - y == 4 && x < 10) ? (Math.Min(255, R + 90), Math.Min(255, G + 90), Math.Min(255, B + 90), 170) : (Math.Min(255, R + 30), Math.Min(255, G + 30), Math.Min(255, B + 30), 110))); break;
                 case Art.SpongeWisp: Px(id, (x, y, r) => { int d0 = Math.Abs(x * 2 - 15), d1 = Math.Abs(y * 2 - 15); bool core = Math.Abs(d0 - d1) < 2 || (d0 + d1 < 8 && d0 + d1 > 4); return (x == 0 || y == 0) ? Shade(r, .75f, 3) : (core ? Ns(r, R2, G2, B2, 4) : Ns(r, R, G, B, 4)); }); break;
                 case Art.PricklyPear: Px(id, (x, y, r) => { if (x == 0 || y == 0 || x == 15 || y == 15) return Ns(r, R2, G2, B2, 4); if ((x is 2 or 13) && (y is 2 or 13)) return Shade(r, 1.2f, 2); return y < 6 ? Shade(r, 1.08f, 4) : Ns(r, R, G, B, 5); }); break;
                 case Art.CarrotTop: Px(id, (x, y, r) => { int d = Math.Abs(x - 8) + Math.Abs(y - 8); return (x == 0 || y == 0 || x == 15 || y == 15) ? Ns(r, R2, G2, B2, 4) : (d % 5 == 0 ? Shade(r, 1.35f, 6) : (d < 5 ? Shade(r, 1.2f, 6) : Ns(r, R, G, B, 8))); }); break;
@@ -359,8 +359,7 @@ public static class Atlas
         return new System.Numerics.Vector3(MathF.Pow(Pixels[i] / 255f, 2.2f), MathF.Pow(Pixels[i + 1] / 255f, 2.2f), MathF.Pow(Pixels[i + 2] / 255f, 2.2f));
     }
 
-    /// <summary>Crop with stalks every third column; the ripe stage carries ears on top.</summary>
-    static (int, int, int, int) PinF(int x, int y, System.Random r, int h, bool ripe)
+    static (int, int, int, int) PotatoTile(int x, int y, System.Random r, int h, bool ripe)
     {
         bool boll = ripe && y >= 13 && x % 6 is >= 1 and <= 3;
         if (boll) return Ns(r, 190, 150, 90, 12);
@@ -371,7 +370,8 @@ public static class Atlas
         return leaf ? Ns(r, 60, 130, 50, 16) : (0, 0, 0, 0);
     }
 
-    static (int, int, int, int) Fin(int x, int y, System.Random r, int h, bool ripe)
+    /// <summary>Crop with stalks every third column; the ripe stage carries ears on top.</summary>
+    static (int, int, int, int) WheatTile(int x, int y, System.Random r, int h, bool ripe)
     {
         bool stalk = x % 3 == 1 && y >= 16 - h;
         if (ripe && x % 3 != 0 && y >= 16 - h && y < 16 - h + 5) return Ns(r, 214, 178, 74, 16); // ears
@@ -392,10 +392,10 @@ public static class Atlas
         return blade ? Ns(r, R, G, B, 20) : (0, 0, 0, 0);
     }
 
-    static (int, int, int, int) Fla(int x, int y, System.Random r, int h, bool ripe)
+    static (int, int, int, int) CarrotTile(int x, int y, System.Random r, int h, bool ripe)
     {
-        bool lens = ripe && y >= 13 && x % 5 is 1 or 2;
-        if (lens) return Ns(r, 232, 130, 40, 12);             // ripe orange
+        bool root = ripe && y >= 13 && x % 5 is 1 or 2;
+        if (root) return Ns(r, 232, 130, 40, 12);             // ripe orange
         return (Math.Abs(x % 5 - 2) <= (y - (16 - h)) / 3 && y >= 16 - h && y < (ripe ? 13 : 16)) ? Ns(r, 70, 150, 50, 18) : (0, 0, 0, 0);
     }
 
@@ -410,7 +410,7 @@ public static class Atlas
     {
         // Salted by the spot's red channel, so ores whose spot reds differ get different spot
         // layouts.
-        bool s = Noise.Hash(7, x, y, (int)spot.R, 3) < chance;
+        bool s = Noise.Hash(7, x, y, spot.R, 3) < chance;
         // Spots jitter each channel separately by -15..15 and draw three rng values, unlike Ns.
         return s ? (spot.R + r.Next(-15, 16), spot.G + r.Next(-15, 16), spot.B + r.Next(-15, 16), 255)
                  : Ns(r, baseC.R, baseC.G, baseC.B, 10);

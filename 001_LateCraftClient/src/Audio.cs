@@ -168,7 +168,6 @@ public sealed class Audio : IDisposable
         int n = (int)(len * 22050);
         var o = new float[n];
         var svf = new Svf(cutoff, q);
-        float lp = 0, bp = 0, hp = 0;
         for (int i = 0; i < n; i++)
         {
             float t = i / 22050f;
@@ -177,9 +176,8 @@ public sealed class Audio : IDisposable
             float x = Noise(r);
             if (clicks > 0 && r.NextDouble() < clicks) x *= 4;   // skarpe klikk
             var f = svf.Run(x);
-            lp = f.lo; bp = f.band; hp = f.hi;
             // Any mode other than 0 or 1 gives the high-pass output.
-            float v = mode == 0 ? lp : mode == 1 ? bp : hp;
+            float v = mode == 0 ? f.lo : mode == 1 ? f.band : f.hi;
             // The body tone falls in pitch through the (1 − 0.6t) factor and decays 1.4× faster
             // than the noise.
             if (body > 0) v += body * MathF.Sin(2 * MathF.PI * bodyHz * t * (1 - t * 0.6f))
@@ -326,7 +324,7 @@ public sealed class Audio : IDisposable
         double ph = 0; var svf = new Svf(1800, 0.8f);
         for (int i = 0; i < n; i++)
         {
-            float t = (float)i / 22050f;
+            float t = i / 22050f;
             // Phase is accumulated rather than computed from t, so a changing freq glides without
             // jumps.
             ph += 2 * Math.PI * freq(t) / 22050;
@@ -599,16 +597,16 @@ public sealed class Audio : IDisposable
         for (int v = 0; v < 3; v++)
         {
             // torden: lang, mørk rumling med ei skarpare sprakling i starten
-            float[] t1 = Burst(500 + v, 4.5f, 220 + v * 40, 0.6f, 0, 0.9f, 0, 0, 0.003f);
-            var t2 = Burst(510 + v, 0.6f, 3000, 0.6f, 1, 7);
+            float[] rumble = Burst(500 + v, 4.5f, 220 + v * 40, 0.6f, 0, 0.9f, 0, 0, 0.003f);
+            var crackle = Burst(510 + v, 0.6f, 3000, 0.6f, 1, 7);
             // The crackle is shorter than the rumble and lands on its start.
-            for (int i = 0; i < t2.Length; i++) t1[i] += t2[i] * 0.35f;
-            for (int i = 0; i < t1.Length; i++)
+            for (int i = 0; i < crackle.Length; i++) rumble[i] += crackle[i] * 0.35f;
+            for (int i = 0; i < rumble.Length; i++)
             {
                 float t = i / 22050f;
-                t1[i] *= 0.7f + 0.3f * MathF.Sin(t * (3 + v));     // dunderet kjem i bylgjer
+                rumble[i] *= 0.7f + 0.3f * MathF.Sin(t * (3 + v));     // dunderet kjem i bylgjer
             }
-            Add("thunder", t1);
+            Add("thunder", rumble);
         }
 
         // skrik og kviskring
@@ -672,7 +670,7 @@ public sealed class Audio : IDisposable
             Add("meow", Voice(840 + v, 0.6f + v * 0.08f, t => (560 + v * 50) * (1 + 0.25f * MathF.Sin(MathF.Min(1, t / 0.6f) * MathF.PI)) * (1 - 0.15f * t),
                 t => { var u = t / 0.6f; var x = u < 0.25f ? ((320f + 1600 * u, 2300 - 3000 * u, 3000))
                                                   : u < 0.65f ? (720f, 1400f, 2800) : (720 - 900 * (u - 0.65f), 1400 - 1600 * (u - 0.65f), 2600);
-                       return ((float)x.Item1, (float)x.Item2, (float)x.Item3); },
+                       return x; },
                 t => MathF.Min(1, t * 30) * MathF.Min(1, MathF.Max(0, 0.62f - t) * 8), 0.3f, 0.45f, 0.03f), 0.55f);
         }
         // grensesnittlydar

@@ -1113,20 +1113,20 @@ public static class ItemSprites
             Vector3 col = Col(cx, cy);
             // Art x maps to mesh -Z, art y is flipped to mesh +Y, and thickness runs along X. The
             // grip pixel lands at the origin. With step 1 and pixel 0.024, cell (7, 24) spans Z
-            // 0..-0.024 and Y 0..0.024. Note that yTop is the smaller Y value of the two.
+            // 0..-0.024 and Y 0..0.024.
             float x0 = -(cx * step - Grip.X) * pixel, x1 = -((cx + 1) * step - Grip.X) * pixel;
-            float yTop = (Grip.Y - (cy + 1) * step) * pixel, yBot = (Grip.Y - cy * step) * pixel;
+            float yLow = (Grip.Y - (cy + 1) * step) * pixel, yHigh = (Grip.Y - cy * step) * pixel;
             // The two broad faces (±X) are always emitted. The per-face multipliers (.8, 1.05, .6,
             // .75, .9) bake a fixed light into the vertex colour, and 1.05 can push a channel
             // above 1.
-            Quad(new(h, yTop, x0), new(h, yTop, x1), new(h, yBot, x1), new(h, yBot, x0), Vector3.UnitX, col);
-            Quad(new(-h, yTop, x1), new(-h, yTop, x0), new(-h, yBot, x0), new(-h, yBot, x1), -Vector3.UnitX, col * .8f);
+            Quad(new(h, yLow, x0), new(h, yLow, x1), new(h, yHigh, x1), new(h, yHigh, x0), Vector3.UnitX, col);
+            Quad(new(-h, yLow, x1), new(-h, yLow, x0), new(-h, yHigh, x0), new(-h, yHigh, x1), -Vector3.UnitX, col * .8f);
             // Edge faces are emitted only where the neighbouring cell is empty, so touching voxels
             // share no inner walls. Art row cy-1 lies above in the mesh, hence +Y.
-            if (!Solid(cx, cy - 1)) Quad(new(-h, yBot, x0), new(h, yBot, x0), new(h, yBot, x1), new(-h, yBot, x1), Vector3.UnitY, col * 1.05f);
-            if (!Solid(cx, cy + 1)) Quad(new(-h, yTop, x1), new(h, yTop, x1), new(h, yTop, x0), new(-h, yTop, x0), -Vector3.UnitY, col * .6f);
-            if (!Solid(cx - 1, cy)) Quad(new(-h, yTop, x0), new(h, yTop, x0), new(h, yBot, x0), new(-h, yBot, x0), Vector3.UnitZ, col * .75f);
-            if (!Solid(cx + 1, cy)) Quad(new(h, yTop, x1), new(-h, yTop, x1), new(-h, yBot, x1), new(h, yBot, x1), -Vector3.UnitZ, col * .9f);
+            if (!Solid(cx, cy - 1)) Quad(new(-h, yHigh, x0), new(h, yHigh, x0), new(h, yHigh, x1), new(-h, yHigh, x1), Vector3.UnitY, col * 1.05f);
+            if (!Solid(cx, cy + 1)) Quad(new(-h, yLow, x1), new(h, yLow, x1), new(h, yLow, x0), new(-h, yLow, x0), -Vector3.UnitY, col * .6f);
+            if (!Solid(cx - 1, cy)) Quad(new(-h, yLow, x0), new(h, yLow, x0), new(h, yHigh, x0), new(-h, yHigh, x0), Vector3.UnitZ, col * .75f);
+            if (!Solid(cx + 1, cy)) Quad(new(h, yLow, x1), new(-h, yLow, x1), new(-h, yHigh, x1), new(h, yHigh, x1), -Vector3.UnitZ, col * .9f);
         }
     }
 }

@@ -67,19 +67,19 @@ public sealed class JalteTroApi
                 // the launcher.
                 var extract = Path.Combine(tmp, "new");
                 System.IO.Compression.ZipFile.ExtractToDirectory(zip, extract, true);
-                var src2 = Directory.GetDirectories(extract).FirstOrDefault(d => File.Exists(Path.Combine(d, "LateCraft.dll"))) ?? extract;
+                var newFiles = Directory.GetDirectories(extract).FirstOrDefault(d => File.Exists(Path.Combine(d, "LateCraft.dll"))) ?? extract;
                 var root = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
                 var me = Environment.ProcessId;
                 if (windows)
                 {
                     var bat = Path.Combine(tmp, "update.cmd");
-                    File.WriteAllText(bat, $"@echo off\r\n:wait\r\ntasklist /FI \"PID eq {me}\" | find \"{me}\" >nul && (timeout /t 1 >nul & goto wait)\r\nrobocopy \"{src2}\" \"{root}\" /E /NFL /NDL /NJH /NJS >nul\r\nstart \"\" \"{root}\\LateCraft.exe\"\r\n");
+                    File.WriteAllText(bat, $"@echo off\r\n:wait\r\ntasklist /FI \"PID eq {me}\" | find \"{me}\" >nul && (timeout /t 1 >nul & goto wait)\r\nrobocopy \"{newFiles}\" \"{root}\" /E /NFL /NDL /NJH /NJS >nul\r\nstart \"\" \"{root}\\LateCraft.exe\"\r\n");
                     Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"") { UseShellExecute = false, CreateNoWindow = true });
                 }
                 else
                 {
                     var sh = Path.Combine(tmp, "update.sh");
-                    File.WriteAllText(sh, $"#!/bin/sh\nwhile kill -0 {me} 2>/dev/null; do sleep 0.5; done\ncp -rf \"{src2}/.\" \"{root}/\"\nchmod +x \"{root}/LateCraft\"\n\"{root}/LateCraft\" >/dev/null 2>&1 &\n");
+                    File.WriteAllText(sh, $"#!/bin/sh\nwhile kill -0 {me} 2>/dev/null; do sleep 0.5; done\ncp -rf \"{newFiles}/.\" \"{root}/\"\nchmod +x \"{root}/LateCraft\"\n\"{root}/LateCraft\" >/dev/null 2>&1 &\n");
                     Process.Start(new ProcessStartInfo("/bin/sh", "\"" + sh + "\"") { UseShellExecute = false });
                 }
                 UpdateProgress = 1;

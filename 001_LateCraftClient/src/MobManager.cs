@@ -401,8 +401,8 @@ public sealed partial class MobManager
             m.Timer = 7; QueenCalls?.Invoke(m);
             if (Mobs.Count(s => s.Kind == MobKind.Spider && s.ZType != 5 && Vector3.DistanceSquared(s.Pos, m.Pos) < 400) < 5)
             {
-                var y = Add(MobKind.Spider, m.Pos + new Vector3(Rnd(2), 0.1f, Rnd(2)));
-                if (y != null) { y.Age = 0.5f; y.Alert = 10; y.Chasing = true; }
+                var young = Add(MobKind.Spider, m.Pos + new Vector3(Rnd(2), 0.1f, Rnd(2)));
+                if (young != null) { young.Age = 0.5f; young.Alert = 10; young.Chasing = true; }
             }
         }
         if (m.FleeFor > 0) return m.Moving ? GoTo(m, m.Goal, 2.6f) : Vector3.Zero;

@@ -214,9 +214,9 @@ public static class Models
             * Matrix4x4.CreateTranslation(origin);
         float breadth = skin.Breadth;
         // System.Numerics uses row vectors, so in every product here the leftmost matrix acts
-        // first: a part is posed in its own space, then carried by its parent. `android` therefore
+        // first: a part is posed in its own space, then carried by its parent. `widen` therefore
         // widens X and Z in a part's local space before any pivot, for legs, torso and arms alike.
-        var android = Matrix4x4.CreateScale(breadth, 1, breadth);
+        var widen = Matrix4x4.CreateScale(breadth, 1, breadth);
         bool techwear = skin.Outfit >= 2, sweater = skin.Outfit == 3, parka = skin.Outfit == 1;
         var olive = new Vector3(0.32f, 0.26f, 0.18f);
         var goldThread = new Vector3(0.55f, 0.5f, 0.38f);
@@ -228,10 +228,10 @@ public static class Models
         var darkDetail = new Vector3(0.05f, 0.04f, 0.04f);
         // Up to ±0.7 rad at full walkAmt. The two legs take opposite signs so they scissor.
         float swingz = MathF.Sin(walk) * 0.7f * walkAmt;
-        float sneakHeadLower = sneaking ? -0.35f : 0f;
-        // Sneaking lowers the hip pivot from 0.75 to 0.62. sneakHeadLower leans the whole chest by
+        float sneakLean = sneaking ? -0.35f : 0f;
+        // Sneaking lowers the hip pivot from 0.75 to 0.62. sneakLean leans the whole chest by
         // 0.35 rad, and the head and arms with it.
-        float sneakChestLower = sneaking ? 0.62f : 0.75f;
+        float hipY = sneaking ? 0.62f : 0.75f;
         if (!firstPersonArmsOnly)
         {
             // The legs are limbs 2 and 3.
@@ -247,9 +247,9 @@ public static class Models
                 var legM = Matrix4x4.CreateTranslation(0, -0.375f, 0)
                     * Matrix4x4.CreateRotationX(legPhase + (flop != null ? flop[j * 2 + 2] : 0f))
                     * Matrix4x4.CreateRotationZ(flop != null ? flop[j * 2 + 3] : 0f)
-                    * Matrix4x4.CreateTranslation(sideX * breadth, sneakChestLower, 0)
+                    * Matrix4x4.CreateTranslation(sideX * breadth, hipY, 0)
                     * root;
-                legM = android * legM;
+                legM = widen * legM;
                 // A stump: the thigh and its cut end.
                 if (st == LimbState.Missing)
                 {
@@ -312,13 +312,13 @@ public static class Models
                   breath = idle == 0 ? 0 : MathF.Sin(idle * 1.7f);
             // The chest tilts by up to 0.012 rad scaled by `air` and rises by up to 0.008. The
             // head and arms are built on chestM, so they follow.
-            var chestM = Matrix4x4.CreateRotationX(sneakHeadLower + breath * 0.012f * air)
-                * Matrix4x4.CreateTranslation(0, sneakChestLower + breath * 0.008f, 0)
+            var chestM = Matrix4x4.CreateRotationX(sneakLean + breath * 0.012f * air)
+                * Matrix4x4.CreateTranslation(0, hipY + breath * 0.008f, 0)
                 * root;
             // Only the torso box swells, up to 1.2% wider and 2% deeper. It is kept out of chestM
             // so the head and arms don't scale with it.
             var scl = Matrix4x4.CreateScale(1 + breath * 0.012f, 1, 1 + breath * 0.020f);
-            var torsoM = scl * android * chestM;
+            var torsoM = scl * widen * chestM;
             Box(v, torsoM, new Vector3(0.5f, 0.75f, 0.25f), new Vector3(0, 0.375f, 0), techwear ? shirt * 0.85f : shirt);
             if (parka)
             {
@@ -441,14 +441,14 @@ public static class Models
                     Box(v, headM, new Vector3(0.015f, 0.08f, 0.01f), new Vector3(0.15f, 0.16f, -0.256f), rust);
                     Box(v, headM, new Vector3(0.08f, 0.015f, 0.01f), new Vector3(-0.08f, 0.40f, -0.256f), rust * 0.8f);
                 }
-                if ((skin.Extras & 3) != 0)
+                if ((skin.Extras & (Skin.Glasses | Skin.Sunglasses)) != 0)
                 {
-                    bool cx = (skin.Extras & 2) != 0;
-                    var rim = cx ? new Vector3(0.05f, .05f, .05f) : new Vector3(.55f, .45f, .2f);
+                    bool sunglasses = (skin.Extras & Skin.Sunglasses) != 0;
+                    var rim = sunglasses ? new Vector3(0.05f, .05f, .05f) : new Vector3(.55f, .45f, .2f);
                     foreach (float ey in new[] { -0.11f, 0.11f })
                     {
-                        if (cx) Box(v, headM, new Vector3(0.15f, 0.11f, 0.015f), new Vector3(ey, 0.265f, -0.268f), new Vector3(0.03f, .03f, .04f));
-                        float th = cx ? 0.02f : 0.012f;
+                        if (sunglasses) Box(v, headM, new Vector3(0.15f, 0.11f, 0.015f), new Vector3(ey, 0.265f, -0.268f), new Vector3(0.03f, .03f, .04f));
+                        float th = sunglasses ? 0.02f : 0.012f;
                         Box(v, headM, new Vector3(0.16f, th, th), new Vector3(ey, 0.325f, -0.270f), rim);
                         Box(v, headM, new Vector3(0.16f, th, th), new Vector3(ey, 0.205f, -0.270f), rim);
                         Box(v, headM, new Vector3(th, 0.12f, th), new Vector3(ey - 0.075f, 0.265f, -0.270f), rim);
@@ -471,7 +471,7 @@ public static class Models
                 Box(v, chestM, new Vector3(0.12f, 0.1f, 0.02f), new Vector3(-0.12f, 0.22f, -0.13f), Rgb(skin.SkinTone) * .8f);
             }
 
-            var armZ = 0.7f;
+            var shoulderY = 0.7f;
             // Holds both arms forward by 1.45 rad.
             var armHold = armsOut ? 1.45f : 0f;
             foreach (int sd in new[] { -1, 1 })
@@ -502,11 +502,11 @@ public static class Models
                 var armM = Matrix4x4.CreateTranslation(0, -0.33f, 0)
                     * Matrix4x4.CreateRotationX(swingX + (flop != null ? flop[armJ] : 0))
                     * Matrix4x4.CreateRotationZ((flop != null ? flop[armJ + 1] : 0) + signingSwing)
-                    * Matrix4x4.CreateTranslation(sd * 0.375f * breadth, armZ, 0)
+                    * Matrix4x4.CreateTranslation(sd * 0.375f * breadth, shoulderY, 0)
                     * chestM;
                 // Without a root override, a headless figure gets no arms at all.
                 if (noHead && !rootOverride.HasValue) continue;
-                var limbM = android * armM;
+                var limbM = widen * armM;
                 // An `inner` of -sd puts each thumb on the body's side of its hand.
                 Arm(v, limbM, st, techwear ? shirt * 0.85f : shirt, tone,
                     heldHere != 0, -sd, signing ? gesture : (byte)0);
@@ -716,13 +716,13 @@ public static class Models
         }
         else
         {
-            var bob2 = Matrix4x4.Identity;
+            var aimTilt = Matrix4x4.Identity;
             if (aim > 0.01f)
                 // aiming anything else: the hand tilts and rises with the aim
-                bob2 = Matrix4x4.CreateRotationX(0.55f * aim)
+                aimTilt = Matrix4x4.CreateRotationX(0.55f * aim)
                     * Matrix4x4.CreateTranslation(0.02f * aim, 0.2f * aim, 0.25f * charge * aim);
             // The walk bob fades out as the aim rises, and gestures are dropped while aiming.
-            FirstPersonHand(v, bob2 * (leftHanded ? mirror : Matrix4x4.Identity) * camToRel, bob * (1 - aim),
+            FirstPersonHand(v, aimTilt * (leftHanded ? mirror : Matrix4x4.Identity) * camToRel, bob * (1 - aim),
                 swing, skin, held, mainArm, aim > 0.01f ? (byte)0 : gesture, clock);
         }
         // The off-hand is mirrored the other way from the main hand and gets no swing. It runs 1.3
@@ -785,27 +785,27 @@ public static class Models
         var coat = armState == LateCraft.Core.LimbState.Robot ? Metal : Rgb(skin.Shirt);
         if (gesture != 0)
         {
-            Matrix4x4 two;
+            Matrix4x4 gestureArm;
             if (gesture == 4)
                 // a handshake: arm straight out ahead, the wrist shaking it
-                two = (Matrix4x4.CreateRotationX(MathF.PI - 0.25f) * Matrix4x4.CreateRotationZ(0.35f * MathF.Sin(clock * 9))
+                gestureArm = (Matrix4x4.CreateRotationX(MathF.PI - 0.25f) * Matrix4x4.CreateRotationZ(0.35f * MathF.Sin(clock * 9))
                     * Matrix4x4.CreateRotationY(-0.3f)
                     * Matrix4x4.CreateTranslation(0.5f + drift, -0.58f + rise, -1.05f)) * camToRel;
             else if (gesture is 5 or 6)
             {
                 float sway = gesture == 6 ? 0.006f * MathF.Sin(clock * 31) : 0;
-                two = (Matrix4x4.CreateRotationY(LegTurn) * Matrix4x4.CreateRotationX(1.75f) * Matrix4x4.CreateRotationY(-0.2f)
+                gestureArm = (Matrix4x4.CreateRotationY(LegTurn) * Matrix4x4.CreateRotationX(1.75f) * Matrix4x4.CreateRotationY(-0.2f)
                     * Matrix4x4.CreateTranslation(0.4f + drift + sway, -0.44f + rise + sway, -0.34f)) * camToRel;
             }
             else if (gesture == 3)
-                two = Matrix4x4.CreateRotationY(MathF.PI / 2) * Matrix4x4.CreateRotationX(2.85f) * Matrix4x4.CreateRotationZ(0.1f)
+                gestureArm = Matrix4x4.CreateRotationY(MathF.PI / 2) * Matrix4x4.CreateRotationX(2.85f) * Matrix4x4.CreateRotationZ(0.1f)
                     * Matrix4x4.CreateTranslation(0.16f + drift, -0.66f + rise, -0.8f) * camToRel;
             else
-                two = Matrix4x4.CreateRotationY(-0.5f) * Matrix4x4.CreateRotationX(gesture == 1 ? 1.9f : 2.05f) * Matrix4x4.CreateRotationY(0.3f)
+                gestureArm = Matrix4x4.CreateRotationY(-0.5f) * Matrix4x4.CreateRotationX(gesture == 1 ? 1.9f : 2.05f) * Matrix4x4.CreateRotationY(0.3f)
                     * Matrix4x4.CreateTranslation(0.4f + drift, (gesture == 1 ? -0.42f : -0.36f) + rise, -0.3f) * camToRel;
-            Box(v, two, new Vector3(0.16f, 0.36f, 0.16f), new Vector3(0, -0.2f, 0), coat);
-            Box(v, two, new Vector3(0.15f, 0.12f, 0.14f), new Vector3(0, -0.41f, 0), sk);
-            Sign(v, two, 0.145f, -0.47f, 0.13f, sk, gesture);
+            Box(v, gestureArm, new Vector3(0.16f, 0.36f, 0.16f), new Vector3(0, -0.2f, 0), coat);
+            Box(v, gestureArm, new Vector3(0.15f, 0.12f, 0.14f), new Vector3(0, -0.41f, 0), sk);
+            Sign(v, gestureArm, 0.145f, -0.47f, 0.13f, sk, gesture);
             return;
         }
         bool hovers = Hovers(held);
@@ -893,8 +893,8 @@ public static class Models
             }
             return;
         }
-        var ki = Vector3.Transform(new Vector3(.36f, .22f, .1f), Matrix4x4.Identity);
-        var kc = Rgb(d.Color);
+        var handleColor = new Vector3(.36f, .22f, .1f);
+        var itemColor = Rgb(d.Color);
         // Checked before the general block branch, so block 35 is drawn as a torch and not as a
         // cube.
         if (d.Kind == ItemKind.Block && d.Block == 35)
@@ -941,76 +941,76 @@ public static class Models
             var bm = Matrix4x4.CreateTranslation(0, -.02f, -.1f) * hand;
             if (id == 280) // round, with stem and leaf
             {
-                Box(v, bm, new Vector3(0.16f, 0.15f, 0.16f), Vector3.Zero, kc);
-                Box(v, bm, new Vector3(0.12f, 0.17f, 0.12f), Vector3.Zero, kc * .9f);
-                Box(v, bm, new Vector3(0.02f, 0.06f, 0.02f), new Vector3(0f, 0.1f, 0f), ki);
+                Box(v, bm, new Vector3(0.16f, 0.15f, 0.16f), Vector3.Zero, itemColor);
+                Box(v, bm, new Vector3(0.12f, 0.17f, 0.12f), Vector3.Zero, itemColor * .9f);
+                Box(v, bm, new Vector3(0.02f, 0.06f, 0.02f), new Vector3(0f, 0.1f, 0f), handleColor);
                 Box(v, bm, new Vector3(0.06f, 0.015f, 0.035f), new Vector3(0.035f, .115f, 0f), new Vector3(0.15f, 0.4f, 0.08f));
             }
             else if (id == 281) // a loaf with a lighter top
             {
-                Box(v, bm, new Vector3(0.14f, 0.1f, 0.3f), Vector3.Zero, kc);
-                Box(v, bm, new Vector3(0.12f, 0.03f, 0.26f), new Vector3(0f, 0.055f, 0f), kc * 1.25f);
+                Box(v, bm, new Vector3(0.14f, 0.1f, 0.3f), Vector3.Zero, itemColor);
+                Box(v, bm, new Vector3(0.12f, 0.03f, 0.26f), new Vector3(0f, 0.055f, 0f), itemColor * 1.25f);
             }
             else // a lump with a bone end
             {
-                Box(v, bm, new Vector3(0.18f, 0.12f, 0.2f), Vector3.Zero, kc);
+                Box(v, bm, new Vector3(0.18f, 0.12f, 0.2f), Vector3.Zero, itemColor);
                 Box(v, bm, new Vector3(0.04f, 0.04f, 0.14f), new Vector3(0f, 0f, 0.15f), new Vector3(0.85f, 0.83f, 0.78f));
             }
         }
         else if (d.Kind == ItemKind.Material)
         {
             var bm = Matrix4x4.CreateTranslation(0, -.02f, -.1f) * hand;
-            if (id == 256) Box(v, m, new Vector3(0.04f, 0.4f, 0.04f), new Vector3(0, .12f, 0), ki);
-            else if (id == 296) Box(v, m, new Vector3(0.08f, 0.32f, 0.015f), new Vector3(0, .12f, 0), kc);
-            else if (id == 295) Box(v, bm, new Vector3(.22f, 0.02f, .2f), Vector3.Zero, kc);
-            else if (id is 273 or 274 or 275) Box(v, bm, new Vector3(.1f, .07f, .22f), Vector3.Zero, kc);
-            else Box(v, bm, new Vector3(.12f, .11f, .12f), Vector3.Zero, kc);
+            if (id == 256) Box(v, m, new Vector3(0.04f, 0.4f, 0.04f), new Vector3(0, .12f, 0), handleColor);
+            else if (id == 296) Box(v, m, new Vector3(0.08f, 0.32f, 0.015f), new Vector3(0, .12f, 0), itemColor);
+            else if (id == 295) Box(v, bm, new Vector3(.22f, 0.02f, .2f), Vector3.Zero, itemColor);
+            else if (id is 273 or 274 or 275) Box(v, bm, new Vector3(.1f, .07f, .22f), Vector3.Zero, itemColor);
+            else Box(v, bm, new Vector3(.12f, .11f, .12f), Vector3.Zero, itemColor);
         }
         else switch (d.Tool)
             {
                 case ToolKind.Sword:
                     if (id is 293 or 297) // short blade
                     {
-                        Box(v, m, new Vector3(.05f, .6f, .05f), new Vector3(0, .2f, 0), ki);
-                        Box(v, m, new Vector3(.24f, .14f, .14f), new Vector3(0, .5f, 0), kc);
+                        Box(v, m, new Vector3(.05f, .6f, .05f), new Vector3(0, .2f, 0), handleColor);
+                        Box(v, m, new Vector3(.24f, .14f, .14f), new Vector3(0, .5f, 0), itemColor);
                         break;
                     }
-                    Box(v, m, new Vector3(.05f, .7f, .05f), new Vector3(0, .22f, 0), ki);
-                    Box(v, m, new Vector3(.55f, .07f, .07f), new Vector3(0, .55f, 0), kc);
-                    Box(v, m, new Vector3(.1f, .06f, .06f), new Vector3(-.3f, .52f, 0), kc);
-                    Box(v, m, new Vector3(.1f, .06f, .06f), new Vector3(.3f, .52f, 0), kc);
+                    Box(v, m, new Vector3(.05f, .7f, .05f), new Vector3(0, .22f, 0), handleColor);
+                    Box(v, m, new Vector3(.55f, .07f, .07f), new Vector3(0, .55f, 0), itemColor);
+                    Box(v, m, new Vector3(.1f, .06f, .06f), new Vector3(-.3f, .52f, 0), itemColor);
+                    Box(v, m, new Vector3(.1f, .06f, .06f), new Vector3(.3f, .52f, 0), itemColor);
                     break;
                 case ToolKind.Hoe:
-                    Box(v, m, new Vector3(.05f, .7f, .05f), new Vector3(0, .22f, 0), ki);
-                    Box(v, m, new Vector3(.25f, .22f, .05f), new Vector3(.12f, .5f, 0), kc);
+                    Box(v, m, new Vector3(.05f, .7f, .05f), new Vector3(0, .22f, 0), handleColor);
+                    Box(v, m, new Vector3(.25f, .22f, .05f), new Vector3(.12f, .5f, 0), itemColor);
                     break;
                 case ToolKind.Shovel:
-                    Box(v, m, new Vector3(.05f, .65f, .05f), new Vector3(0, .2f, 0), ki);
-                    Box(v, m, new Vector3(.18f, .22f, .04f), new Vector3(0, .6f, 0), kc);
+                    Box(v, m, new Vector3(.05f, .65f, .05f), new Vector3(0, .2f, 0), handleColor);
+                    Box(v, m, new Vector3(.18f, .22f, .04f), new Vector3(0, .6f, 0), itemColor);
                     break;
                 case ToolKind.Pick:
                     if (id is 269 or 270) // long shaft, small head
                     {
-                        Box(v, m, new Vector3(.05f, 1.5f, .05f), new Vector3(0, .45f, 0), ki);
-                        Box(v, m, new Vector3(.08f, .22f, .04f), new Vector3(0, 1.28f, 0), kc);
+                        Box(v, m, new Vector3(.05f, 1.5f, .05f), new Vector3(0, .45f, 0), handleColor);
+                        Box(v, m, new Vector3(.08f, .22f, .04f), new Vector3(0, 1.28f, 0), itemColor);
                     }
                     else if (id == 291)
                     {
                         Box(v, m, new Vector3(.05f, .14f, .05f), new Vector3(0, .04f, 0),
                             new Vector3(.15f, .1f, .06f));
-                        Box(v, m, new Vector3(.05f, .24f, .015f), new Vector3(.01f, .22f, 0), kc);
+                        Box(v, m, new Vector3(.05f, .24f, .015f), new Vector3(.01f, .22f, 0), itemColor);
                     }
                     else if (id == 292)
                     {
                         Box(v, m, new Vector3(.06f, .18f, .06f), new Vector3(0, .05f, 0),
                             new Vector3(.12f, .08f, .05f));
-                        Box(v, m, new Vector3(.12f, .6f, .015f), new Vector3(.02f, .45f, 0), kc);
+                        Box(v, m, new Vector3(.12f, .6f, .015f), new Vector3(.02f, .45f, 0), itemColor);
                     }
                     else
                     {
-                        Box(v, m, new Vector3(.06f, .2f, .06f), new Vector3(0, .05f, 0), ki);
+                        Box(v, m, new Vector3(.06f, .2f, .06f), new Vector3(0, .05f, 0), handleColor);
                         Box(v, m, new Vector3(.26f, .05f, .07f), new Vector3(0, .16f, 0), new Vector3(.25f, .2f, .12f));
-                        Box(v, m, new Vector3(.09f, .7f, .025f), new Vector3(0, .54f, 0), kc);
+                        Box(v, m, new Vector3(.09f, .7f, .025f), new Vector3(0, .54f, 0), itemColor);
                     }
                     break;
                 default:
@@ -1019,11 +1019,11 @@ public static class Models
                         var barm = hand;
                         Box(v, barm, new Vector3(.08f, .2f, .1f), new Vector3(0, -.02f, -.02f),
                             new Vector3(.12f, .1f, .08f));
-                        Box(v, barm, new Vector3(.09f, .1f, .38f), new Vector3(0, .1f, -.18f), kc);
+                        Box(v, barm, new Vector3(.09f, .1f, .38f), new Vector3(0, .1f, -.18f), itemColor);
                         Box(v, barm, new Vector3(.04f, .04f, .06f), new Vector3(0, .12f, -.4f),
                             new Vector3(.02f, .02f, .02f));
                     }
-                    else Box(v, hand, new Vector3(.14f, .14f, .14f), new Vector3(0, 0, -.08f), kc);
+                    else Box(v, hand, new Vector3(.14f, .14f, .14f), new Vector3(0, 0, -.08f), itemColor);
                     break;
             }
     }

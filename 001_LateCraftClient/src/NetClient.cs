@@ -396,11 +396,11 @@ public sealed class NetClient : INetEventListener
                 {
                     var seed = r.GetLong();
                     var wt = (WorldType)r.GetByte();
-                    var pm = r.GetInt();
+                    var limitedSize = r.GetInt();
                     Spawn = new Vector3(r.GetFloat(), r.GetFloat(), r.GetFloat());
                     ServerName = r.GetString();
                     Motd = r.GetString();
-                    World = new World(seed, wt, pm);
+                    World = new World(seed, wt, limitedSize);
                     Sky = new Sky();
                     Welcomed = true;
                     // Seconds since system start, taken from TickCount64.
