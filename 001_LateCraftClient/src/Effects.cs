@@ -11,7 +11,7 @@ public sealed class Effects
     { public Vector3 Pos, Vel, Color; public float Life, Max, Size; public bool Smoke, Blood, Flame; }
     sealed class Falling { public Vector3 Pos; public float VelY; public ushort Id; }
 
-    static public bool Falls(ushort id) => id == 4 || id == 15;
+    static public bool Falls(ushort id) => id == Blocks.Sand || id == Blocks.Gravel;
 
     readonly List<Bit> _bits = new();
     readonly List<Falling> _falling = new();
@@ -82,7 +82,7 @@ public sealed class Effects
         // Each cleared block leaves the one above it unsupported, so this walks up the column and
         // drops it all, stopping at the first block that doesn't fall, has solid ground, or sits
         // in an unloaded chunk.
-        for (; y > 0 && y < 256; y++)
+        for (; y > 0 && y < Chunk.Height; y++)
         {
             ushort b = w.GetBlock(x, y, z);
             if (!Falls(b) || Blocks.IsSolid(w.GetBlock(x, y - 1, z)) || !w.TryGetChunk(ChunkPos.Of(x, z), out _)) return;

@@ -100,7 +100,7 @@ public static class ItemModel
                 for (int i = 0; i < 4; i++)
                     B(0.6f, 0.06f, 0.06f, 0, -0.38f + i * 0.25f, 0, wood * 0.9f);
                 break;
-            case 78:
+            case Blocks.Fence:
                 foreach (float sx in new[] { -0.30f, 0.30f })
                     B(0.18f, 1f, 0.18f, sx, 0, 0, wood);
                 foreach (float sy in new[] { -0.10f, 0.25f })
@@ -139,12 +139,12 @@ public static class ItemModel
             case var _ when b == Blocks.WindFanFirst:
                 Tech.WindFanModel(v, Matrix4x4.CreateRotationY(-0.6f) * Matrix4x4.CreateTranslation(0, -0.5f, 0), 0.4f, metal);
                 break;
-            case 73:
+            case Blocks.Wire:
                 for (int i = 0; i < 4; i++)
                     Models.Box(v, Matrix4x4.CreateRotationY(i * MathF.PI / 4), new Vector3(0.6f, 0.07f, 0.07f), new Vector3(0, -0.10f + i * 0.07f, 0),
                         copperC * (i % 2 == 0 ? 1f : 1.25f));
                 break;
-            case 76 or 77:
+            case Blocks.Lever or Blocks.LeverOn:
                 B(0.4f, 0.12f, 0.6f, 0, -0.40f, 0, new Vector3(0.45f, 0.45f, 0.46f));
                 Models.Box(v, Matrix4x4.CreateRotationX(0.6f) * Matrix4x4.CreateTranslation(0, -0.35f, 0), new Vector3(0.07f, 0.45f, 0.07f), new Vector3(0, 0.22f, 0),
                     wood);

@@ -67,7 +67,7 @@ public sealed class LightVolume
         for (int dz = -4; dz <= 4; dz++) for (int dx = -4; dx <= 4; dx++) if (w.TryGetChunk(new ChunkPos(cc.X + dx, cc.Z + dz), out _)) loaded++;
         if (_working || !(Dirty || moved || loaded != _chunks)) return;
         Dirty = false; _working = true; _center = cam; _chunks = loaded;
-        var origin = new Vector3(MathF.Floor(cam.X) - SX / 2, Math.Clamp(MathF.Floor(cam.Y) - SY / 2, 0, 256 - SY), MathF.Floor(cam.Z) - SZ / 2);
+        var origin = new Vector3(MathF.Floor(cam.X) - SX / 2, Math.Clamp(MathF.Floor(cam.Y) - SY / 2, 0, Chunk.Height - SY), MathF.Floor(cam.Z) - SZ / 2);
         Task.Run(() => { try { _ready = new Snap(Fill(w, origin), origin); } finally { _working = false; } });
     }
 

@@ -143,7 +143,7 @@ public sealed partial class MobManager
             return;
         }
         ushort top = w.GetBlock(x, sy, z);
-        if (top is 5 or 33 || !Blocks.IsSolid(top) || Blocks.IsLeaves(top)) return;
+        if (top is Blocks.Water or Blocks.Lava || !Blocks.IsSolid(top) || Blocks.IsLeaves(top)) return;
         var at = new Vector3(x + 0.5f, sy + 1.02f, z + 0.5f);
         var biome = w.Gen.Column(x, z).biome;
         if (night && KingAllowed && King == null && !_kingNight && _rng.NextDouble() < 0.03) { _kingNight = true; SpawnKing(at); return; }
@@ -346,7 +346,7 @@ public sealed partial class MobManager
         {
             int y = (int)MathF.Floor(m.Pos.Y) + dy;
             var b = w.GetBlock(x, y, z);
-            if (b is 2 or 3 or 4 or 15 or 16 or 44 || Blocks.IsLeaves(b)) { w.SetBlock(x, y, z, 0, true); Eating?.Invoke(m); return; }
+            if (b is Blocks.Dirt or Blocks.Grass or Blocks.Sand or Blocks.Gravel or Blocks.Snow or 44 || Blocks.IsLeaves(b)) { w.SetBlock(x, y, z, 0, true); Eating?.Invoke(m); return; }
         }
     }
 
@@ -609,11 +609,11 @@ public sealed partial class MobManager
         if (!Fits(w, m.Pos, hw, m.H)) { m.Pos.Y = MathF.Floor(m.Pos.Y) + 1.01f; return; }   // climbs out of a block it is caught in
         bool fly = m.Kind == MobKind.Bat;
         ushort feet = w.GetBlock(fx, (int)MathF.Floor(m.Pos.Y + 0.3f), fz);
-        if (feet == 33) { m.Burn = MathF.Max(m.Burn, 3); m.Health -= 4 * dt; }
-        if (feet == 5) m.Burn = 0;
+        if (feet == Blocks.Lava) { m.Burn = MathF.Max(m.Burn, 3); m.Health -= 4 * dt; }
+        if (feet == Blocks.Water) m.Burn = 0;
         float vy = m.Vel.Y;
         if (fly) m.Vel *= MathF.Max(0, 1 - 3 * dt);
-        else if (feet == 5) m.Vel.Y = MathF.Min(m.Vel.Y + 30 * dt, 1.6f);   // float up and paddle
+        else if (feet == Blocks.Water) m.Vel.Y = MathF.Min(m.Vel.Y + 30 * dt, 1.6f);   // float up and paddle
         else m.Vel.Y = MathF.Max(m.Vel.Y - 22 * dt, -40);
         float fr = MathF.Max(0, 1 - (m.Grounded ? 8 : 1) * dt);
         m.Vel.X *= fr; m.Vel.Z *= fr;
@@ -638,7 +638,7 @@ public sealed partial class MobManager
         {
             m.Stuck += dt;
             // Hop a one-block step, or climb out of water.
-            if (!fly && (m.Grounded || feet == 5) && Fits(w, m.Pos + new Vector3(0, 1.1f, 0), hw, m.H)) m.Vel.Y = feet == 5 ? 4f : 7.5f;
+            if (!fly && (m.Grounded || feet == Blocks.Water) && Fits(w, m.Pos + new Vector3(0, 1.1f, 0), hw, m.H)) m.Vel.Y = feet == Blocks.Water ? 4f : 7.5f;
         }
         else m.Stuck = 0;
     }
@@ -704,8 +704,8 @@ public sealed partial class MobManager
             int x = (int)MathF.Floor(m.Pos.X), z = (int)MathF.Floor(m.Pos.Z);
             if (!w.TryGetChunk(ChunkPos.Of(x, z), out _)) continue;
             ushort at = w.GetBlock(x, (int)MathF.Floor(m.Pos.Y + 0.1f), z);
-            if (at == 33 && c.Fuel <= 0) c.Fuel = 15;   // lava sets it alight
-            if (at == 5) c.Fuel = 0;
+            if (at == Blocks.Lava && c.Fuel <= 0) c.Fuel = 15;   // lava sets it alight
+            if (at == Blocks.Water) c.Fuel = 0;
             if (c.Fuel > 0 && (c.Fuel -= dt) <= 0) { Corpses.RemoveAt(i); continue; }   // burnt to nothing
             if (Blocks.IsSolid(at)) { m.Pos.Y = MathF.Floor(m.Pos.Y + 0.1f) + 1; m.Vel.Y = 0; continue; }
             if (Blocks.IsSolid(w.GetBlock(x, (int)MathF.Floor(m.Pos.Y - 0.02f), z))) { m.Vel.Y = 0; continue; }
@@ -776,7 +776,7 @@ public sealed partial class MobManager
         MobKind.Chicken => (i < 3 ? Items.Feather : Items.RawLeg, 1),
         MobKind.Spider => (Items.String, 1),
         MobKind.Snake or MobKind.Bat => (Items.Leather, 1),
-        MobKind.Golem => ((ushort)1, 2),
+        MobKind.Golem => (Blocks.Stone, 2),
         _ => (i == 0 ? Items.RawMeat : Items.RawLeg, 1),
     };
     static List<(ushort Item, int Count)> BodyLoot(Mob m) => m.Kind switch

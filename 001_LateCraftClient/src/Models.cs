@@ -339,7 +339,7 @@ public static class Models
                 Box(v, torsoM, new Vector3(0.52f, 0.03f, 0.27f), new Vector3(0, 0.015f, 0), shirt * 0.55f);
                 Box(v, torsoM, new Vector3(0.14f, 0.08f, 0.02f), new Vector3(0.05f, 0.62f, -0.13f), olive);
             }
-            if ((skin.Extras & 16) != 0)
+            if ((skin.Extras & Skin.Backpack) != 0)
             {
                 Box(v, torsoM, new Vector3(0.40f, 0.50f, 0.18f), new Vector3(0f, 0.42f, 0.21f), new Vector3(0.42f, 0.30f, 0.16f));
                 Box(v, torsoM, new Vector3(0.30f, 0.16f, 0.06f), new Vector3(0f, 0.30f, 0.31f), new Vector3(0.35f, 0.24f, 0.12f));
@@ -456,7 +456,7 @@ public static class Models
                         Box(v, headM, new Vector3(0.02f, 0.02f, 0.30f), new Vector3(ey > 0 ? 0.27f : -0.27f, 0.30f, -0.12f), rim);
                     }
                 }
-                if ((skin.Extras & 8) != 0)
+                if ((skin.Extras & Skin.Cap) != 0)
                 {
                     var red = Vector3.Lerp(shirt, new Vector3(.6f, .1f, .1f), 0.35f);
                     Box(v, headM, new Vector3(0.6f, 0.15f, 0.6f), new Vector3(0f, 0.53f, 0), red);
@@ -515,7 +515,7 @@ public static class Models
                     if (parka) Box(v, limbM, new Vector3(0.27f, 0.54f, 0.27f), new Vector3(0, 0.085f, 0), Vector3.Lerp(shirt, new Vector3(.33f, .36f, .22f), 0.65f));
                     if (techwear) Box(v, limbM, new Vector3(0.27f, 0.03f, 0.27f), new Vector3(0f, -0.20f, 0), shirt * 0.55f);
                     if (sweater) Box(v, limbM, new Vector3(0.01f, 0.012f, 0.12f), new Vector3(sd * 0.126f, -0.28f, 0), rust);
-                    if (sd == -1 && (skin.Extras & 4) != 0)
+                    if (sd == -1 && (skin.Extras & Skin.Watch) != 0)
                     {
                         Box(v, limbM, new Vector3(0.27f, 0.06f, 0.27f), new Vector3(0f, -0.17f, 0), new Vector3(.1f, .1f, .12f));
                         Box(v, limbM, new Vector3(0.02f, 0.08f, 0.10f), new Vector3(-0.14f, -0.17f, 0), new Vector3(.8f, .82f, .85f));
@@ -711,7 +711,7 @@ public static class Models
             var ambm = Matrix4x4.CreateRotationX(-MathF.PI / 4) * Matrix4x4.CreateRotationZ(-.25f)
                 * Matrix4x4.CreateTranslation(0f, 0, 0.1f * charge)
                 * Matrix4x4.CreateTranslation(new Vector3(0.09f, -0.07f, -0.62f) * aim) * hm * camToRel;
-            ItemSprites.Extrude(v, ambm, 343, 0.011f, 0.02f, 1); // 343: the arrow sprite
+            ItemSprites.Extrude(v, ambm, Items.IronArrow, 0.011f, 0.02f, 1); // the arrow sprite
             return;
         }
         else
@@ -856,18 +856,17 @@ public static class Models
         if (d is null) return;
         if (d.Kind != ItemKind.Block && ItemSprites.Has(id))
         {
-            // These ids take the tool grip; 345 and 346 take the heavier pose.
+            // These ids take the tool grip; legs, raw and cooked, take the heavier pose.
             bool gripped = d.Kind is ItemKind.Tool or ItemKind.Axe
-                || id is 256 or 296, heavier = id is 345 or 346;
+                || id is Items.Stick or Items.Feather, heavier = id is Items.RawLeg or Items.CookedLeg;
             if (heavier)
             {
                 // stood upright first, then leaned over so the head faces forward
-                float a = LegTurn;
                 var hm = Matrix4x4.CreateTranslation(
-                        -.3f * (firstPerson ? 1f : 1.2f),
-                        -.3f * (firstPerson ? 1f : 1.2f), 0)
+                        LegX * (firstPerson ? 1f : 1.2f),
+                        LegY * (firstPerson ? 1f : 1.2f), 0)
                     * Matrix4x4.CreateRotationX(MathF.PI * -45 / 180)
-                    * Matrix4x4.CreateRotationZ(MathF.PI + a)
+                    * Matrix4x4.CreateRotationZ(MathF.PI + LegTurn)
                     * Matrix4x4.CreateRotationZ(roll)
                     * Matrix4x4.CreateRotationX(firstPerson ? 0.05f : 0.3f)
                     * Matrix4x4.CreateTranslation(0, 0, firstPerson ? 0 : .02f) * hand;
@@ -939,14 +938,14 @@ public static class Models
         if (d.Kind == ItemKind.Food)
         {
             var bm = Matrix4x4.CreateTranslation(0, -.02f, -.1f) * hand;
-            if (id == 280) // round, with stem and leaf
+            if (id == Items.Apple) // round, with stem and leaf
             {
                 Box(v, bm, new Vector3(0.16f, 0.15f, 0.16f), Vector3.Zero, itemColor);
                 Box(v, bm, new Vector3(0.12f, 0.17f, 0.12f), Vector3.Zero, itemColor * .9f);
                 Box(v, bm, new Vector3(0.02f, 0.06f, 0.02f), new Vector3(0f, 0.1f, 0f), handleColor);
                 Box(v, bm, new Vector3(0.06f, 0.015f, 0.035f), new Vector3(0.035f, .115f, 0f), new Vector3(0.15f, 0.4f, 0.08f));
             }
-            else if (id == 281) // a loaf with a lighter top
+            else if (id == Items.Bread) // a loaf with a lighter top
             {
                 Box(v, bm, new Vector3(0.14f, 0.1f, 0.3f), Vector3.Zero, itemColor);
                 Box(v, bm, new Vector3(0.12f, 0.03f, 0.26f), new Vector3(0f, 0.055f, 0f), itemColor * 1.25f);
@@ -960,16 +959,16 @@ public static class Models
         else if (d.Kind == ItemKind.Material)
         {
             var bm = Matrix4x4.CreateTranslation(0, -.02f, -.1f) * hand;
-            if (id == 256) Box(v, m, new Vector3(0.04f, 0.4f, 0.04f), new Vector3(0, .12f, 0), handleColor);
-            else if (id == 296) Box(v, m, new Vector3(0.08f, 0.32f, 0.015f), new Vector3(0, .12f, 0), itemColor);
-            else if (id == 295) Box(v, bm, new Vector3(.22f, 0.02f, .2f), Vector3.Zero, itemColor);
-            else if (id is 273 or 274 or 275) Box(v, bm, new Vector3(.1f, .07f, .22f), Vector3.Zero, itemColor);
+            if (id == Items.Stick) Box(v, m, new Vector3(0.04f, 0.4f, 0.04f), new Vector3(0, .12f, 0), handleColor);
+            else if (id == Items.Feather) Box(v, m, new Vector3(0.08f, 0.32f, 0.015f), new Vector3(0, .12f, 0), itemColor);
+            else if (id == Items.Leather) Box(v, bm, new Vector3(.22f, 0.02f, .2f), Vector3.Zero, itemColor);
+            else if (id is Items.IronIngot or Items.CopperIngot or Items.GoldIngot) Box(v, bm, new Vector3(.1f, .07f, .22f), Vector3.Zero, itemColor);
             else Box(v, bm, new Vector3(.12f, .11f, .12f), Vector3.Zero, itemColor);
         }
         else switch (d.Tool)
             {
                 case ToolKind.Sword:
-                    if (id is 293 or 297) // short blade
+                    if (id is Items.Hammer or Items.StoneHammer) // short blade
                     {
                         Box(v, m, new Vector3(.05f, .6f, .05f), new Vector3(0, .2f, 0), handleColor);
                         Box(v, m, new Vector3(.24f, .14f, .14f), new Vector3(0, .5f, 0), itemColor);
@@ -989,18 +988,18 @@ public static class Models
                     Box(v, m, new Vector3(.18f, .22f, .04f), new Vector3(0, .6f, 0), itemColor);
                     break;
                 case ToolKind.Pick:
-                    if (id is 269 or 270) // long shaft, small head
+                    if (id is Items.Spear or Items.IronSpear) // long shaft, small head
                     {
                         Box(v, m, new Vector3(.05f, 1.5f, .05f), new Vector3(0, .45f, 0), handleColor);
                         Box(v, m, new Vector3(.08f, .22f, .04f), new Vector3(0, 1.28f, 0), itemColor);
                     }
-                    else if (id == 291)
+                    else if (id == Items.Knife)
                     {
                         Box(v, m, new Vector3(.05f, .14f, .05f), new Vector3(0, .04f, 0),
                             new Vector3(.15f, .1f, .06f));
                         Box(v, m, new Vector3(.05f, .24f, .015f), new Vector3(.01f, .22f, 0), itemColor);
                     }
-                    else if (id == 292)
+                    else if (id == Items.Machete)
                     {
                         Box(v, m, new Vector3(.06f, .18f, .06f), new Vector3(0, .05f, 0),
                             new Vector3(.12f, .08f, .05f));

@@ -683,9 +683,9 @@ public sealed class NetClient : INetEventListener
                 bool drop = r.RawData[r.Position - 1] == (byte)Msg.ChestDrop;
                 int cx = r.GetInt(), cy = r.GetInt(), cz = r.GetInt();
                 int n = r.GetInt();
-                var slots = new ItemStack[27];
-                // Every announced entry is read, even past 27, so the reader stays aligned.
-                // Entries beyond 27 are dropped and missing ones stay default.
+                var slots = new ItemStack[ContainerStore.ChestSlots];
+                // Every announced entry is read, even past ChestSlots, so the reader stays aligned.
+                // Entries beyond it are dropped and missing ones stay default.
                 for (int k = 0; k < n; k++)
                 {
                     var it = Enchants.Read(r);

@@ -19,7 +19,7 @@ public class BlocksTests
         // registry tiles stay in the free atlas slots, one look each
         Assert.All(Blocks.Arts, a => Assert.InRange(a.Tile, 76, 255));
         Assert.Equal(Blocks.Arts.Count, Blocks.Arts.Select(a => a.Tile).Distinct().Count());
-        Assert.Null(Items.Get(14));
+        Assert.Null(Items.Get(Blocks.Bedrock));
         Assert.Null(Items.Get(Blocks.VegOf(0, 2)));
         Assert.Null(Items.Get(Blocks.StairOf(1, 2)));
         Assert.Equal("Wooden stairs", Items.Get(Blocks.StairOf(0, 0))!.Name);
