@@ -19,13 +19,13 @@ public sealed partial class Game
         _ui.Rect(0, 0, _ui.W, _ui.H, new Vector4(0.06f, 0.08f, 0.13f, 1));
         Title(T("Servere", "Servers", "Server"));
         float s = _ui.Scale, bw = 560 * s, bh = 44 * s, cx = (_ui.W - bw) / 2, y = _ui.H * 0.3f;
-        if (_lp.LoadingServers)
+        if (_jalteTro.LoadingServers)
         {
             _ui.TextCentered(T("Henter …", "Loading …", "Lade …"), _ui.W / 2, y, 18 * s, new Vector4(1, 1, 1, 0.7f));
         }
 
         // An empty server list falls back to one official entry with no player count.
-        var list = _lp.Servers.Count > 0 ? _lp.Servers : new List<(string, string, int?, bool)>
+        var list = _jalteTro.Servers.Count > 0 ? _jalteTro.Servers : new List<(string, string, int?, bool)>
         {
             ("LateCraft Official", "playhub.example:25600", null, true)
         };
@@ -39,12 +39,12 @@ public sealed partial class Game
             }
             y += bh * 1.12f;
         }
-        if (_lp.Status != "") _ui.TextCentered(_lp.Status, _ui.W / 2, y + 8 * s, 15 * s, new Vector4(1, 0.8f, 0.5f, 1));
+        if (_jalteTro.Status != "") _ui.TextCentered(_jalteTro.Status, _ui.W / 2, y + 8 * s, 15 * s, new Vector4(1, 0.8f, 0.5f, 1));
         _ui.TextCentered(T("Egen server? Lej den på playhub.example/latecraft.php eller kør latecraft-server selv.",
                            "Your own server? Rent it at playhub.example/latecraft.php or run latecraft-server yourself.",
                            "Eigener Server? Miete ihn auf playhub.example/latecraft.php."),
             _ui.W / 2, _ui.H - 130 * s, 14 * s, new Vector4(1, 1, 1, 0.55f));
-        if (_ui.Button(T("Opdater", "Refresh", "Aktualisieren"), cx, _ui.H - 90 * s, bw * 0.48f, bh)) _lp.RefreshServers();
+        if (_ui.Button(T("Opdater", "Refresh", "Aktualisieren"), cx, _ui.H - 90 * s, bw * 0.48f, bh)) _jalteTro.RefreshServers();
         if (_ui.Button(T("Tilbage", "Back", "Zurück"), cx + bw * 0.52f, _ui.H - 90 * s, bw * 0.48f, bh)) _screen = Screen.Menu;
     }
 
@@ -54,9 +54,9 @@ public sealed partial class Game
         _ui.Rect(0, 0, _ui.W, _ui.H, new Vector4(0.06f, 0.08f, 0.13f, 1));
         Title(T("Log ind med Playhub", "Log in with Playhub", "Mit Playhub anmelden"));
         float s = _ui.Scale;
-        if (_lp.Code != "")
-            _ui.TextCentered(_lp.Code, _ui.W / 2, _ui.H * 0.38f, 64 * s, new Vector4(1, 0.85f, 0.4f, 1));
-        _ui.TextCentered(_lp.Status, _ui.W / 2, _ui.H * 0.52f, 18 * s, new Vector4(1, 1, 1, 0.85f));
+        if (_jalteTro.Code != "")
+            _ui.TextCentered(_jalteTro.Code, _ui.W / 2, _ui.H * 0.38f, 64 * s, new Vector4(1, 0.85f, 0.4f, 1));
+        _ui.TextCentered(_jalteTro.Status, _ui.W / 2, _ui.H * 0.52f, 18 * s, new Vector4(1, 1, 1, 0.85f));
         if (_guest)
         {
             _ui.TextCentered(T("Spiller 2: åbn playhub.example/latecraft.php på din telefon (eller i et privat browservindue),",
@@ -69,8 +69,8 @@ public sealed partial class Game
                 _ui.W / 2, _ui.H * 0.61f, 16 * s, new Vector4(0.6f, 0.8f, 1f, 0.9f));
             if (_coopMsg != "") _ui.TextCentered(_coopMsg, _ui.W / 2, _ui.H * 0.68f, 17 * s, new Vector4(1, 0.6f, 0.5f, 1));
         }
-        else if (_lp.LinkUrl != "")
-            _ui.TextCentered(_lp.LinkUrl, _ui.W / 2, _ui.H * 0.57f, 15 * s, new Vector4(0.6f, 0.8f, 1f, 0.8f));
+        else if (_jalteTro.LinkUrl != "")
+            _ui.TextCentered(_jalteTro.LinkUrl, _ui.W / 2, _ui.H * 0.57f, 15 * s, new Vector4(0.6f, 0.8f, 1f, 0.8f));
         // The greeting uses the stored account, so it is not shown to the guest.
         if (_set.LcToken != "" && !_guest)
             _ui.TextCentered(T("Velkommen, ", "Welcome, ", "Willkommen, ") + _set.Name + "!", _ui.W / 2, _ui.H * 0.64f, 24 * s, new Vector4(0.6f, 1, 0.6f, 1));
@@ -160,11 +160,11 @@ public sealed partial class Game
     {
         // The guest uses the host's window, so its settings must not change it.
         if (_guest) return; // gæst arver værtens vindue
-        int hz = ClipFrames;
-        try { hz = _win.Monitor?.VideoMode.RefreshRate ?? ClipFrames; } catch {}
+        int hz = 60;
+        try { hz = _win.Monitor?.VideoMode.RefreshRate ?? 60; } catch {}
         _win.VSync = _set.VSync;
         // A cap of 0 with VSync leaves pacing to the swap. Without VSync the frame rate is held to
-        // the monitor's refresh rate, or to ClipFrames when that rate cannot be read.
+        // the monitor's refresh rate, or to 60 when that rate cannot be read.
         _win.FramesPerSecond = _set.FpsCap > 0 ? _set.FpsCap : (_set.VSync ? 0 : hz); // loft uden VSync
         switch (_set.WindowMode)
         {

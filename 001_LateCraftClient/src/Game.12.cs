@@ -189,25 +189,25 @@ public sealed partial class Game
               else if (i == 2) _set.Shirt = _skinColor; else _set.Pants = _skinColor; }
         }
         // Hårstil + udseende.
-        float bx2 = base2 + 96 * s;
+        float hairRowY = base2 + 96 * s;
         string[] hairStyles = { T("kort", "short", "kurz"), T("langt", "long", "lang"), T("skaldet", "bald", "Glatze"),
                                  T("hanekam", "mohawk", "Irokese"), T("hestehale", "ponytail", "Pferdeschwanz") };
-        if (_ui.Button(T("Hår: ", "Hair: ", "Haare: ") + hairStyles[(_set.SkinStyle & 15) % 5], px0, bx2, pw, 30 * s, true))
+        if (_ui.Button(T("Hår: ", "Hair: ", "Haare: ") + hairStyles[(_set.SkinStyle & 15) % 5], px0, hairRowY, pw, 30 * s, true))
             _set.SkinStyle = (_set.SkinStyle & 16) | (((_set.SkinStyle & 15) + 1) % 5); // bit 16 = min egen tegning
-        float opw = pw / 2f - 2 * s, bodyX = bx2 + 72 * s;
+        float opw = pw / 2f - 2 * s, bodyRowY = hairRowY + 72 * s;
         string[] builds = { T("2 blokke", "2 blocks", "2 Blöcke"), T("1 blok", "1 block", "1 Block"), T("3 blokke", "3 blocks", "3 Blöcke") };
         string[] builds2 = { T("normal", "normal", "normal"), T("tynd", "thin", "dünn"), T("kraftig", "broad", "kräftig") };
         string[] outfits = { T("normalt", "plain", "normal"), T("overlevelse", "survival", "Überleben"), T("slidt", "worn", "abgenutzt"), T("skrammer", "scratched", "Kratzer") };
         string[] shoes = { T("sko", "shoes", "Schuhe"), T("støvler", "boots", "Stiefel"), T("sneakers", "trainers", "Turnschuhe") };
         // Each read applies % 3 (or % 4), so an out-of-range stored value still shows a valid
         // label.
-        if (_ui.Button(T("Højde: ", "Height: ", "Größe: ") + builds[_set.SkinSize % 3], px0, bodyX, opw, 30 * s, true))
+        if (_ui.Button(T("Højde: ", "Height: ", "Größe: ") + builds[_set.SkinSize % 3], px0, bodyRowY, opw, 30 * s, true))
             _set.SkinSize = (_set.SkinSize + 1) % 3;
-        if (_ui.Button(T("Krop: ", "Build: ", "Körper: ") + builds2[_set.SkinBuild % 3], px0 + opw + 4 * s, bodyX, opw, 30 * s, true))
+        if (_ui.Button(T("Krop: ", "Build: ", "Körper: ") + builds2[_set.SkinBuild % 3], px0 + opw + 4 * s, bodyRowY, opw, 30 * s, true))
             _set.SkinBuild = (_set.SkinBuild + 1) % 3;
-        if (_ui.Button(T("Tøj: ", "Clothes: ", "Kleidung: ") + outfits[_set.SkinOutfit % 4], px0, bodyX + 36 * s, opw, 30 * s, true))
+        if (_ui.Button(T("Tøj: ", "Clothes: ", "Kleidung: ") + outfits[_set.SkinOutfit % 4], px0, bodyRowY + 36 * s, opw, 30 * s, true))
             _set.SkinOutfit = (_set.SkinOutfit + 1) % 4;
-        if (_ui.Button(T("Fødder: ", "Feet: ", "Füße: ") + shoes[_set.SkinShoes % 3], px0 + opw + 4 * s, bodyX + 36 * s, opw, 30 * s, true))
+        if (_ui.Button(T("Fødder: ", "Feet: ", "Füße: ") + shoes[_set.SkinShoes % 3], px0 + opw + 4 * s, bodyRowY + 36 * s, opw, 30 * s, true))
             _set.SkinShoes = (_set.SkinShoes + 1) % 3;
         // Ekstra-tilbehør som fri bitmask.
         string[] extras = { T("Briller", "Glasses", "Brille"), T("Solbriller", "Sunglasses", "Sonnenbrille"), T("Ur", "Watch", "Uhr"),
@@ -217,7 +217,7 @@ public sealed partial class Game
         {
             int mask = 1 << i;
             bool on = (_set.SkinExtras & mask) != 0;
-            float ex = px0 + (i % 3) * (extW + 4 * s), ey = bodyX + 72 * s + (i / 3) * 36 * s;
+            float ex = px0 + (i % 3) * (extW + 4 * s), ey = bodyRowY + 72 * s + (i / 3) * 36 * s;
             bool clicked = _ui.Button(extras[i], ex, ey, extW, 30 * s, true);
             if (on)
             {
@@ -238,7 +238,7 @@ public sealed partial class Game
             _ui.TextCentered(_set.SkinSize % 3 == 1 ? T("Lille: kommer gennem 1 blok høje huller", "Small: fits through 1-block gaps", "Klein: passt durch 1-Block-Lücken")
                                                     : T("Høj: skal bruge 3 blokke over hovedet", "Tall: needs 3 blocks of room", "Groß: braucht 3 Blöcke Platz"),
                 W * 0.7f + W * 0.27f / 2f, H - 70 * s, 14f * s, new Vector4(1f, 0.85f, 0.4f, 0.9f));
-        if (_ui.Button(T("Ansigt: ", "Face: ", "Gesicht: ") + ((_set.SkinStyle & 16) != 0 ? T("kun min tegning", "only my drawing", "nur meins") : T("standard + min tegning", "standard + my drawing", "Standard + meins")), px0, bx2 + 36 * s, pw, 30 * s, true))
+        if (_ui.Button(T("Ansigt: ", "Face: ", "Gesicht: ") + ((_set.SkinStyle & 16) != 0 ? T("kun min tegning", "only my drawing", "nur meins") : T("standard + min tegning", "standard + my drawing", "Standard + meins")), px0, hairRowY + 36 * s, pw, 30 * s, true))
             _set.SkinStyle ^= 16;
         // Figur-rude til højre; træk = drejer figuren.
         float pvX = W * 0.7f, pvSize = W * 0.27f, pvTop = 60 * s;
@@ -370,9 +370,8 @@ public sealed partial class Game
     void Scoreboard()
     {
         float s = _ui.Scale;
-        float scW = _ui.W;
         float boardW = 520 * s, rowH = 30 * s;
-        float x = (scW - boardW) / 2f, y = 70 * s;
+        float x = (_ui.W - boardW) / 2f, y = 70 * s;
         var rows = new List<(string, string)> { (_set.Name + " (" + T("dig", "you", "du") + ")", (_net != null ? $"{_net.Ping} ms · " : "") + T($"{_kills} drab · {_deaths} døde · niveau {XpLevel}", $"{_kills} kills · {_deaths} deaths · level {XpLevel}", $"{_kills} Kills · {_deaths} Tode · Stufe {XpLevel}")) };
         if (_live) rows[0] = (rows[0].Item1 + "  [LIVE]", rows[0].Item2);
         if (_net != null)

@@ -19,34 +19,34 @@ public sealed partial class Game
         _ui.Rect(0, 0, _ui.W, _ui.H, new(0, 0, 0, 0.55f));
         _ui.Rect(x, y, w, h, new(0.07f, 0.09f, 0.14f, 0.98f));
         _ui.Frame(x, y, w, h, 2 * s, new(1, 0.8f, 0.35f, 0.7f));
-        _ui.TextCentered(T("Ny version: ", "New version: ", "Neue Version: ") + _lp.NewVersion, x + w / 2, y + 18 * s, 26 * s, gold);
+        _ui.TextCentered(T("Ny version: ", "New version: ", "Neue Version: ") + _jalteTro.NewVersion, x + w / 2, y + 18 * s, 26 * s, gold);
         _ui.TextCentered(T("Du har ", "You have ", "Du hast ") + "1.48.5", x + w / 2, y + 54 * s, 16 * s, dim);
-        float pr = _lp.UpdateProgress;
+        float pr = _jalteTro.UpdateProgress;
         // A progress of 0 or more with no saved path means a download is running. Reaching 1
         // switches the label to installing.
-        if (pr >= 0 && _lp.UpdateDone == "")
+        if (pr >= 0 && _jalteTro.UpdateDone == "")
         {
             _ui.TextCentered(pr >= 1 ? T("Installerer – spillet starter igen om lidt …", "Installing — the game restarts in a moment …", "Installiere …") : T("Henter … ", "Downloading … ", "Lade … ") + (int)(pr * 100) + " %", x + w / 2, y + 100 * s, 18 * s, white);
             _ui.Rect(x + 30 * s, y + 140 * s, w - 60 * s, 18 * s, new(0.2f, 0.22f, 0.28f, 1));
             _ui.Rect(x + 30 * s, y + 140 * s, (w - 60 * s) * Math.Clamp(pr, 0f, 1f), 18 * s, new(0.35f, 0.85f, 0.45f, 1));
             return;
         }
-        if (_lp.UpdateDone != "")
+        if (_jalteTro.UpdateDone != "")
         {
-            _ui.TextCentered(T("Gemt i: ", "Saved in: ", "Gespeichert: ") + _lp.UpdateDone, x + w / 2, y + 100 * s, 14 * s, white);
+            _ui.TextCentered(T("Gemt i: ", "Saved in: ", "Gespeichert: ") + _jalteTro.UpdateDone, x + w / 2, y + 100 * s, 14 * s, white);
             // Setting progress back to -1 returns the dialog to the platform choice next time it
             // opens.
-            if (_ui.Button("OK", x + w / 2 - 80 * s, y + h - 56 * s, 160 * s, 40 * s)) { _updOpen = false; _lp.UpdateDone = ""; _lp.UpdateProgress = -1; }
+            if (_ui.Button("OK", x + w / 2 - 80 * s, y + h - 56 * s, 160 * s, 40 * s)) { _updOpen = false; _jalteTro.UpdateDone = ""; _jalteTro.UpdateProgress = -1; }
             return;
         }
         _ui.TextCentered(T("Til hvilken computer?", "For which computer?", "Für welchen Computer?"), x + w / 2, y + 88 * s, 16 * s, white);
         float bw = (w - 80 * s) / 2;
         if (_ui.Button((_updWindows ? "> " : "") + "Windows", x + 30 * s, y + 114 * s, bw, 38 * s)) _updWindows = true;
         if (_ui.Button((!_updWindows ? "> " : "") + "Linux", x + 50 * s + bw, y + 114 * s, bw, 38 * s)) _updWindows = false;
-        if (_lp.UpdateError != "") _ui.TextCentered(T("Fejl: ", "Error: ", "Fehler: ") + _lp.UpdateError, x + w / 2, y + 162 * s, 13 * s, new(1f, 0.5f, 0.4f, 1f));
+        if (_jalteTro.UpdateError != "") _ui.TextCentered(T("Fejl: ", "Error: ", "Fehler: ") + _jalteTro.UpdateError, x + w / 2, y + 162 * s, 13 * s, new(1f, 0.5f, 0.4f, 1f));
         // The callback only flags the restart. The restart itself happens wherever
         // _restartForUpdate is read.
-        if (_ui.Button(T("Opdater nu", "Update now", "Jetzt aktualisieren"), x + 30 * s, y + h - 62 * s, bw, 44 * s)) _lp.DownloadUpdate(_updWindows, () => _restartForUpdate = true);
+        if (_ui.Button(T("Opdater nu", "Update now", "Jetzt aktualisieren"), x + 30 * s, y + h - 62 * s, bw, 44 * s)) _jalteTro.DownloadUpdate(_updWindows, () => _restartForUpdate = true);
         if (_ui.Button(T("Senere", "Later", "Später"), x + 50 * s + bw, y + h - 62 * s, bw, 44 * s)) _updOpen = false;
     }
 

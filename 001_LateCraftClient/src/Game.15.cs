@@ -383,7 +383,7 @@ public sealed partial class Game
     {
         _screen = Screen.Login;
         _coopMsg = sameAccount ? T("Det var spiller 1's konto – log ind med en anden JalteTro-konto.", "That was player 1's account — log in with another JalteTro account.", "Das war das Konto von Spieler 1 – bitte ein anderes.") : "";
-        _lp.Login((tok, name) => { _set.LcToken = tok; _set.Name = name; _set.Save(); _coopJoinPending = true; }, false);
+        _jalteTro.Login((tok, name) => { _set.LcToken = tok; _set.Name = name; _set.Save(); _coopJoinPending = true; }, false);
     }
 
     void StartCoop()
@@ -428,7 +428,7 @@ public sealed partial class Game
 
     void Shutdown()
     {
-        if (_live) { _live = false; _lp.LiveStop(_set.LcToken, true); }
+        if (_live) { _live = false; _jalteTro.LiveStop(_set.LcToken, true); }
         // Saves the player only when a world is loaded; errors are ignored so teardown continues.
         try { if (_net != null && _world != null) _net.Goodbye(SaveMe().ToJson()); else _net?.Stop(); } catch { }
         _net = null;

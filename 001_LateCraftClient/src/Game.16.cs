@@ -239,7 +239,7 @@ public sealed partial class Game
             _ui.Text(T("Tjent denne time: ", "Earned this hour: ", "Diese Stunde: ") + $"{hour}/{cap}" + T(" mønter · i alt: ", " coins · in all: ", " Münzen · gesamt: ") + total, px + 20 * us, ly2, 16 * us, gold2);
             // Integer division drops the remainder, and +1 keeps the text from showing 0 while
             // time remains.
-            if (changeIn > 0) _ui.Text(T("Du kan skifte job om ", "You can change job in ", "Jobwechsel in ") + (changeIn / ClipFrames + 1) + " min.", px + 20 * us, ly2 + 26 * us, 14 * us, dim2);
+            if (changeIn > 0) _ui.Text(T("Du kan skifte job om ", "You can change job in ", "Jobwechsel in ") + (changeIn / 60 + 1) + " min.", px + 20 * us, ly2 + 26 * us, 14 * us, dim2);
             _ui.Text(T("Kun blokke som verden selv har lagt tæller – ikke dem, nogen har sat.", "Only blocks the world put there count — not ones someone placed.", "Nur Blöcke der Welt zählen."), px + 20 * us, ly2 + 50 * us, 13 * us, dim2);
         }
     }
@@ -273,12 +273,12 @@ public sealed partial class Game
     }
     private void WireShared()
     {
-        var n = _net!;
+        var net = _net!;
         // Drops are announced only once the server has given us an id.
         _drops.OnMade = d => { if (_net != null && _net.MyId > 0) _net.SendDropAdd(d.Id, d.Pos, d.Vel, d.Stack); };
         _drops.OnTake = d => _net?.SendDropTake(d.Id);
-        n.OnDropAdd = (id, p, v, st) => _drops.AddRemote(id, p, v, st);
-        n.OnDropTaken = (id, who, st) =>
+        net.OnDropAdd = (id, p, v, st) => _drops.AddRemote(id, p, v, st);
+        net.OnDropTaken = (id, who, st) =>
         {
             _drops.Taken(id);
             // Everyone removes the drop, but only the taker gets the stack. Id 0 never counts as a
@@ -321,7 +321,7 @@ public sealed partial class Game
         // Only creatures we own report that they are gone.
         _mobs.Gone += (m, died) => { if (_net != null && !m.Remote) _net.SendMobGone(m.NetId, died, m.Pos); };
 
-        n.OnMobBite = (id, zt) =>
+        net.OnMobBite = (id, zt) =>
         {
             var attacker = _mobs.Mobs.FirstOrDefault(x => x.NetId == id);
             // Bite damage by ZType: 3 gives 6, 2 gives 2, anything else gives 3.
@@ -336,7 +336,7 @@ public sealed partial class Game
                 _me.Vel += away + new Vector3(0, 3, 0);
             }
         };
-        n.OnMobHit = (id, dmg, from, cut) =>
+        net.OnMobHit = (id, dmg, from, cut) =>
         {
             // Only a creature we run ourselves takes the hit. Its drops are made here by its
             // owner.
@@ -346,7 +346,7 @@ public sealed partial class Game
             foreach (var (item, cnt) in _mobs.Hit(m, dmg, from, cut))
                 if (cnt > 0) _drops.Add(m.Pos + new Vector3(0, .5f, 0), item, cnt, 2.5f);
         };
-        n.OnMobGone = (id, died, at) =>
+        net.OnMobGone = (id, died, at) =>
         {
             var m = _mobs.Mobs.FirstOrDefault(x => x.NetId == id && x.Remote);
             if (m == null) return;
@@ -354,11 +354,11 @@ public sealed partial class Game
             m.Pos = at;
             if (died) _mobs.Die(m); else _mobs.Mobs.Remove(m);
         };
-        n.OnMobStates = (raw, n) =>
+        net.OnMobStates = (raw, count) =>
         {
             // Adopt the host's herd: spawn the ones we do not have yet, and follow
             // them until it says they are gone.
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < count; i++)
             {
                 // Each creature state is a fixed 25-byte record: id int32 at 0, kind at 4, X/Y/Z
                 // floats at 5/9/13, yaw int16 at 17, then health, flags, ZType, variant, age and
@@ -369,7 +369,7 @@ public sealed partial class Game
                 var at = new Vector3(BitConverter.ToSingle(raw, o + 5), BitConverter.ToSingle(raw, o + 9), BitConverter.ToSingle(raw, o + 13));
                 float yaw = BitConverter.ToInt16(raw, o + 17) / 1000f;
                 byte health = raw[o + 19]; byte flags = raw[o + 20];
-                byte zt = raw[o + 21]; byte var = raw[o + 22]; byte age = raw[o + 23]; byte hurt = raw[o + 24];
+                byte zt = raw[o + 21]; byte variant = raw[o + 22]; byte age = raw[o + 23]; byte hurt = raw[o + 24];
                 var m = _mobs.Mobs.FirstOrDefault(x => x.NetId == id);
                 if (m == null)
                 {
@@ -388,7 +388,7 @@ public sealed partial class Game
                 m.Health = health; m.Burn = (flags & 1) != 0 ? 1.2f : 0f;
                 m.Sleep = (flags & 2) != 0 ? 1 : 0; m.Rise = (flags & 4) != 0 ? 0.6f : 0f;
                 m.Chasing = (flags & 8) != 0; m.Tamed = (flags & 16) != 0; m.Old = (flags & 32) != 0;
-                m.ZType = zt; m.Variant = var; m.Age = age / 255f;
+                m.ZType = zt; m.Variant = variant; m.Age = age / 255f;
                 // Hurt is only ever raised here, so an older or lower state cannot cut a flash
                 // short.
                 if (hurt > 0) m.Hurt = MathF.Max(m.Hurt, hurt / 255f);

@@ -182,8 +182,7 @@ public sealed partial class Game
     // One chat line. Admins and mods get a coloured chip so it's obvious who's talking.
     private void ChatLine(ChatEntry e, int vis, float x, float y, float size, float lh, float a, float s, int len = -1)
     {
-        string full = len >= 0 && len < e.Text.Length ? e.Text[..len] : e.Text;
-        string rest = full;
+        string rest = len >= 0 && len < e.Text.Length ? e.Text[..len] : e.Text;
         int close = rest.StartsWith('[') ? rest.IndexOf(']') : -1;
         string tag = close > 0 ? rest[1..close] : "";
         bool roleTag = close > 0 && tag is "OWNER" or "ADMIN" or "MOD" or "STAFF" or "MEMBER";

@@ -29,7 +29,7 @@ public sealed partial class Game
         // Genveje øverst.
         float x = 24 * s, by = 56 * s, bw = MathF.Min(180 * s, (_ui.W - 60 * s) / 7 - 8 * s), bh = 32 * s;
         // Relies on the numeric order of Role, with higher roles having higher values.
-        bool isAdmin = (int)myRole >= (int)LateCraft.Core.Role.Admin;
+        bool isAdmin = myRole >= LateCraft.Core.Role.Admin;
         if (isAdmin && _ui.Button($"Creative: {(_creative ? T("til", "on", "an") : T("fra", "off", "aus"))}", x, by, bw, bh)) { SetCreative(!_creative); }
         if (isAdmin && _net != null && _ui.Button($"{T("Usynlig: ", "Invisible: ", "Unsichtbar: ")}{(_vanish ? T("til", "on", "an") : T("fra", "off", "aus"))}",
             x + bw + 8 * s, by, bw, bh)) { SetVanish(!_vanish); }
@@ -128,7 +128,7 @@ public sealed partial class Game
             _ui.Text($"{p.ping} ms", lx + lw - 60 * s, ry + 6 * s, 12 * s, new Vector4(1, 1, 1, 0.5f));
             // Your own row cannot be selected. Clearing _admInfo shows the loading text until the
             // reply for the new id arrives, and only admins request it.
-            if (hot && _ui.Click && !isMe) { _admSel = p.id; _admInfo = ""; if ((int)myRole >= (int)LateCraft.Core.Role.Admin) { _net.SendAdmin("info", p.id); } }
+            if (hot && _ui.Click && !isMe) { _admSel = p.id; _admInfo = ""; if (myRole >= LateCraft.Core.Role.Admin) { _net.SendAdmin("info", p.id); } }
         }
         // The selection only stays open while its id is in the latest list. A player who left
         // falls back to the prompt.
@@ -146,7 +146,7 @@ public sealed partial class Game
             // Adm is evaluated before TryGetValue, so the button is drawn even when the player has
             // no shown entity. Clicking it then does nothing.
             if (isAdmin && Adm(T("Gå derhen", "Go there", "Hingehen")) && _net.Players.TryGetValue(_admSel, out var rp)) { _me.Pos = rp.Shown.Pos + new Vector3(1.5f, 0.2f, 0); _me.Vel = Vector3.Zero; _overlay = Overlay.None; Capture(true); }
-            if ((int)myRole >= (int)LateCraft.Core.Role.Moderator && Adm(T("Smid ud (kick)", "Kick", "Rauswerfen"))) { _net.SendAdmin("kick", _admSel); }
+            if (myRole >= LateCraft.Core.Role.Moderator && Adm(T("Smid ud (kick)", "Kick", "Rauswerfen"))) { _net.SendAdmin("kick", _admSel); }
             if (isAdmin && Adm(T("Opdater data", "Refresh data", "Daten neu"))) { _net.SendAdmin("info", _admSel); }
             if (isAdmin && Adm(T("Udeluk (ban)", "Ban", "Sperren"))) { _net.SendAdmin("ban", _admSel); }
             if (isAdmin && Adm(T("Rul 30 min tilbage", "Undo 30 min", "30 Min zurück"))) { _net.SendAdmin("rollback", 0, sel.name + ":30"); }
@@ -202,7 +202,7 @@ public sealed partial class Game
                 _ui.Text("Inventory", ax, gy, 16 * s, new Vector4(1, 1, 1, 0.9f));
                 ItemStack? tip = null;
                 // One read-only slot: its cell and icon; the hovered stack becomes the tooltip.
-                void DrawArr(ItemStack st, float x, float y, ref ItemStack? tip)
+                void DrawSlot(ItemStack st, float x, float y, ref ItemStack? tip)
                 {
                     bool hov = _ui.Mouse.X >= x && _ui.Mouse.X < x + slot - 4 * s && _ui.Mouse.Y >= y && _ui.Mouse.Y < y + slot - 4 * s;
                     _ui.Rect(x, y, slot - 4 * s, slot - 4 * s, hov ? new Vector4(0.35f, 0.4f, 0.55f, 0.9f) : new Vector4(0.12f, 0.13f, 0.17f, 0.9f));
@@ -212,13 +212,13 @@ public sealed partial class Game
                 for (int n = 0; n < save.Inv.Length && n < 36; n++)
                 {
                     int line = n < 9 ? 4 : (n - 9) / 9, col = n % 9;
-                    DrawArr(S(save.Inv[n]), ax + col * slot, gy + 24 * s + line * slot + (n < 9 ? 8 * s : 0), ref tip);
+                    DrawSlot(S(save.Inv[n]), ax + col * slot, gy + 24 * s + line * slot + (n < 9 ? 8 * s : 0), ref tip);
                 }
                 float armorX = ax + 9 * slot + 14 * s;
                 _ui.Text($"{T("Rustning","Armour","Rüstung")}", armorX, gy, 13 * s, new Vector4(1, 1, 1, 0.7f));
                 // Always four armour slots. Entries missing from the save are drawn empty.
-                for (int n = 0; n < 4; n++) { DrawArr(n < save.Armor.Length ? S(save.Armor[n]) : default, armorX, gy + 24 * s + n * slot, ref tip); }
-                DrawArr(S(save.Offhand), armorX, gy + 32 * s + 4 * slot, ref tip);
+                for (int n = 0; n < 4; n++) { DrawSlot(n < save.Armor.Length ? S(save.Armor[n]) : default, armorX, gy + 24 * s + n * slot, ref tip); }
+                DrawSlot(S(save.Offhand), armorX, gy + 32 * s + 4 * slot, ref tip);
                 // The tooltip is drawn after every slot so it lies on top of them.
                 if (tip.HasValue) { ItemTip(tip.Value); }
             }

@@ -223,7 +223,7 @@ public sealed partial class Game
         var (a, b, k) = RpFrames(_rpAt);
         float idle = (float)(_rpAt % 10000) + 0.01f;
         var me = RpMe();
-        var frame = new ee { camPos = camPos, idle = idle };
+        var frame = new ModelFrame { CamPos = camPos, Idle = idle };
         if (a.Ride is { } ra)
             Vehicles.DrawOne(_modelV, ra.Item1, (b.Ride is { } rb ? Vector3.Lerp(ra.Item2, rb.Item2, k) : ra.Item2) - camPos,
                 ra.Item3, (float)_rpAt * 3f, 0, false);

@@ -9,7 +9,7 @@ namespace LateCraft.Client;
 /// <summary>The client: world, renderer, UI, and the main loop.</summary>
 public sealed partial class Game
 {
-    /// <summary>Second-pass wiring and asset builds, split out of the constructor.</summary>
+    /// <summary>Second-pass wiring and asset builds.</summary>
     private void LoadRest()
     {
         // the shader sources: the block, water and model lighting share one library of shadow, torch light and fog
@@ -216,7 +216,7 @@ public sealed partial class Game
             "  vec3 light = (uAmbient * uSkyLight + uSunColor * ndl * shadowAt(vLight) * uSkyLight * smoothstep(0.62, 0.95, sky)) * sky + vec3(0.03) + torchLight(vRel + uCamPos, normalize(vN));\n" +
             "  o = vec4(fogged(vColor * light, vRel), 1.0);\n" +
             "}";
-        const string ShadowFrameFrag =
+        const string ShadowModelFrag =
             "#version 330 core\n" +
             "void main() { }";
         // One triangle covers the screen. gl_VertexID 0, 1, 2 give (-1,-1), (3,-1), (-1,3), so it
@@ -349,7 +349,7 @@ public sealed partial class Game
         // to 5 to index N. The shadow lookup is pushed 0.08 out along the face normal.
         _shadow = new Shader(_gl, BlockVert, ShadowFrag);
         _model = new Shader(_gl, ModelVert, ModelFrag);
-        _shadowModel = new Shader(_gl, ModelVert, ShadowFrameFrag);
+        _shadowModel = new Shader(_gl, ModelVert, ShadowModelFrag);
         _sky = new Shader(_gl, SkyVert, SkyFrag);
         _post = new Shader(_gl, SkyVert, PostFrag);
         _line = new Shader(_gl, LineVert, LineFrag);
@@ -367,10 +367,10 @@ public sealed partial class Game
         // Voice command files live one folder above Settings.WorldsFolder. The ! asserts that
         // parent exists.
         _voiceCmd = new VoiceCommands(Path.GetDirectoryName(Settings.WorldsFolder)!);
-        _lp = new JalteTroApi(_set.Api);
+        _jalteTro = new JalteTroApi(_set.Api);
         // Screenshot runs and guests skip the version check and account refresh. The callback
         // saves settings only when the returned name differs.
-        if (!_args.Contains("--shot") && !_guest) { _lp.CheckVersion(); _lp.RefreshMe(_set.LcToken, n => { if (n != _set.Name) { _set.Name = n; _set.Save(); } }); }
+        if (!_args.Contains("--shot") && !_guest) { _jalteTro.CheckVersion(); _jalteTro.RefreshMe(_set.LcToken, n => { if (n != _set.Name) { _set.Name = n; _set.Save(); } }); }
         if (_set.VoiceCommandsOn && !_guest) _voiceCmd.Prepare();
         // A guest plays through the host's Audio object, so the process has one audio output.
         _audio = _guest ? _host._audio : new Audio();  // guests listen through the listen server's audio
@@ -490,12 +490,12 @@ public sealed partial class Game
                 case "--rd": _set.RenderDistance = int.Parse(_args[a + 1]); break;
                 // Options after --api use the new object. Those before it, and the version check
                 // above, used the old one.
-                case "--api": _set.Api = _args[a + 1]; _lp = new JalteTroApi(_set.Api); break;
+                case "--api": _set.Api = _args[a + 1]; _jalteTro = new JalteTroApi(_set.Api); break;
                 case "--login":
                     _screen = Screen.Login;
-                    _lp.Login((tok, name) => { _set.LcToken = tok; _set.Name = name; _set.Save();
+                    _jalteTro.Login((tok, name) => { _set.LcToken = tok; _set.Name = name; _set.Save();
                         Console.WriteLine($"LOGGED IN as {name}, token {tok.Length} chars"); }); break;
-                case "--servers": _screen = Screen.Servers; _lp.RefreshServers(); break;
+                case "--servers": _screen = Screen.Servers; _jalteTro.RefreshServers(); break;
                 case "--skin":   // a small hand-painted test skin, shown on the skin screen
                 {
                     // The test skin is 352 texels, 8 wide (index row × 8 + column), 44 rows.
@@ -508,7 +508,7 @@ public sealed partial class Game
                     _set.SkinPaint = Skin.PaintToText(px); _set.SkinStyle = 1;
                     // _args.Length > a + 1 always holds inside this loop. The value sets the part
                     // when it is a number, else 0.
-                    _skinPart = _args.Length > a + 1 && int.TryParse(_args[a + 1], out var _kp) ? _kp : 0; break;
+                    _skinPart = _args.Length > a + 1 && int.TryParse(_args[a + 1], out var part) ? part : 0; break;
                 }
                 case "--checkblock": _checkAt = int.Parse(_args[a + 1]); _checkPos = (int.Parse(_args[a + 2]), int.Parse(_args[a + 3]), int.Parse(_args[a + 4])); break;
                 case "--chesttake": _chestTakeAt = int.Parse(_args[a + 1]); break;
@@ -679,10 +679,10 @@ public sealed partial class Game
                         _mobs.Mobs.Add(new Mob { Kind = i == 3 ? MobKind.Cow : MobKind.Zombie, Pos = _me.Pos + new Vector3(0.05f * i, 0, 0.03f * i),
                             W = i == 3 ? 0.9f : 0.6f, H = i == 3 ? 1.4f : 1.9f, Health = 20, Think = 9 });
                     // tick a little so they spread out, then report how close the closest pair ended up
-                    var csrv = new PlayerBody { Pos = _me.Pos + new Vector3(0, 0, 60), Health = 0 };
-                    // 120 ticks of 1/60 s is 2 s. Mobs tick against csrv, a zero-health body 60
+                    var farBody = new PlayerBody { Pos = _me.Pos + new Vector3(0, 0, 60), Health = 0 };
+                    // 120 ticks of 1/60 s is 2 s. Mobs tick against farBody, a zero-health body 60
                     // blocks off, while PushPlayer separates them from you each tick.
-                    for (int i = 0; i < 120; i++) { _mobs.Update(_world, csrv, 1 / 60f, 0.05); _mobs.PushPlayer(_world, _me); }
+                    for (int i = 0; i < 120; i++) { _mobs.Update(_world, farBody, 1 / 60f, 0.05); _mobs.PushPlayer(_world, _me); }
                     float mind = float.MaxValue;
                     // Each pair is measured in both orders; the minimum is the same.
                     foreach (var ma in _mobs.Mobs) foreach (var mb in _mobs.Mobs)
@@ -693,11 +693,11 @@ public sealed partial class Game
                 case "--dragtest":   // drop a body in front of you and watch the dragging code frame by frame
                     if (_world == null) break;
                     _mobs.Mobs.Clear();
-                    var dsp = _args[a + 1] == "cow";   // a cow, or else a zombie
-                    var dsm = new Mob { Kind = dsp ? MobKind.Cow : MobKind.Zombie, Pos = _me.Pos + new Vector3(0, 0.02f, -2.2f),
-                        W = dsp ? 0.9f : 0.6f, H = dsp ? 1.4f : 1.9f, Health = 1, Yaw = 0.4f, Age = 1 };
+                    var isCow = _args[a + 1] == "cow";   // a cow, or else a zombie
+                    var dragged = new Mob { Kind = isCow ? MobKind.Cow : MobKind.Zombie, Pos = _me.Pos + new Vector3(0, 0.02f, -2.2f),
+                        W = isCow ? 0.9f : 0.6f, H = isCow ? 1.4f : 1.9f, Health = 1, Yaw = 0.4f, Age = 1 };
                     // The corpse is read as the last entry of Corpses just after Die.
-                    _mobs.Mobs.Add(dsm); _mobs.Die(dsm);
+                    _mobs.Mobs.Add(dragged); _mobs.Die(dragged);
                     var dco = _mobs.Corpses[^1]; dco.Fall = 1; dco.Bleed = 0;
                     _drag = dco; _dragPart = 0; _dragLocal = MobManager.Parts(dco.M.Kind)[0]; _dragDist = 2.4f;
                     _shotDrag = 1000; _me.Pitch = 1f; _camMode = 0; _inv.Items[0] = default; break;
@@ -715,7 +715,7 @@ public sealed partial class Game
                             _world.SetBlock(x, fc3 + dy, z, 0);
                     _world.SetBlock(fc - 2, fc3, fc2, Blocks.Faced(Blocks.FurnaceLit, 0));
                     _world.SetBlock(fc + 2, fc3, fc2, Blocks.Faced(Blocks.FurnaceLit, 1));
-                    _world.SetBlock(fc - 2, fc3 + 1, fc2, Blocks.Faced(36, 0));              // torches the same way
+                    _world.SetBlock(fc - 2, fc3 + 1, fc2, Blocks.Faced(36, 0));              // chests the same way
                     _world.SetBlock(fc + 2, fc3 + 1, fc2, Blocks.Faced(36, 1));
                     _world.SetBlock(fc, fc3, fc2 - 1, Blocks.FurnaceLit);                    // and one with no facing
                     _world.SetBlock(fc, fc3 + 1, fc2 - 1, 36);
@@ -781,7 +781,7 @@ public sealed partial class Game
                     for (int sx = 0; sx <= 5; sx++) if (_world.GetBlock(lx + sx, ly - 1, lz) == 33) flowed++;
                     var lp = new PlayerBody { Pos = new Vector3(lx - 2 + 0.5f, ly - 1, lz + 0.5f) };   // standing in the spring
                     float h0 = lp.Health;
-                    for (int t = 0; t < ClipFrames; t++) lp.Step(_world, 1f / 60, Vector2.Zero, swim: false, false);
+                    for (int t = 0; t < 60; t++) lp.Step(_world, 1f / 60, Vector2.Zero, swim: false, false);
                     float h1 = lp.Health; bool burning = lp.Burning > 0;
                     // Water two deep; 10 steps check that burning stops.
                     _world.SetBlock(lx + 6, ly - 1, lz + 2, 5); _world.SetBlock(lx + 6, ly, lz + 2, 5);   // water, two deep
@@ -987,8 +987,8 @@ public sealed partial class Game
                     if (at == null) break;
                     // Stands off west by 110, 34 or 20 and up by 30 or 8 over the higher of the
                     // ground and 62. Yaw π/2 faces +x toward it.
-                    var (sx, sz) = at.Value; float up = _args[a + 1] == "volcano" ? 110 : _args[a + 1] == "village" ? 34 : 20;
-                    int gx = sx - (int)up, gz = sz;
+                    var (sx, sz) = at.Value; float standOff = _args[a + 1] == "volcano" ? 110 : _args[a + 1] == "village" ? 34 : 20;
+                    int gx = sx - (int)standOff, gz = sz;
                     _me.Pos = new Vector3(gx + 0.5f, Math.Max(_world.Gen.Column(gx, gz).Item1, 62) + (_args[a + 1] == "volcano" ? 30 : 8), gz + 0.5f);
                     _me.Yaw = MathF.PI / 2; _me.Flying = true;
                     Console.WriteLine($"found {_args[a + 1]} at {at.Value}");
@@ -1009,14 +1009,14 @@ public sealed partial class Game
                     if (_world == null) break;
                     var zpos = _me.Pos + new Vector3(0, 1, 0);
                     // Mobs tick against this zero-health body 60 blocks off, not against you.
-                    var rock = new PlayerBody { Pos = _me.Pos + new Vector3(0, 0, 60), Health = 0 };   // the player, far away
+                    var farPlayer = new PlayerBody { Pos = _me.Pos + new Vector3(0, 0, 60), Health = 0 };   // the player, far away
                     var zm = new Mob { Kind = MobKind.Zombie, Pos = zpos, W = 0.6f, H = 1.9f, Health = 20, Think = 5 };
                     zm.Pos.Y = _world.SurfaceY((int)MathF.Floor(zm.Pos.X), (int)MathF.Floor(zm.Pos.Z)) + 1.02f;
                     _mobs.Mobs.Clear(); _mobs.Mobs.Add(zm);
                     var stone = zm.Pos + new Vector3(9, 0, 3);
                     stone.Y = _world.SurfaceY((int)MathF.Floor(stone.X), (int)MathF.Floor(stone.Z)) + 1;
                     Console.WriteLine($"THROW distracted {_mobs.Distract(stone, 22f)}; zombie {Vector3.Distance(zm.Pos, stone):0.0} from the stone");
-                    for (int f = 0; f < ClipWidth; f++) _mobs.Update(_world, rock, 1f / 60, 0.05);
+                    for (int f = 0; f < 480; f++) _mobs.Update(_world, farPlayer, 1f / 60, 0.05);
                     Console.WriteLine($"THROW after 8 s: zombie {new Vector2(zm.Pos.X - stone.X, zm.Pos.Z - stone.Z).Length():0.0} from the stone (want < 2)");
                     break;
                 }
@@ -1256,11 +1256,11 @@ public sealed partial class Game
                     int hrate = BitConverter.ToInt32(wav, 24), hoff = 44;
                     var raw = new short[(wav.Length - hoff) / 2];
                     for (int i = 0; i < raw.Length; i++) raw[i] = BitConverter.ToInt16(wav, hoff + i * 2);
-                    var pcm16k = new short[raw.Length * 12000L / hrate];
-                    for (int i = 0; i < pcm16k.Length; i++) pcm16k[i] = raw[Math.Min(raw.Length - 1, (int)((long)i * hrate / 12000))];
+                    var pcm12k = new short[raw.Length * 12000L / hrate];
+                    for (int i = 0; i < pcm12k.Length; i++) pcm12k[i] = raw[Math.Min(raw.Length - 1, (int)((long)i * hrate / 12000))];
                     // Blocks up to 60 s for the model, then up to 30 s for a result.
                     for (int i = 0; i < 600 && !_voiceCmd.Ready; i++) Thread.Sleep(100);
-                    _voiceCmd.Recognize(pcm16k);
+                    _voiceCmd.Recognize(pcm12k);
                     for (int i = 0; i < 300 && _voiceCmd.Heard.IsEmpty; i++) Thread.Sleep(100);
                     if (_voiceCmd.Heard.TryPeek(out var said)) Console.WriteLine($"HEARD: \"{said}\" → {_mobs.DogCommand(said, _me) ?? "(no command)"}");
                     else Console.WriteLine($"HEARD nothing: {_voiceCmd.Status} / text: {_voiceCmd.LastText}");
@@ -1280,13 +1280,13 @@ public sealed partial class Game
                     break;
                 }
                 case "--throw":
-                    _shots.Fire(new ItemStack((ushort)270), CameraEye() + _me.Forward * 2.5f + new Vector3(0, 0.3f, 0),
+                    _shots.Fire(new ItemStack(Items.IronSpear), CameraEye() + _me.Forward * 2.5f + new Vector3(0, 0.3f, 0),
                         _me.Forward * 26 + new Vector3(0, 5, 0), 8, spear: true);     // a charged throw: the impact trail shows
-                    _inv.Items[0] = new ItemStack((ushort)339); _inv.Selected = 0;
-                    _inv.Add(343, 12);
-                    // 1 shows the aim line; 2 holds a stone in wind-up.
+                    _inv.Items[0] = new ItemStack(Items.LongBow); _inv.Selected = 0;
+                    _inv.Add(Items.IronArrow, 12);
+                    // 1 shows the aim line; 2 holds a spear in wind-up.
                     _aim = 1; _charge = 0.8f; _testAim = _args[a + 1] == "1";   // frame shows the aimed line
-                    if (_args[a + 1] == "2") { _inv.Items[0] = new ItemStack((ushort)270); _aim = 1f; _charge = 0.7f; }  // a stone in wind-up in the hand
+                    if (_args[a + 1] == "2") { _inv.Items[0] = new ItemStack(Items.IronSpear); _aim = 1f; _charge = 0.7f; }  // a spear in wind-up in the hand
                     break;
                 case "--tech":   // the machine hall put in front of you, so its state can be judged
                     if (_world == null) break;

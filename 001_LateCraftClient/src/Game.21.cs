@@ -15,7 +15,7 @@ public sealed partial class Game
 {
     private void LiveTick(int w, int h)
     {
-        if (_screen != Screen.Playing) { _live = false; _lp.LiveStop(_set.LcToken, false); return; }
+        if (_screen != Screen.Playing) { _live = false; _jalteTro.LiveStop(_set.LcToken, false); return; }
         if (_liveSending || _time < _liveNext || w < 16 || h < 16) return;
         _liveNext = _time + 0.45;
         // Width is rounded down to a multiple of 8, and height keeps the aspect ratio, rounded
@@ -35,7 +35,7 @@ public sealed partial class Game
             var up = new byte[px.Length]; int row = cw * 4;
             for (int y = 0; y < ch; y++) Buffer.BlockCopy(px, (ch - 1 - y) * row, up, y * row, row);
             byte[] jpg = Jpeg.Encode(up, cw, ch, 55);
-            _lp.LiveFrame(_set.LcToken, jpg, voice.ToArray(), _liveSince, _set.LiveWho, (err, rep) =>
+            _jalteTro.LiveFrame(_set.LcToken, jpg, voice.ToArray(), _liveSince, _set.LiveWho, (err, rep) =>
             {
                 _liveSending = false;
                 if (err == "" && rep != null)
@@ -102,7 +102,7 @@ public sealed partial class Game
         if (!_live) { Say(T("Du er ikke live (Ctrl+F12).", "You are not live (Ctrl+F12).", "Du bist nicht live (Strg+F12).")); return; }
         if (text == "") return;
         AddChat("[LIVE] " + (_set.Name != "" ? _set.Name : T("Dig", "You", "Du")) + ": " + text);
-        _lp.LiveSay(_set.LcToken, text, err => { if (err != "") Say(T("Kunne ikke sende: ", "Couldn't send: ", "Nicht gesendet: ") + err); });
+        _jalteTro.LiveSay(_set.LcToken, text, err => { if (err != "") Say(T("Kunne ikke sende: ", "Couldn't send: ", "Nicht gesendet: ") + err); });
     }
 
     /// <summary>Flydende ikoner tegnet som ASCII-pixelkunst; de stiger op og toner ud over 2,6 sekund.</summary>
@@ -264,7 +264,7 @@ public sealed partial class Game
               ["fish"] = _stFish, ["dist"] = (int)_stDist,
               ["server"] = _net != null ? _set.Server + (_set.Server.Contains(':') ? "" : ":" + _set.Port) : "",
               ["with"] = _stWith.Take(40).ToArray() };
-        _lp.StatsPut(_set.LcToken, JsonSerializer.Serialize(payload));
+        _jalteTro.StatsPut(_set.LcToken, JsonSerializer.Serialize(payload));
         if (_shotPath != null) Console.WriteLine("STATS sent " + JsonSerializer.Serialize(payload));
         _stSecs = 0; _stDist = 0; _stPlaced = _stBroken = _stFish = 0; _stKillsSent = _kills; _stDeathsSent = _deaths; _stWith.Clear();
     }

@@ -136,10 +136,10 @@ public sealed partial class Game
     /// Read once when the type initializes, and only the exact value "1" turns it on.
     /// </summary>
     static readonly bool FlyTestLog = Environment.GetEnvironmentVariable("LC_TEST_FLYLOG") == "1";
-    struct be { public Vector3 f, rt; }
-    Vector3 GroundAhead(float fw, float sd, ref be view)
+    struct FlatAxes { public Vector3 Forward, Right; }
+    Vector3 GroundAhead(float ahead, float side, ref FlatAxes view)
     {
-        var p = _me.Pos + view.f * fw + view.rt * sd;
+        var p = _me.Pos + view.Forward * ahead + view.Right * side;
         // Snaps to 1.02 above the surface top so the point sits just clear of the block.
         p.Y = _world.SurfaceY((int)MathF.Floor(p.X), (int)MathF.Floor(p.Z)) + 1.02f;
         return p;
@@ -184,9 +184,9 @@ public sealed partial class Game
     /// 2.
     /// </summary>
     internal static int ItemSortGroup(ItemDef d) => d.Kind switch { ItemKind.Tool => 1, ItemKind.Weapon or ItemKind.Bow => 2, ItemKind.Food => 3, ItemKind.Armor => 4, ItemKind.Block => 5, ItemKind.Seed => 6, _ => d.Id is >= 278 and <= 279 ? 2 : 7 };
-    struct ee { public Vector3 camPos; public float idle; }
-    void DrawPlayerModel(PSnap p, bool head, ref ee frame) {
-        var m = _modelV; Models.Player(m, p.Pos - frame.camPos, p.Yaw, p.Pitch, p.Walk, p.Amt, p.Swing, p.Skin, p.Held, p.Sneak, false, p.Limbs, false, p.Off, _set.LeftHanded, !head, p.Armor, null, 0, null, 0, p.Gesture, frame.idle); }
+    struct ModelFrame { public Vector3 CamPos; public float Idle; }
+    void DrawPlayerModel(PSnap p, bool head, ref ModelFrame frame) {
+        Models.Player(_modelV, p.Pos - frame.CamPos, p.Yaw, p.Pitch, p.Walk, p.Amt, p.Swing, p.Skin, p.Held, p.Sneak, false, p.Limbs, false, p.Off, _set.LeftHanded, !head, p.Armor, null, 0, null, 0, p.Gesture, frame.Idle); }
     private static readonly uint[] SkinPalette = { 0xFF000000,0xFF3A3A3A,0xFF7A7A7A,0xFFBDBDBD,0xFFFFFFFF,0xFF5C3A21,0xFF8D5524,0xFFC68642,0xFFE0AC86,0xFFF1C27D,0xFFFFDBAC,0xFFB03A2E,0xFFE53935,0xFFFF7043,0xFFFFB300,0xFFFFEB3B,0xFF7CB342,0xFF2E7D32,0xFF00897B,0xFF26C6DA,0xFF1E88E5,0xFF2F7FD0,0xFF283593,0xFF2C3550,0xFF5E35B1,0xFF8E44AD,0xFFD81B60,0xFFF48FB1,0xFF4A3020,0xFFD9B44A,0xFF6D4C41,0xFF455A64 };
     static readonly int[] TexRes = { 8, 16, 32, 64, 128, 256, 512 };
     static readonly int[] ShadowSizes = { 1024, 2048, 4096, 8192, 16384 };

@@ -63,7 +63,7 @@ public sealed partial class Game
         _net?.Stop();
         _sent.Clear(); _sentIdx = -1;
 
-        var (ticket, username) = _lp.Ticket(_set.LcToken);
+        var (ticket, username) = _jalteTro.Ticket(_set.LcToken);
         if (username.Length > 1 && username != _set.Name) { _set.Name = username; _set.Save(); }
 
         _net = new NetClient(_set.Name, _set.Skin) { Ticket = ticket };
@@ -211,7 +211,7 @@ public sealed partial class Game
             // The talking mark lasts 0.4 s past the last packet.
             _talkingUntil[who] = _time + 0.4;
 
-            if (!_guest) _audio.Voice(who, VoiceCodec.Decode(data, ClipWidth), Rel(p.Shown.Pos + new Vector3(0, 1.6f, 0)), radio: ch == 1);
+            if (!_guest) _audio.Voice(who, VoiceCodec.Decode(data, VoiceCodec.Samples), Rel(p.Shown.Pos + new Vector3(0, 1.6f, 0)), radio: ch == 1);
         };
 
         // The client starts empty until the server's data arrives.

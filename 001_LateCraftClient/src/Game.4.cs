@@ -147,12 +147,12 @@ public sealed partial class Game
                     if (!stk.Empty)
                     {
                         // Shift drops the whole stack; otherwise one at a time
-                        bool canStack = Kd(Key.ShiftLeft) || Kd(Key.ShiftRight);
-                        var qty = stk;
-                        qty.Count = canStack ? stk.Count : 1;
-                        stk.Count -= qty.Count;
+                        bool wholeStack = Kd(Key.ShiftLeft) || Kd(Key.ShiftRight);
+                        var dropped = stk;
+                        dropped.Count = wholeStack ? stk.Count : 1;
+                        stk.Count -= dropped.Count;
                         if (stk.Count <= 0) stk = default;
-                        _drops.Throw(_me.EyePos + _me.Forward * 0.5f - new Vector3(0, 0.3f, 0), qty, _me.Forward * 6f + new Vector3(0, 1.5f, 0) + _me.Vel * 0.5f);
+                        _drops.Throw(_me.EyePos + _me.Forward * 0.5f - new Vector3(0, 0.3f, 0), dropped, _me.Forward * 6f + new Vector3(0, 1.5f, 0) + _me.Vel * 0.5f);
                         _audio.Play("pop", Vector3.Zero, 0.3f, 0.8f);
                     }
                 }

@@ -103,13 +103,11 @@ public sealed partial class Game
             // at 2.0 m, a mob at 2.4 m is still hit and one at 2.5 m is not.
             if (target != null && !(blockHit != null && Vector3.Distance(CameraEye(), target.Pos) >= blockHit.Value.Distance + 0.5f))
             {
-                Mob hitMob = target;
                 // Damage is the held item's damage (1 bare-handed) plus 1.5 per Sharpness level,
                 // times ArmFactor. For example, (4 + 1.5·2) · 0.5 = 3.5.
                 var dmg = (held?.Damage ?? 1f) + 1.5f * Enchants.Level(_inv.Held.Ench, Enchant.Sharpness);
                 dmg *= _me.ArmFactor;
-                var origin = _me.Pos;
-                foreach (var (drop, n) in HitMob(hitMob, dmg, origin, _inv.Held.Id is 291 or 292))
+                foreach (var (drop, n) in HitMob(target, dmg, _me.Pos, _inv.Held.Id is Items.Knife or Items.Machete))
                     if (n > 0) _drops.Add(target.Pos + new Vector3(0, 0.5f, 0), drop, n, 2.5f);
                 // A kill is detected after HitMob by the target no longer being in the mob list. A
                 // zombie gives 5 xp and anything else gives 1.
@@ -728,7 +726,7 @@ public sealed partial class Game
                 float yAt = CameraEye().Y + fwd.Y * hit.Value.Distance - hit.Value.Y;
                 bool upsideDown = hit.Value.Face == 3 || hit.Value.Face != 2 && yAt > 0.5f;
                 // Direction index comes from the dominant horizontal axis of the view: +X 0, −X 1,
-                // +Z 2, −Z 3. Facing blocks at 648 use a different mapping.
+                // +Z 2, −Z 3. Faced chests and furnaces use a different mapping.
                 place = Blocks.StairOf(Blocks.StairKind(place), MathF.Abs(fwd.X) > MathF.Abs(fwd.Z) ? (fwd.X > 0f ? 0 : 1) : (fwd.Z > 0f ? 2 : 3), upsideDown);
             }
             if (place == Blocks.WindFanFirst)

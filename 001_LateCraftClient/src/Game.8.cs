@@ -477,5 +477,5 @@ public sealed partial class Game
         float stick = new Vector2(move.X, move.Z).LengthSquared();
         return stick > 1e-4f ? MathF.Atan2(move.X, -move.Z) : MathF.Round(look / (MathF.PI / 2)) * (MathF.PI / 2);
     }
-    private static string px0(RayHit? h) => h == null ? "-" : ((h.Value.X + 0.415f).ToString("0.00"));
+    private static string HitXText(RayHit? h) => h == null ? "-" : ((h.Value.X + 0.415f).ToString("0.00"));
 }

@@ -141,7 +141,7 @@ public sealed partial class Game
 
     void SeasonTick(double dt)
     {
-        Mob? bt;
+        Mob? boss;
         int s = _skyState.Season;
         _world.Frozen = _skyState.Frozen;
         // Fur is full in winter and follows the remaining snow in spring, so it fades as the snow
@@ -169,13 +169,13 @@ public sealed partial class Game
                 });
             _lastSeason = s;
         }
-        _stf++;
+        _testFrame++;
         // Every test frame number is offset by this. A networked game runs each test 150 frames
-        // later; for example, the ice test fires at _stf 170 instead of 20.
-        int w = _net != null ? 150 : 0;
+        // later; for example, the ice test fires at _testFrame 170 instead of 20.
+        int netDelay = _net != null ? 150 : 0;
 
         // /test ice: drop next to a lake, watch it freeze and then melt
-        if (_iceTest && _stf - w == 20)
+        if (_iceTest && _testFrame - netDelay == 20)
         {
             int x = (int)_me.Pos.X, z = (int)_me.Pos.Z;
             bool done = false;
@@ -203,7 +203,7 @@ public sealed partial class Game
         }
 
         // /test fish: stand by the water, cast, and wait for a bite
-        if (_fishTest && _stf - w == 30)
+        if (_fishTest && _testFrame - netDelay == 30)
         {
             _inv.Items[0] = new ItemStack(Items.FishingRod, 1);
             _inv.Selected = 0;
@@ -214,11 +214,11 @@ public sealed partial class Game
                 if (_world.GetBlock((int)MathF.Floor(_me.Pos.X), (int)MathF.Floor(_me.Pos.Y + t), (int)MathF.Floor(_me.Pos.Z)) == 5)
                 { CastLine(_me.Pos + new Vector3(0, t, 0)); break; }
         }
-        if (_fishTest && _stf - w == 300)
+        if (_fishTest && _testFrame - netDelay == 300)
             Console.WriteLine($"FISHTEST caught {_fishTestN}, best {_set.FishBestKg:0.00} kg");
 
         // /test cat: a tame cat, and a spider walking straight up to it
-        if (_catTest && _stf - w == 20)
+        if (_catTest && _testFrame - netDelay == 20)
         {
             // This is the forward direction from yaw; yaw 0 gives (0,0,-1). The cat is 2.2 ahead,
             // facing back at the player, and the spider 5 ahead, so they start about 2.8 apart.
@@ -230,22 +230,22 @@ public sealed partial class Game
             _mobs.Mobs.Add(_testCat); _mobs.Mobs.Add(_testSpider);
             Console.WriteLine($"CATTEST start: spider-cat {Vector3.Distance(_testSpider.Pos, _testCat.Pos):0.0}");
         }
-        if (_catTest && _stf - w == 160 && _testSpider != null && _testCat != null)
+        if (_catTest && _testFrame - netDelay == 160 && _testSpider != null && _testCat != null)
             Console.WriteLine($"CATTEST after: spider-cat {Vector3.Distance(_testSpider.Pos, _testCat.Pos):0.0}, " +
                 $"spider-me {Vector3.Distance(_testSpider.Pos, _me.Pos):0.0}, tame cats {_mobs.Mobs.Count(m => m.Kind == MobKind.Cat && m.Tamed)}, meow says: {_mobs.DogCommand("sit", _me)}");
 
         // /test sniff: a tame wolf, and the dog asked to find something
-        if (_sniffTest && _stf - w == 30)
+        if (_sniffTest && _testFrame - netDelay == 30)
             _mobs.Mobs.Add(new Mob { Kind = MobKind.Wolf, Tamed = true, Pos = _me.Pos + new Vector3(1, .5f, 1),
                 W = .6f, H = .85f, Health = 14, Think = 2 });
-        if (_sniffTest && _stf - w == 40)
+        if (_sniffTest && _testFrame - netDelay == 40)
         {
             Console.WriteLine("SNIFFCMD " + _mobs.DogCommand("find malm", _me));
             DogSniffStart();
         }
 
         // /test boss: call the shipped boss and put it somewhere that can be seen in the camera
-        if (_bossTest != null && _stf - w == 20)
+        if (_bossTest != null && _testFrame - netDelay == 20)
         {
             // looking up at a boss in the open shows the sky, not the model, so the camera looks slightly down
             _me.Pitch = .1f;
@@ -263,19 +263,19 @@ public sealed partial class Game
             }
             Console.WriteLine($"BOSSTEST spawned {_mobs.Mobs.Count(MobManager.IsBoss)}");
         }
-        // bt is assigned inside the condition. The log runs every ClipFrames frames, only while a
+        // boss is assigned inside the condition. The log runs every 60 frames, only while a
         // boss is within 60. The placement above searched only 30.
-        if (_bossTest != null && (_stf - w) % ClipFrames == 0 && _stf - w > 20
-            && (bt = _mobs.BossNear(_me.Pos, 60)) != null)
-            Console.WriteLine($"BOSSTEST f{_stf - w}: {bt.Kind} z{bt.ZType} sleep {bt.Sleep} rise {bt.Rise:0.0} " +
-                $"attack {bt.AttackIn:0.0} dist {Vector3.Distance(bt.Pos, _me.Pos):0.0} hp {bt.Health:0} | me {_me.Health:0.0} " +
-                $"spiders {_mobs.Mobs.Count(m => m.Kind == MobKind.Spider && m.ZType != 5)} alert {bt.Alert:0.0} flee {bt.FleeFor:0.0} near: " +
-                string.Join(",", _mobs.Mobs.Where(m => m != bt && Vector3.Distance(m.Pos, bt.Pos) < 12).Select(m => m.Kind + (m.Tamed ? "*" : ""))));
+        if (_bossTest != null && (_testFrame - netDelay) % 60 == 0 && _testFrame - netDelay > 20
+            && (boss = _mobs.BossNear(_me.Pos, 60)) != null)
+            Console.WriteLine($"BOSSTEST f{_testFrame - netDelay}: {boss.Kind} z{boss.ZType} sleep {boss.Sleep} rise {boss.Rise:0.0} " +
+                $"attack {boss.AttackIn:0.0} dist {Vector3.Distance(boss.Pos, _me.Pos):0.0} hp {boss.Health:0} | me {_me.Health:0.0} " +
+                $"spiders {_mobs.Mobs.Count(m => m.Kind == MobKind.Spider && m.ZType != 5)} alert {boss.Alert:0.0} flee {boss.FleeFor:0.0} near: " +
+                string.Join(",", _mobs.Mobs.Where(m => m != boss && Vector3.Distance(m.Pos, boss.Pos) < 12).Select(m => m.Kind + (m.Tamed ? "*" : ""))));
 
         // /test tornado: a twister aimed at the player, local games only
         if (_tornadoTest >= 0)
         {
-            int t = _stf - w;
+            int t = _testFrame - netDelay;
             // The twister is set up only in a local game. Later logging needs some tornado to
             // exist.
             if (t == 20 && _net == null)
@@ -302,10 +302,10 @@ public sealed partial class Game
 
         // /test rail: lay powered track by the player, put a minecart on it, ride it
         // and log what it does (so the behaviour can be checked without eyes)
-        if (_railTest) RailTest(_stf - w);
+        if (_railTest) RailTest(_testFrame - netDelay);
 
         // /test shape: build a small scene of shaped blocks and place the player to look at it
-        if (_shapeTest >= 0 && _stf - w == 20)
+        if (_shapeTest >= 0 && _testFrame - netDelay == 20)
         {
             // The scene is built 4 above the feet, with its floor at cy-1, and the player is then
             // moved into it.
@@ -380,10 +380,10 @@ public sealed partial class Game
             else if (_shapeTest == 4)
             {
                 for (int z = -6; z <= 6; z++) SetNet(bx, cy, cz + z, 0);
-                var door = Blocks.Faced((ushort)36, 1);
-                SetNet(bx, cy, cz, door); SetNet(bx, cy, cz + 1, door);
-                SetNet(bx, cy, cz - 2, door); SetNet(bx, cy, cz - 4, door);
-                SetNet(bx, cy, cz - 5, door); SetNet(bx, cy, cz - 6, door);
+                var chest = Blocks.Faced(36, 1);
+                SetNet(bx, cy, cz, chest); SetNet(bx, cy, cz + 1, chest);
+                SetNet(bx, cy, cz - 2, chest); SetNet(bx, cy, cz - 4, chest);
+                SetNet(bx, cy, cz - 5, chest); SetNet(bx, cy, cz - 6, chest);
                 _me.Pos = new(cx - 1.5f, cy + .1f, cz - 1.5f);
                 _me.Vel = System.Numerics.Vector3.Zero;
                 _me.God = true;
@@ -402,7 +402,7 @@ public sealed partial class Game
                 _me.Pitch = _shapeTest == 0 ? .45f : .3f;
             }
         }
-        if (_shapeTest >= 0 && _stf - w == ClipFrames)
+        if (_shapeTest >= 0 && _testFrame - netDelay == 60)
         {
             var h = Raycast.Cast(_world, CameraEye(), _me.Forward);
             // A hit with no shape box is logged as "full".
@@ -438,12 +438,12 @@ public sealed partial class Game
                 var startX = _me.Pos.X;
                 // 60 steps of 1/30 s simulate two seconds of walking within this one tick.
                 for (int i = 0; i < 60; i++) _me.Step(_world, 1 / 30f, new(0, 1), false, false);
-                Console.WriteLine($"SHAPETEST walked from {startX:0.00} to {_me.Pos.X:0.00} (door panel at {px0(h)})");
+                Console.WriteLine($"SHAPETEST walked from {startX:0.00} to {_me.Pos.X:0.00} (door panel at {HitXText(h)})");
             }
         }
 
         // /test snow: clear a space, build a small roofed scene and face it
-        if (_snowTest && _stf - w == 20)
+        if (_snowTest && _testFrame - netDelay == 20)
         {
             int cx = (int)MathF.Floor(_me.Pos.X), cz = (int)MathF.Floor(_me.Pos.Z), cy = (int)MathF.Floor(_me.Pos.Y) + 4;
             int bx = cx + 6;
@@ -470,7 +470,7 @@ public sealed partial class Game
         }
 
         // /test replay: open the replay after the given number of frames and log what it holds
-        if (_replayTest > 0 && _stf - w == _replayTest)
+        if (_replayTest > 0 && _testFrame - netDelay == _replayTest)
         {
             ReplayOpen();
             // The playback point is LC_TEST_RPAT seconds after the start, 1.5 by default, parsed
@@ -485,7 +485,7 @@ public sealed partial class Game
         }
 
         // /test ice: how things stand a little later
-        if (_iceTest && _stf - w == 90)
+        if (_iceTest && _testFrame - netDelay == 90)
             Console.WriteLine($"ICETEST after: y {_me.Pos.Y:0.00} ground {_me.OnGround} water {_me.InWater} frozen {_world.Frozen} season {_skyState.Season} snow {_skyState.Snow:0.00}");
         // Cold water hurts only in winter, in water, without god mode and where SkyAt at the eye
         // is at least 1. Because of short-circuiting, _coldAt grows only while all of that holds,

@@ -114,7 +114,7 @@ public sealed partial class Game
                 _cloudAskAt = _time + 60;       // ask again in a minute if no answer came
                 var asked = _cloudToken;
                 // the answer lands in _cloudIn, unless the account changed in the meantime
-                _lp.CloudGet(asked, (c, at) => { if (asked == _cloudToken) _cloudIn = new(c, at); });
+                _jalteTro.CloudGet(asked, (c, at) => { if (asked == _cloudToken) _cloudIn = new(c, at); });
             }
             return;
         }
@@ -124,7 +124,7 @@ public sealed partial class Game
         var now = _set.CloudJson();
         if (now == _cloudSent) return;                      // nothing to say
         _cloudSent = now; _set.CloudAt = NowMs; _set.Save();   // local copy first, then the account
-        _lp.CloudPut(_cloudToken, now, _set.CloudAt);
+        _jalteTro.CloudPut(_cloudToken, now, _set.CloudAt);
         if (_shotPath != null) Console.WriteLine($"CLOUD sent the settings (at {_set.CloudAt})");
     }
 
@@ -532,7 +532,7 @@ public sealed partial class Game
         if (_digPending.Count == 0 || _time < _digSendAt) return;
         _digSendAt = _time + 0.1;
         // With no connection the queue is still cleared, and nothing is sent.
-        foreach (var ((x, y, z), (id, seq)) in _digPending) _net?.SendDig(x, y, z, id, seq);
+        foreach (var ((x, y, z), (id, gone)) in _digPending) _net?.SendDig(x, y, z, id, gone);
         _digPending.Clear();
     }
 

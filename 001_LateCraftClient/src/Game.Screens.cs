@@ -25,16 +25,16 @@ public sealed partial class Game
         _ui.TextCentered("LateCraft", _ui.W / 2, _ui.H * 0.08f, 72 * s, new Vector4(1, 0.85f, 0.4f, 1));
         _ui.TextCentered(T("Version ", "Version ", "Version ") + JalteTroApi.Version, _ui.W / 2, _ui.H * 0.08f + 80 * s, 15 * s, new Vector4(1, 1, 1, 0.5f));
         // The update dialog is modal: the buttons behind it must not take its click.
-        bool upd = _lp.NewVersion != null && _updOpen && !_guest;
+        bool upd = _jalteTro.NewVersion != null && _updOpen && !_guest;
         bool click = _ui.Click;
         if (upd) _ui.Click = false;
         if (_ui.Button(T("Ny verden", "New world", "Neue Welt"), cx, y, bw, bh)) _screen = Screen.NewWorld;
         if (_ui.Button(T("Gemte verdener", "Saved worlds", "Gespeicherte Welten"), cx, y += step, bw, bh)) { _screen = Screen.Saved; _savedAt = -99; _savedPage = 0; }
-        if (_ui.Button(T("Servere", "Servers", "Server"), cx, y += step, bw, bh)) { _screen = Screen.Servers; _lp.RefreshServers(); }
+        if (_ui.Button(T("Servere", "Servers", "Server"), cx, y += step, bw, bh)) { _screen = Screen.Servers; _jalteTro.RefreshServers(); }
         if (_ui.Button(_set.LcToken != "" ? T("Logget ind som ", "Logged in as ", "Angemeldet als ") + _set.Name : T("Log ind", "Log in", "Anmelden"), cx, y += step, bw, bh))
         {
             _screen = Screen.Login;
-            if (_set.LcToken == "") _lp.Login(OnLoggedIn);
+            if (_set.LcToken == "") _jalteTro.Login(OnLoggedIn);
         }
         if (_ui.Button(T("Din figur", "Your figure", "Deine Figur"), cx, y += step, bw, bh)) _screen = Screen.Skin;
         if (_ui.Button(T("Indstillinger", "Settings", "Einstellungen"), cx, y += step, bw, bh)) _screen = Screen.Settings;

@@ -60,7 +60,7 @@ public sealed partial class Game
     private float _utterQuiet;
     private readonly List<short> _utter = new();
     private VoiceCommands _voiceCmd = null!;
-    private JalteTroApi _lp = null!;
+    private JalteTroApi _jalteTro = null!;
     private readonly Dictionary<int, double> _talkingUntil = new();
     private double _voiceTestT;
     private double _traderAt;
@@ -145,7 +145,7 @@ public sealed partial class Game
     private volatile Tuple<System.Text.Json.JsonElement?, long>? _cloudIn;
     private string _cloudToken = "", _cloudSent = "";
     private readonly BlockDamage _dmg = new();
-    private readonly Dictionary<(int, int, int), (ushort id, ulong dueMs)> _digPending = new();
+    private readonly Dictionary<(int, int, int), (ushort id, ulong gone)> _digPending = new();
     private double _digSendAt;
     private double _breakPauseUntil;
     private bool _rightWasDown;
@@ -222,7 +222,7 @@ public sealed partial class Game
     private float _railTestMax;
     private double _coldAt;
     private bool _iceTest;
-    private int _stf;
+    private int _testFrame;
     private string _bossTest = null!;
     private float _tornadoTestY, _tornadoTestMax;
     /// <summary>
