@@ -21,7 +21,7 @@ public sealed partial class Game
         // + 96 = 352.
         if (_skinEdit == null)
             // En kopi af brugerens pixels at male på.
-            _skinEdit = _set.PaintPixels?.Clone() as uint[] ?? new uint[352];
+            _skinEdit = _set.PaintPixels?.Clone() as uint[] ?? new uint[Skin.PaintSize];
         var p = _skinEdit;
         void Commit() => _set.SkinPaint = Skin.PaintToText(p);
         bool In(float rx, float ry, float rw, float rh)
@@ -379,7 +379,7 @@ public sealed partial class Game
                 rows.Add((rp.Name + (rp.Live ? "  [LIVE]" : ""), rp.HasState ? T("i spillet", "in game", "im Spiel") : "…"));
         // One extra row of height holds the header line.
         _ui.Rect(x, y, boardW, rowH * (rows.Count + 1) + 12 * s, new Vector4(0, 0, 0, 0.6f));
-        _ui.Text((_net != null ? _set.Server : T("Singleplayer", "Singleplayer", "Einzelspieler")) + $" · {rows.Count} " + T("spillere", "players", "Spieler") + " · " + SeasonName(_skyState.Season) + " " + T($"dag {_skyState.SeasonDay}/{5}", $"day {_skyState.SeasonDay}/{5}", $"Tag {_skyState.SeasonDay}/{5}"),
+        _ui.Text((_net != null ? _set.Server : T("Singleplayer", "Singleplayer", "Einzelspieler")) + $" · {rows.Count} " + T("spillere", "players", "Spieler") + " · " + SeasonName(_skyState.Season) + " " + T($"dag {_skyState.SeasonDay}/{Sky.SeasonDays}", $"day {_skyState.SeasonDay}/{Sky.SeasonDays}", $"Tag {_skyState.SeasonDay}/{Sky.SeasonDays}"),
                  x + 12 * s, y + 6 * s, 17 * s, new Vector4(1, 0.85f, 0.4f, 1f));
         for (int i = 0; i < rows.Count; i++)
         {

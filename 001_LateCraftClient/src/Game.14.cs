@@ -20,7 +20,7 @@ public sealed partial class Game
         _ui.Rect(x, y, w, h, new(0.07f, 0.09f, 0.14f, 0.98f));
         _ui.Frame(x, y, w, h, 2 * s, new(1, 0.8f, 0.35f, 0.7f));
         _ui.TextCentered(T("Ny version: ", "New version: ", "Neue Version: ") + _jalteTro.NewVersion, x + w / 2, y + 18 * s, 26 * s, gold);
-        _ui.TextCentered(T("Du har ", "You have ", "Du hast ") + "1.48.5", x + w / 2, y + 54 * s, 16 * s, dim);
+        _ui.TextCentered(T("Du har ", "You have ", "Du hast ") + JalteTroApi.Version, x + w / 2, y + 54 * s, 16 * s, dim);
         float pr = _jalteTro.UpdateProgress;
         // A progress of 0 or more with no saved path means a download is running. Reaching 1
         // switches the label to installing.
@@ -75,7 +75,7 @@ public sealed partial class Game
             {
                 case ToolKind.Sword:
                     Handle(5);
-                    if (it.Id is 293 or 297) P(4, 0, 3, 3, col);
+                    if (it.Id is Items.Hammer or Items.StoneHammer) P(4, 0, 3, 3, col);
                     else { P(2, 0, 5, 1, col); P(6, 1, 1, 2, col); P(1, 1, 1, 1, col); }
                     break;
                 case ToolKind.Pickaxe:
@@ -87,8 +87,8 @@ public sealed partial class Game
                     P(5, 0, 2, 3, col);
                     break;
                 case ToolKind.Shovel:
-                    if (it.Id is 269 or 270) { for (int i = 0; i < 6; i++) P(1 + i, 6 - i, 1, 1, wood); P(6, 0, 2, 2, col); }
-                    else if (it.Id == 291)
+                    if (it.Id is Items.Spear or Items.IronSpear) { for (int i = 0; i < 6; i++) P(1 + i, 6 - i, 1, 1, wood); P(6, 0, 2, 2, col); }
+                    else if (it.Id == Items.Knife)
                     {
                         P(1, 5, 2, 2, wood);
                         for (int i = 0; i < 3; i++) P(3 + i, 4 - i, 1, 1, col);
@@ -97,10 +97,10 @@ public sealed partial class Game
                     break;
                 default:
                     if (it.Kind == ItemKind.Bucket) { P(1, 2, 6, 2, col); P(1, 4, 2, 3, new(0.25f, 0.18f, 0.12f, 1)); }
-                    else if (it.Id == 280) { P(2, 2, 4, 4, col); P(3, 1, 2, 5, col); P(4, 0, 1, 2, wood); P(5, 0, 2, 1, new(0.2f, 0.6f, 0.2f, 1)); }
+                    else if (it.Id == Items.Apple) { P(2, 2, 4, 4, col); P(3, 1, 2, 5, col); P(4, 0, 1, 2, wood); P(5, 0, 2, 1, new(0.2f, 0.6f, 0.2f, 1)); }
                     else if (it.Kind == ItemKind.Cruiser) { P(1, 2, 5, 4, col); P(5, 5, 2, 1, new(0.9f, 0.88f, 0.82f, 1)); }
-                    else if (it.Id == 256) Handle(7);
-                    else if (it.Id is >= 273 and <= 275) { P(1, 3, 6, 3, col); P(2, 2, 4, 1, col * 1.2f); }
+                    else if (it.Id == Items.Stick) Handle(7);
+                    else if (it.Id is >= Items.IronIngot and <= Items.GoldIngot) { P(1, 3, 6, 3, col); P(2, 2, 4, 1, col * 1.2f); }
                     else { P(2, 2, 4, 4, col); P(3, 1, 2, 6, col); }
                     break;
             }
@@ -354,7 +354,7 @@ public sealed partial class Game
                     // home
                     var sp = _world.FindSpawn(0, 0);
                     _me.Pos = new Vector3(sp.x + 0.5f, sp.y + 0.05f, sp.z + 0.5f); _me.Vel = Vector3.Zero; _me.Burning = 0;
-                    _inv.Add(332, 30);
+                    _inv.Add(Items.XpBottle, 30);
                 }
                 // u runs 0 to 1 between 2.4 s and 5.0 s, when the cutscene ends.
                 float u = (t - 2.4f) / 2.6f;

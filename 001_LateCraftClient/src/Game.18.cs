@@ -209,7 +209,7 @@ public sealed partial class Game
                     ItemIcon(st, x + 4 * s, y + 4 * s, slot - 12 * s);
                     if (hov && !st.Empty) tip = st;
                 }
-                for (int n = 0; n < save.Inv.Length && n < 36; n++)
+                for (int n = 0; n < save.Inv.Length && n < Inventory.Slots; n++)
                 {
                     int line = n < 9 ? 4 : (n - 9) / 9, col = n % 9;
                     DrawSlot(S(save.Inv[n]), ax + col * slot, gy + 24 * s + line * slot + (n < 9 ? 8 * s : 0), ref tip);

@@ -499,7 +499,7 @@ public sealed partial class Game
                 case "--skin":   // a small hand-painted test skin, shown on the skin screen
                 {
                     // The test skin is 352 texels, 8 wide (index row × 8 + column), 44 rows.
-                    _screen = Screen.Skin; var px = new uint[352];
+                    _screen = Screen.Skin; var px = new uint[Skin.PaintSize];
                     for (int x = 1; x < 7; x++) px[24 + x] = 0xFF111111;
                     px[33] = px[34] = px[37] = px[38] = 0xFF111111;
                     foreach (var (u, v) in new[] { (3, 3), (4, 3), (2, 4), (3, 4), (4, 4), (5, 4), (3, 5), (4, 5), (3, 2), (4, 2), (2, 5), (5, 5) }) px[64 + v * 8 + u] = 0xFFFFEB3B;
@@ -772,13 +772,13 @@ public sealed partial class Game
                     int lx = (int)MathF.Floor(_me.Pos.X) + 30, lz = (int)MathF.Floor(_me.Pos.Z), ly = 120;   // its own spot, away from you
                     for (int dx = -3; dx <= 8; dx++) for (int dz = -3; dz <= 3; dz++) for (int dy = -2; dy <= 3; dy++) _world.SetBlock(lx + dx, ly + dy, lz + dz, dy < 0 ? (ushort)1 : (ushort)0);
                     for (int dx = -3; dx <= -1; dx++) for (int dz = -1; dz <= 1; dz++) _world.SetBlock(lx + dx, ly - 1, lz + dz, 33);   // the spring
-                    var hot = new WaterFlow(33, 3);
+                    var hot = new WaterFlow(Blocks.Lava, 3);
                     // The flow's reach is 3 and the trench is 6 long. Each opened cell is poked so
                     // the flow considers it.
                     for (int sx = 0; sx <= 5; sx++) { _world.SetBlock(lx + sx, ly - 1, lz, 0); hot.Poke(lx + sx, ly - 1, lz); }   // a trench beside it
                     for (int tk = 0; tk < 40; tk++) foreach (var c in hot.Step((x, y, z) => _world.GetBlock(x, y, z), 24)) _world.SetBlock(c.x, c.y, c.z, c.b);
                     int flowed = 0;
-                    for (int sx = 0; sx <= 5; sx++) if (_world.GetBlock(lx + sx, ly - 1, lz) == 33) flowed++;
+                    for (int sx = 0; sx <= 5; sx++) if (_world.GetBlock(lx + sx, ly - 1, lz) == Blocks.Lava) flowed++;
                     var lp = new PlayerBody { Pos = new Vector3(lx - 2 + 0.5f, ly - 1, lz + 0.5f) };   // standing in the spring
                     float h0 = lp.Health;
                     for (int t = 0; t < 60; t++) lp.Step(_world, 1f / 60, Vector2.Zero, swim: false, false);
@@ -998,7 +998,7 @@ public sealed partial class Game
                     _me.Pos + new Vector3(MathF.Sin(_me.Yaw), 0.5f, -MathF.Cos(_me.Yaw)) * 1f + new Vector3(0, 0.5f, 0), _me.Yaw + 0.6f); // the one asked for, beside you
                     _veh.Place(_args[a + 1] == "boat" ? VehicleKind.Balloon : VehicleKind.Boat,   // the other one a little ahead
                     _me.Pos + new Vector3(MathF.Sin(_me.Yaw) * 5 + 2, 0.5f, -MathF.Cos(_me.Yaw) * 5), _me.Yaw - 0.9f); break;
-                case "--coins": _inv.Add(314, int.Parse(_args[a + 1])); break;
+                case "--coins": _inv.Add(Items.Coin, int.Parse(_args[a + 1])); break;
                 case "--tab": _shotTab = true; break;
                 case "--god": _me.God = true; break;   // take no damage
                 case "--social": _socialTest = true; break;
@@ -1021,7 +1021,7 @@ public sealed partial class Game
                     break;
                 }
                 case "--voicetest": _voiceTest = _args[a + 1] == "1"; break;
-                case "--radio": _inv.Add(315, 1); _radioMode = int.Parse(_args[a + 1]); break;
+                case "--radio": _inv.Add(Items.Radio, 1); _radioMode = int.Parse(_args[a + 1]); break;
                 // Steps are comma-separated. Slots 0 to 8 are reset first, so every script starts
                 // from the same hotbar.
                 case "--invscript": _invScript = _args[a + 1].Split(','); _overlay = Overlay.Inventory; Capture(); _inv.Items[0] = new ItemStack(9, 20); _inv.Items[1] = new ItemStack(8, 7); _inv.Items[2] = new ItemStack(268); for (int i = 3; i < 9; i++) _inv.Items[i] = default; break;
@@ -1203,7 +1203,7 @@ public sealed partial class Game
                         { _world.SetBlock(fpx + dx, fsy + 1, fpz + dz, 0); _world.SetBlock(fpx + dx, fsy + 2, fpz + dz, 0);
                             for (int dy = -3; dy <= 0; dy++) _world.SetBlock(fpx + dx, fsy + dy, fpz + dz, 4); }
                     for (int dx = -4; dx <= -1; dx++) for (int dz = -2; dz <= 2; dz++) _world.SetBlock(fpx + dx, fsy, fpz + dz, 5);  // the water
-                    _flow = new WaterFlow(5, 300);
+                    _flow = new WaterFlow(Blocks.Water, 300);
                     for (int dx = 0; dx <= 5; dx++) { _world.SetBlock(fpx + dx, fsy, fpz, 0); _world.SetBlock(fpx + dx, fsy - 1, fpz, 0); }   // the trench
                     for (int s = 0; s < 40; s++) foreach (var c in _flow.Step((x, y, z) => _world.GetBlock(x, y, z), 48)) _world.SetBlock(c.x, c.y, c.z, c.b);
                     // 12 cells: 6 long, 2 deep.

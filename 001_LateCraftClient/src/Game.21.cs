@@ -24,7 +24,7 @@ public sealed partial class Game
         int cw = Math.Min(LiveWidth, w) & ~7; int ch = Math.Max(8, (int)((long)h * cw / w) & ~1);
         byte[] px = Grab(w, h, cw, ch);
         var voice = new List<byte>();
-        while (voice.Count < 12150 && _liveVoice.TryDequeue(out var vf)) if (vf.Length == 243) voice.AddRange(vf);
+        while (voice.Count < 12150 && _liveVoice.TryDequeue(out var vf)) if (vf.Length == VoiceCodec.FrameBytes) voice.AddRange(vf);
         while (_liveVoice.Count > 50) _liveVoice.TryDequeue(out _);
         // Set before the task starts so later ticks skip grabbing while a frame is in flight; the
         // reply callback clears it on every outcome.
@@ -285,7 +285,7 @@ public sealed partial class Game
         _tornado = new Vector2(_me.Pos.X + MathF.Cos(a) * 70f, _me.Pos.Z + MathF.Sin(a) * 70f);
         // Heads back toward the player with up to ±0.35 rad of jitter, at 4.2 units/s. From 70
         // units away it arrives in about 17 s.
-        float dir = a + 3.1415927f + ((float)_rng.NextDouble() - 0.5f) * 0.7f;
+        float dir = a + MathF.PI + ((float)_rng.NextDouble() - 0.5f) * 0.7f;
         _tornadoDir = new Vector2(MathF.Cos(dir), MathF.Sin(dir)) * 4.2f;
     }
 
@@ -327,9 +327,9 @@ public sealed partial class Game
             if (_rng.NextDouble() < dt * 30f)
             {
                 var hp = _me.Pos + new Vector3((float)_rng.NextDouble() * 16f - 8f, 5f, (float)_rng.NextDouble() * 16f - 8f);
-                if (SkyAt(hp) >= 1f) _fx.Burst(17, hp, 1, 0.05f, 0.1f);
+                if (SkyAt(hp) >= 1f) _fx.Burst(Blocks.Ice, hp, 1, 0.05f, 0.1f);
             }
-            if (open && _rng.NextDouble() < dt * 5f) _audio.Hit(17, Rel(_me.Pos + new Vector3((float)_rng.NextDouble() * 6f - 3f, 0, (float)_rng.NextDouble() * 6f - 3f)));
+            if (open && _rng.NextDouble() < dt * 5f) _audio.Hit(Blocks.Ice, Rel(_me.Pos + new Vector3((float)_rng.NextDouble() * 6f - 3f, 0, (float)_rng.NextDouble() * 6f - 3f)));
         }
         // Hedeboelgen: ude i solen og uden for vand taerer den paa mad og udholdenhed - men draeber aldrig.
         if (w == Weather.Scorching && _skyState.Daylight > 0.5f && open && !_me.InWater && !_creative)
@@ -385,7 +385,7 @@ public sealed partial class Game
             var p = center + new Vector3(MathF.Cos(a) * r, 0.5f, MathF.Sin(a) * r);
             ushort blk = _world.GetBlock((int)MathF.Floor(p.X), (int)MathF.Floor(_tornadoY - 1f), (int)MathF.Floor(p.Z));
             // Over air, the dust falls back to block id 2.
-            _fx.Burst(blk == 0 ? (ushort)2 : blk, p, 2, 0.8f, 3.5f);
+            _fx.Burst(blk == 0 ? Blocks.Dirt : blk, p, 2, 0.8f, 3.5f);
         }
         // I soloespil river den blade og planter op fra overfladen paa sin vej.
         if (_net == null) // i netspil goer serveren det
@@ -430,7 +430,7 @@ public sealed partial class Game
             for (int k = 0; k < n; k++)
             {
                 float h = (float)Noise.Hash(4, ring, k, 0, 1);                  // deterministisk: alle ser den samme tragt
-                float a = phase + k * (6.2831853f / n) + h;
+                float a = phase + k * (MathF.Tau / n) + h;
                 float rr = r * (0.85f + h * 0.30f);
                 float breadth = 0.35f + y * 0.03f + h * 0.30f, grey = 0.11f + 0.11f * h;
                 var s = Matrix4x4.CreateRotationY(a * 1.7f) * Matrix4x4.CreateRotationX(a)
@@ -457,7 +457,7 @@ public sealed partial class Game
             {
                 // 0.2945243 is three quarters of the 1/16-turn spacing, so each stroke leaves a
                 // gap before the next.
-                float a0 = phase + k * 3.1415927f * 2f / 16f, a1 = a0 + 0.2945243f;
+                float a0 = phase + k * MathF.Tau / 16f, a1 = a0 + 0.2945243f;
                 var from = center + drift + new Vector3(MathF.Cos(a0) * r, y, MathF.Sin(a0) * r);
                 var to = center + drift + new Vector3(MathF.Cos(a1) * r, y + 0.15f, MathF.Sin(a1) * r);
                 float grey = 0.22f + 0.14f * (float)Noise.Hash(3, ring, k, 0, 1);

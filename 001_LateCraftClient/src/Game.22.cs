@@ -183,7 +183,7 @@ public sealed partial class Game
     /// Kinds not listed go to group 7, except ids 278 and 279, which sort with the weapons in group
     /// 2.
     /// </summary>
-    internal static int ItemSortGroup(ItemDef d) => d.Kind switch { ItemKind.Tool => 1, ItemKind.Weapon or ItemKind.Bow => 2, ItemKind.Food => 3, ItemKind.Armor => 4, ItemKind.Block => 5, ItemKind.Seed => 6, _ => d.Id is >= 278 and <= 279 ? 2 : 7 };
+    internal static int ItemSortGroup(ItemDef d) => d.Kind switch { ItemKind.Tool => 1, ItemKind.Weapon or ItemKind.Bow => 2, ItemKind.Food => 3, ItemKind.Armor => 4, ItemKind.Block => 5, ItemKind.Seed => 6, _ => d.Id is >= Items.Gunpowder and <= Items.Bullet ? 2 : 7 };
     struct ModelFrame { public Vector3 CamPos; public float Idle; }
     void DrawPlayerModel(PSnap p, bool head, ref ModelFrame frame) {
         Models.Player(_modelV, p.Pos - frame.CamPos, p.Yaw, p.Pitch, p.Walk, p.Amt, p.Swing, p.Skin, p.Held, p.Sneak, false, p.Limbs, false, p.Off, _set.LeftHanded, !head, p.Armor, null, 0, null, 0, p.Gesture, frame.Idle); }

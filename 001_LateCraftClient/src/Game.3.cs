@@ -54,7 +54,7 @@ public sealed partial class Game
             _inv.Add(28, 1);
             _inv.Add(257, 1);
             _inv.Add(35, 16);
-            _inv.Add(280, 5);
+            _inv.Add(Items.Apple, 5);
         }
     }
 
@@ -169,7 +169,7 @@ public sealed partial class Game
                     // Stacks are taken from slot 35 down to 0. Whatever is still owed then takes
                     // armor pieces one each, then the whole offhand stack. Anything beyond that is
                     // ignored.
-                    for (int i = 35; i >= 0 && n > 0; i--)
+                    for (int i = Inventory.Slots - 1; i >= 0 && n > 0; i--)
                         if (_inv.Items[i].Id == id) { int t = Math.Min(n, _inv.Items[i].Count); _inv.Items[i].Count -= t; n -= t; if (_inv.Items[i].Count <= 0) _inv.Items[i] = default; }
                     for (int i = 0; i < 4 && n > 0; i++) if (_inv.Armor[i].Id == id) { _inv.Armor[i] = default; n -= 1; }
                     if (n > 0 && _inv.Offhand.Id == id) _inv.Offhand = default;
@@ -233,8 +233,8 @@ public sealed partial class Game
         {
             _world.BlockChanged += (_, _, _, _) => { _lightVol.Dirty=true; };
             _lightVol.Dirty = true;
-            _flow = new WaterFlow(5, reach: 300);
-            _lava=new WaterFlow(33,reach:3);
+            _flow = new WaterFlow(Blocks.Water, reach: 300);
+            _lava=new WaterFlow(Blocks.Lava,reach:3);
             _world.BlockChanged += (x, y, z, id) =>
             {
                 // In single player, clearing a cell or placing a cross-shaped block wakes water

@@ -31,9 +31,9 @@ public sealed partial class Game
             // Skydevåben: hver patron bruges op, også når man rammer ved siden af
             if (held != null && held.Kind == ItemKind.Gun)
             {
-                // Each shot first takes one item 279, even on a miss. With none, nothing fires and
+                // Each shot first takes one bullet, even on a miss. With none, nothing fires and
                 // the gun takes no wear.
-                if (!_inv.Take(279, 1))
+                if (!_inv.Take(Items.Bullet, 1))
                 {
                     Say(T("Ingen patroner", "No bullets", "Keine Patronen"));
                     return;
@@ -137,7 +137,7 @@ public sealed partial class Game
             // Lig kan trækkes med tom hånd eller almindelige ting
             bool canDrag = held == null
                 || ((held.Kind is ItemKind.Block or ItemKind.Tool or ItemKind.Weapon or ItemKind.Material or ItemKind.Medical)
-                    && held.Id != 269 && held.Id != 270 && held.Id != Items.FishingRod && held.Id != Items.GlassBottle);
+                    && held.Id != Items.Spear && held.Id != Items.IronSpear && held.Id != Items.FishingRod && held.Id != Items.GlassBottle);
             var grabAt = Vector3.Zero;
             // Corpses can be grabbed only when no living mob is picked within 4.
             var grab = canDrag && near == null ? _mobs.PickCorpse(CameraEye(), _me.Forward, 3.2f, out grabAt) : null;
@@ -218,7 +218,7 @@ public sealed partial class Game
                 {
                     var p = eye + _me.Forward * t;
                     var bl = _world.GetBlock((int)MathF.Floor(p.X), (int)MathF.Floor(p.Y), (int)MathF.Floor(p.Z));
-                    if (bl == 5)
+                    if (bl == Blocks.Water)
                     {
                         CastLine(p);
                         return;
@@ -234,7 +234,7 @@ public sealed partial class Game
             // A chest item put into a chestless minecart gives it 27 slots.
             if (vehicle != null && vehicle.Kind == VehicleKind.Minecart && vehicle.Chest == null && held != null && Blocks.IsChest(held.Id))
             {
-                vehicle.Chest = new ItemStack[27];
+                vehicle.Chest = new ItemStack[ContainerStore.ChestSlots];
                 _inv.Take(held.Id, 1);
                 _swing = 1f;
                 _audio.Hit(36, Rel(vehicle.Pos));
@@ -283,10 +283,10 @@ public sealed partial class Game
                 // The spot is 2.5 times the horizontal part of Forward, which is not normalised.
                 // Looking 60° down gives about 1.25 m.
                 var spot = CameraEye() + new Vector3(_me.Forward.X, 0, _me.Forward.Z) * 2.5f;
-                _veh.Place(held.Id == 312 ? VehicleKind.Boat : VehicleKind.Car, new Vector3(spot.X, _me.Pos.Y + 0.6f, spot.Z), _me.Yaw);
+                _veh.Place(held.Id == Items.Boat ? VehicleKind.Boat : VehicleKind.Car, new Vector3(spot.X, _me.Pos.Y + 0.6f, spot.Z), _me.Yaw);
                 _inv.Take(held.Id, 1);
                 _swing = 1f;
-                Say(held.Id == 312
+                Say(held.Id == Items.Boat
                     ? T("Højreklik for at sætte dig i båden. W/S: ro, A/D: drej, Shift: stå af.", "Right-click to get in the boat. W/S: row, A/D: turn, Shift: get out.", "Rechtsklick zum Einsteigen. W/S: rudern, A/D: drehen, Shift: aussteigen.")
                     : T("Højreklik for at køre. W/S: speeder, A/D: styr, Shift: stå ud.", "Right-click to drive. W/S: throttle, A/D: steer, Shift: get out.", "Rechtsklick zum Fahren. W/S: Gas, A/D: lenken, Shift: aussteigen."));
                 return;
@@ -511,7 +511,7 @@ public sealed partial class Game
             }
 
             // Hakke: pløj jorden
-            if (held != null && held.Tool == ToolKind.Hoe && hit != null && hit.Value.Block is 2 or 3 or 34)
+            if (held != null && held.Tool == ToolKind.Hoe && hit != null && hit.Value.Block is Blocks.Dirt or Blocks.Grass or Blocks.SnowGrass)
             {
                 var (tx, ty, tz) = (hit.Value.X, hit.Value.Y, hit.Value.Z);
                 // Anything above y 255 counts as air.
@@ -562,9 +562,9 @@ public sealed partial class Game
                 // Item 333 on block 2 or 44 turns that block into 3, and on 3 it grows 26 above.
                 // Item 334 on 3 grows 27 or 40 at even odds. Any other combination returns without
                 // using the item.
-                if (held.Id == 333 && under is 2 or 44) SetNet(sx, sy, sz, 3);
-                else if (held.Id == 333 && under == 3) SetNet(sx, sy + 1, sz, 26);
-                else if (held.Id == 334 && under == 3) SetNet(sx, sy + 1, sz, _rng.Next(2) == 0 ? (ushort)27 : (ushort)40);
+                if (held.Id == Items.GrassSeeds && under is Blocks.Dirt or 44) SetNet(sx, sy, sz, Blocks.Grass);
+                else if (held.Id == Items.GrassSeeds && under == Blocks.Grass) SetNet(sx, sy + 1, sz, Blocks.Grass2);
+                else if (held.Id == Items.FlowerSeeds && under == Blocks.Grass) SetNet(sx, sy + 1, sz, _rng.Next(2) == 0 ? Blocks.Rose : (ushort)40);
                 else return;
                 _inv.Take(held.Id, 1);
                 _swing = 1f;
@@ -607,17 +607,17 @@ public sealed partial class Game
                     else
                         (nourish, protein, fiber) = held.Id switch
                         {
-                            282 => (0.45f, true, false),
-                            294 => (0.08f, true, false),
-                            281 => (0.3f, false, true),
-                            336 => (0.32f, false, true),
-                            335 => (0.1f, false, true),
-                            305 => (0.12f, false, false),
+                            Items.CookedMeat => (0.45f, true, false),
+                            Items.RawMeat => (0.08f, true, false),
+                            Items.Bread => (0.3f, false, true),
+                            Items.BakedPotato => (0.32f, false, true),
+                            Items.Potato => (0.1f, false, true),
+                            Items.Carrot => (0.12f, false, false),
                             _ => (0.08f, false, false),
                         };
-                    // Item 352 infects at 12%, and other zombie food at 50%. Only healthy limbs
+                    // Cooked zombie infects at 12%, and other zombie food at 50%. Only healthy limbs
                     // among the first four can be chosen, and with none nothing happens.
-                    if (Items.IsZombie(held.Id) && _rng.NextDouble() < (held.Id == 352 ? 0.12 : 0.5))
+                    if (Items.IsZombie(held.Id) && _rng.NextDouble() < (held.Id == Items.CookedZombie ? 0.12 : 0.5))
                     {
                         var healthy = Enumerable.Range(0, 4).Where(i => _me.Limbs[i] == LimbState.Healthy).ToList();
                         if (healthy.Count > 0)

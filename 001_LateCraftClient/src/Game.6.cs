@@ -117,8 +117,8 @@ public sealed partial class Game
         _me.LearnFromBlock(h.Block);
         (ushort id, int n) = Items.DropFor(h.Block);
         if (bigDoor) { id = Items.TallDoor; n = 1; }
-        // Drops of id 280 come with only a 6 % chance.
-        if (id == 280) n = _rng.NextDouble() < 0.06 ? 1 : 0;
+        // Apples drop with only a 6 % chance.
+        if (id == Items.Apple) n = _rng.NextDouble() < 0.06 ? 1 : 0;
         if ((def?.Tool == ToolKind.Pickaxe) || Blocks.Defs[h.Block].BestTool != ToolKind.Pickaxe)
             _drops.Add(c, id, n, 2.5f);
         foreach (var (cid, cn) in Farming.Harvest(h.Block, _rng))
@@ -134,7 +134,7 @@ public sealed partial class Game
         }
         if (h.Block is 10 or 11 or 12 or 13 or 41 or 42)
         {
-            GainXp(h.Block == 13 ? 7 : 2);
+            GainXp(h.Block == Blocks.DiamondOre ? 7 : 2);
             int lv = Enchants.Level(_inv.Held.Ench, Enchant.Luck);
             if (lv > 0 && id != 0 && def?.Tool == ToolKind.Pickaxe)
             {
@@ -190,13 +190,13 @@ public sealed partial class Game
     {
         _biteFor = 0; _fishAt = 0;
         _audio.Play("splash", Rel(_bobber), 0.9f, 1.1f);
-        _fx.Burst(5, _bobber, 8, 0.3f, 1.5f);
+        _fx.Burst(Blocks.Water, _bobber, 8, 0.3f, 1.5f);
         _inv.Wear(1);
         // Af og til kommer der skrald op i stedet for en fisk
         if (_rng.NextDouble() < 0.05)
         {
             // Within the 5 % junk chance, the split is 50 % id 311, 30 % id 337 and 20 % a book.
-            var junk = _rng.NextDouble() < 0.5 ? (ushort)311 : _rng.NextDouble() < 0.6 ? (ushort)337 : Items.Book;
+            var junk = _rng.NextDouble() < 0.5 ? Items.Bone : _rng.NextDouble() < 0.6 ? Items.String : Items.Book;
             GiveStack(new ItemStack(junk, 1));
             Say(T("Ingen fisk … men ", "No fish … but ", "Kein Fisch … aber ") + Items.Get(junk)?.NameIn(L.I));
             return;
@@ -278,13 +278,13 @@ public sealed partial class Game
     private void AimTick(float dt, bool playing)
     {
         var def = Items.Get(_inv.Held.Id);
-        bool spear = _inv.Held.Id is 269 or 270;
+        bool spear = _inv.Held.Id is Items.Spear or Items.IronSpear;
         bool bow = def != null && def.Kind == ItemKind.Bow;
         bool right = playing && Md(MouseButton.Right);
         bool left = playing && Md(MouseButton.Left);
         // Arrow types are tried in this order. FirstOrDefault gives 0 when none is carried, which
         // blocks bow aiming.
-        var ammo = new ushort[] { 343, 344, 342, 341 }.FirstOrDefault(a => _inv.CountOf(a) > 0);
+        var ammo = new ushort[] { Items.IronArrow, Items.BoneArrow, Items.StoneArrow, Items.WoodArrow }.FirstOrDefault(a => _inv.CountOf(a) > 0);
         bool aiming = spear && right || bow && right && ammo != 0 || _testAim;
         // _aim eases toward 0 or 1 at rate 10 per second, capped so that a long frame never
         // overshoots.
@@ -379,7 +379,7 @@ public sealed partial class Game
                 if (!IsLog(pb))
                 {
                     // Remote trees make particles but no drops.
-                    if (!tree.Remote) _drops.Add(at, 256, 1, 1f);
+                    if (!tree.Remote) _drops.Add(at, Items.Stick, 1, 1f);
                     _fx.Burst(pb, at, 8, 1.2f, 1.5f);
                 }
                 _audio.Play("hit.wood", Rel(at), 0.7f, 0.7f + (float)_rng.NextDouble() * 0.3f);
@@ -425,8 +425,8 @@ public sealed partial class Game
                 else
                 {
                     _fx.Burst(b, pos, 4, 0.9f, 1.2f);
-                    if (_rng.NextDouble() < 0.12) _drops.Add(pos, 256, 1, 1f);
-                    if (_rng.NextDouble() < 0.03) _drops.Add(pos, 280, 1, 1f);
+                    if (_rng.NextDouble() < 0.12) _drops.Add(pos, Items.Stick, 1, 1f);
+                    if (_rng.NextDouble() < 0.03) _drops.Add(pos, Items.Apple, 1, 1f);
                 }
             }
             var thud = tree.Pivot + tree.Dir * 4f;

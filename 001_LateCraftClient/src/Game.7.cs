@@ -18,7 +18,7 @@ public sealed partial class Game
     {
         switch (id)
         {
-            case 306: // bandage
+            case Items.Bandage:
                 // A bandage is also allowed when not bleeding, as long as health is below max. It
                 // heals 2, capped at MaxHealth.
                 if (_me.Bleeding <= 0f && _me.Health >= _me.MaxHealth)
@@ -32,7 +32,7 @@ public sealed partial class Game
                 Say(T("Forbundet – blødningen stoppet.", "Bandaged — the bleeding stopped.", "Verbunden — die Blutung hat aufgehört."));
                 break;
 
-            case 307: // antidote
+            case Items.Antidote:
                 if (_me.Cure())
                 {
                     _inv.Take(id, 1);
@@ -85,7 +85,7 @@ public sealed partial class Game
                     Say(T("Energieliksiren bruser i benene…", "The stamina potion fizzes in your legs…", "Der Ausdauertrank prickelt in den Beinen…"));
                     _audio.Play("eat", new Vector3(0f, -0.2f, -0.3f), 0.7f, 1.3f);
                 }
-                else if (id == 308) // amputation
+                else if (id == Items.BoneSaw) // amputation
                 {
                     int limb = _me.Amputate();
                     // A negative limb means nothing qualifies. In that case no tool wear or flash
@@ -102,14 +102,14 @@ public sealed partial class Game
                           "Your " + name + " is off. Bandage the wound and make a prosthesis.",
                           "Dein " + name + " ist ab. Verbinde die Wunde und baue eine Prothese."));
                 }
-                else if (id == 309 || id == 310) // arm / leg prosthesis
+                else if (id == Items.ArmProsthesis || id == Items.LegProsthesis)
                 {
-                    // 309 fits an arm and 310 fits a leg. A negative result means no limb of that
+                    // The arm prosthesis fits an arm and the leg one a leg. A negative result means no limb of that
                     // kind is missing, and the item is kept.
-                    int limb = _me.FitProsthesis(id == 309);
+                    int limb = _me.FitProsthesis(id == Items.ArmProsthesis);
                     if (limb < 0)
                     {
-                        Say(id == 309
+                        Say(id == Items.ArmProsthesis
                             ? T("Du mangler ikke en arm.", "You are not missing an arm.", "Dir fehlt kein Arm.")
                             : T("Du mangler ikke et ben.", "You are not missing a leg.", "Dir fehlt kein Bein."));
                         return;
@@ -141,7 +141,7 @@ public sealed partial class Game
         foreach (var (item, count) in Farming.Harvest(block, _rng))
             _drops.Add(at, item, count, 2.5f);
         var (dropItem, dropCount) = Items.DropFor(block);
-        if (dropItem != 0 && dropCount > 0 && dropItem != 280)
+        if (dropItem != 0 && dropCount > 0 && dropItem != Items.Apple)
             _drops.Add(at, dropItem, dropCount, 2.5f);
     }
 
@@ -655,7 +655,7 @@ public sealed partial class Game
         if (_kingTest >= 3 && step == 14)
             Console.WriteLine($"KING escape started {_cineOn} ({_cineKind})");
         if (_kingTest >= 3 && step == 40)
-            Console.WriteLine($"KING after escape: cine {_cineOn}, at {_me.Pos}, xp bottles {_inv.CountOf(332)}");
+            Console.WriteLine($"KING after escape: cine {_cineOn}, at {_me.Pos}, xp bottles {_inv.CountOf(Items.XpBottle)}");
     }
 
     private void WindTestStep()

@@ -294,18 +294,18 @@ public sealed partial class Game
             if (_frameCount == _itemCheatAt - 40)
             {
                 // 27 slots, with only the first one filled.
-                var fake = new ItemStack[27]; fake[0] = new ItemStack(276, 10);
+                var fake = new ItemStack[ContainerStore.ChestSlots]; fake[0] = new ItemStack(Items.Diamond, 10);
                 _net.SendChestPut((int)_me.Pos.X + 1, (int)_me.Pos.Y, (int)_me.Pos.Z, fake);
                 Console.WriteLine("ITEMCHEAT chest with 10 diamonds sent");
             }
             if (_frameCount == _itemCheatAt)
             {
                 // Added only locally. The read at +260 shows what survives the server.
-                _inv.Add(276, 64); _inv.Add(314, 50); _savePlayerAt = 0;
-                Console.WriteLine($"ITEMCHEAT now has {_inv.CountOf(276)} diamonds, {_inv.CountOf(314)} coins");
+                _inv.Add(Items.Diamond, 64); _inv.Add(Items.Coin, 50); _savePlayerAt = 0;
+                Console.WriteLine($"ITEMCHEAT now has {_inv.CountOf(Items.Diamond)} diamonds, {_inv.CountOf(Items.Coin)} coins");
             }
             if (_frameCount == _itemCheatAt + 260)
-                Console.WriteLine($"ITEMCHEAT after the server: {_inv.CountOf(276)} diamonds, {_inv.CountOf(314)} coins");
+                Console.WriteLine($"ITEMCHEAT after the server: {_inv.CountOf(Items.Diamond)} diamonds, {_inv.CountOf(Items.Coin)} coins");
         }
         if (_oreCountAt > 0 && _frameCount == _oreCountAt && _world != null)
         {

@@ -92,7 +92,7 @@ public sealed partial class Game
                 for (int i = -2; i < 9; i++)
                     for (int up = 3; up < 8; up++)
                         SetNet(cx + i, cy + up, cz, 1);
-                tc.Chest = new ItemStack[27];
+                tc.Chest = new ItemStack[ContainerStore.ChestSlots];
                 tc.Chest[2] = new ItemStack((ushort)276, 7);
             }
             if (tf == 45)
@@ -188,7 +188,7 @@ public sealed partial class Game
                         // This scans from 3 above to 3 below the surface for block 5 with block 0
                         // right above it.
                         for (int y = g + 3; y > g - 4; y--)
-                            if (_world.GetBlock(wx, y, wz) == 5 && _world.GetBlock(wx, y + 1, wz) == 0)
+                            if (_world.GetBlock(wx, y, wz) == Blocks.Water && _world.GetBlock(wx, y + 1, wz) == 0)
                             {
                                 _me.Pos = new(wx + .5f, y + 2.5f, wz + .5f);
                                 _me.Vel = System.Numerics.Vector3.Zero;
@@ -211,7 +211,7 @@ public sealed partial class Game
             // casts at the first block 5. If none is found there is no cast, and frame 300 just
             // logs the totals. Hotbar slot 0 is overwritten.
             for (float t = 1; t > -6; t -= .5f)
-                if (_world.GetBlock((int)MathF.Floor(_me.Pos.X), (int)MathF.Floor(_me.Pos.Y + t), (int)MathF.Floor(_me.Pos.Z)) == 5)
+                if (_world.GetBlock((int)MathF.Floor(_me.Pos.X), (int)MathF.Floor(_me.Pos.Y + t), (int)MathF.Floor(_me.Pos.Z)) == Blocks.Water)
                 { CastLine(_me.Pos + new Vector3(0, t, 0)); break; }
         }
         if (_fishTest && _testFrame - netDelay == 300)

@@ -52,7 +52,7 @@ public sealed partial class Game
             for (int dy = -6; dy <= 6; dy += 2)
                 for (int dx = -8; dx <= 8; dx += 2)
                     for (int dz = -8; dz <= 8; dz += 2)
-                        if (w.GetBlock(px + dx, py + dy, pz + dz) == 33)
+                        if (w.GetBlock(px + dx, py + dy, pz + dz) == Blocks.Lava)
                             near = MathF.Min(near, MathF.Sqrt(dx * dx + dy * dy + dz * dz));
             _lavaNear = near;
         }
@@ -165,7 +165,7 @@ public sealed partial class Game
             {
                 _biteFor = 1.3f;
                 _audio.Play("splash", Rel(_bobber), 0.8f, 1.2f);
-                _fx.Burst(5, _bobber, 5, 0.25f, 1.2f);
+                _fx.Burst(Blocks.Water, _bobber, 5, 0.25f, 1.2f);
                 Say(T("Bid! Højreklik nu!", "A bite! Right-click now!", "Biss! Jetzt Rechtsklick!"));
             }
         }
@@ -359,7 +359,7 @@ public sealed partial class Game
         }
         // Chests are recreated with 27 slots. Saved slots outside that range, and unknown item
         // ids, are skipped.
-        foreach (var ci in p.CartChests) if (ci >= 0 && ci < _veh.All.Count) _veh.All[ci].Chest = new LateCraft.Core.ItemStack[27];
+        foreach (var ci in p.CartChests) if (ci >= 0 && ci < _veh.All.Count) _veh.All[ci].Chest = new LateCraft.Core.ItemStack[ContainerStore.ChestSlots];
         foreach (var it in p.CartItems)
         {
             if (it.Length < 6 || it[4] < 0 || it[4] >= _veh.All.Count) continue;
@@ -389,7 +389,7 @@ public sealed partial class Game
     {
         LiveMixTick();
         if (_guest) return;
-        if (_radioMode != 0 && _inv.CountOf(315) == 0) _radioMode = 0;   // pladen er væk
+        if (_radioMode != 0 && _inv.CountOf(Items.Radio) == 0) _radioMode = 0;   // pladen er væk
         _audio.RadioMusic(_radioMode == 1);
         // MicMode 1: hold V for at tale; MicMode 2: mikrofonen er altid åben.
         bool ptt = playing && _set.MicMode > 0 && Kd(Key.V);

@@ -257,10 +257,10 @@ public sealed partial class Game
     private static float ItemValue(ushort id, int depth = 0)
     {
         // These fixed ids return set prices and never look at recipes.
-        if (id is 13 or 276) return 10;
-        if (id is 12 or 275) return 4;
-        if (id is 11 or 41 or 273 or 274) return 2;
-        if (id == 332) return 1;
+        if (id is Blocks.DiamondOre or Items.Diamond) return 10;
+        if (id is Blocks.GoldOre or Items.GoldIngot) return 4;
+        if (id is 11 or 41 or Items.IronIngot or Items.CopperIngot) return 2;
+        if (id == Items.XpBottle) return 1;
         // The depth cap of 4 stops cyclic recipes from recursing forever. Only the first recipe
         // for an output is used.
         var r = depth < 4 ? Recipes.All.FirstOrDefault(r => r.Output == id) : null;
@@ -274,18 +274,18 @@ public sealed partial class Game
     private void ShopPanel(int shop, float x, float y, float s)
     {
         _ui.Text(shop == 0 ? T("Købmanden", "The grocer", "Der Händler") : T("Smeden", "The smith", "Der Schmied"), x, y, 30 * s, new Vector4(0.85f, 0.7f, 1f, 1f));
-        _ui.Text(T($"Du har {_inv.CountOf(314)} mønter", $"You have {_inv.CountOf(314)} coins",
-            $"Du hast {_inv.CountOf(314)} Münzen"), x + 230 * s, y + 10 * s, 18 * s, new Vector4(1f, 0.85f, 0.3f, 1f));
+        _ui.Text(T($"Du har {_inv.CountOf(Items.Coin)} mønter", $"You have {_inv.CountOf(Items.Coin)} coins",
+            $"Du hast {_inv.CountOf(Items.Coin)} Münzen"), x + 230 * s, y + 10 * s, 18 * s, new Vector4(1f, 0.85f, 0.3f, 1f));
         float ry = y + 46 * s, w = 260 * s, h = 30 * s;
         _ui.Text(T("Køb", "Buy", "Kaufen"), x, ry, 18 * s, new Vector4(1, 1, 1, 0.8f));
         ry += 26 * s;
         foreach (var (item, give, eachCost) in Shops.Buy[shop])
         {
-            // A buy is only enabled when coins (item 314) cover the single price.
-            bool afford = _inv.CountOf(314) >= eachCost;
+            // A buy is only enabled when coins cover the single price.
+            bool afford = _inv.CountOf(Items.Coin) >= eachCost;
             if (_ui.Button($"{give}× {Items.Get(item)?.NameIn(L.I)}", x, ry, w, h, afford))
             {
-                _inv.Take(314, eachCost);
+                _inv.Take(Items.Coin, eachCost);
                 _inv.Add(item, give);
                 _audio.Play("pop", Vector3.Zero, 0.5f, 1.2f);
             }
@@ -302,7 +302,7 @@ public sealed partial class Game
             if (_ui.Button($"{count}× {Items.Get(item)?.NameIn(L.I)}", sx, sy, 150 * s, h, has))
             {
                 _inv.Take(item, count);
-                _inv.Add(314, coins);
+                _inv.Add(Items.Coin, coins);
                 _audio.Play("pop", Vector3.Zero, 0.5f, 0.9f);
             }
             _ui.Text($"+{coins}", sx + 158 * s, sy + 7 * s, 15 * s, has ? new Vector4(1f, 0.85f, 0.3f, 1f) : new Vector4(1, 1, 1, 0.45f));

@@ -354,7 +354,7 @@ public sealed partial class Game
         }
         // where a spear or an arrow would go: Projectiles' gravity and drag, until it meets a solid block
         var def = Items.Get(_inv.Held.Id);
-        bool spear = _inv.Held.Id is 269 or 270, bow = def != null && def.Kind == ItemKind.Bow;
+        bool spear = _inv.Held.Id is Items.Spear or Items.IronSpear, bow = def != null && def.Kind == ItemKind.Bow;
         if (!Replaying && _aim > 0.3f && (spear || bow))
         {
             var p = CameraEye() + _me.Forward * (spear ? 0.6f : 0.5f);
