@@ -280,8 +280,6 @@ public sealed partial class Game
         return l < .18f ? Vector2.Zero : v * ((l - .18f) / .82f / l);
     }
 
-    float _padScrollAcc;
-
     void PadUpdate(float fdt)
     {
         var g = Pad;

@@ -319,6 +319,7 @@ public sealed partial class Game
     private readonly HashSet<(ItemStack[], int)> _swept = new();
     private ItemStack? _tip;
     private int _craftCat, _craftScroll;
+    private float _padScrollAcc;   // the stick's part-rows of craft-list scroll, carried across frames
     private string _search = "";
     private bool _searchFocus;
     private (float X, float Y, float W, float H) _previewRect;
