@@ -27,16 +27,16 @@ public sealed partial class Game
         var (sx, sy, sz) = _world.FindSpawn();
         BeginPlay(new Vector3(sx + 0.5f, sy + 0.05f, sz + 0.5f));
 
-        // Inventory, body and xp are reset so nothing carries over when no save exists.
+        // Inventory, body, xp, mobs, vehicles and drops are reset so nothing of the previous
+        // world carries over when no save exists; mobs are cleared before saved dogs come back.
         Array.Clear(_inv.Items);
         _me.ResetBody(); _xp=0;
+        _mobs.Mobs.Clear(); _veh.All.Clear(); _veh.Riding = null; _drops.All.Clear();
         PlayerSave? save = File.Exists(PlayerPath) ? PlayerSave.FromJson(File.ReadAllText(PlayerPath)) : null;
         if (save is not null)
         {
             save.ApplyTo(_me, _inv, keepHealth: true);
             _xp = save.Xp;
-            // Mobs are cleared before the saved dogs are brought back.
-            _mobs.Mobs.Clear();
             BringDogs(save.Dogs);
             BringVehicles(save);
         }
